@@ -153,7 +153,7 @@ public class ClockPanel:PanelWindow{
    minutes.TextChanged+=(_,_)=>{inlineCountdownDraft=minutes.Text;sync();error.Visibility=Visibility.Collapsed;TickWidgetClock();};
    TextCompositionManager.AddPreviewTextInputStartHandler(minutes,(_,_)=>inlineCountdownComposing=true);TextCompositionManager.AddPreviewTextInputHandler(minutes,(_,_)=>inlineCountdownComposing=false);
    // 输入法确认中的 Enter 只应确认文字。
-   minutes.PreviewKeyDown+=(_,e)=>{if(e.Key==Key.Return&&!inlineCountdownComposing){start();e.Handled=true;}};sync();content.Children.Add(setup);
+   minutes.PreviewKeyDown+=(_,e)=>{if(e.Key==System.Windows.Input.Key.Return&&!inlineCountdownComposing){start();e.Handled=true;}};sync();content.Children.Add(setup);
    return;
   }
   var actions=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Center,Margin=new Thickness(0,8,0,0)};
@@ -168,7 +168,7 @@ public class ClockPanel:PanelWindow{
  /// The window is returned unshown. Invalid minutes keep the input and show an error instead of
  /// closing.
  /// </summary>
- internal Window CreateCountdownEditor(){var win=UI.Dialog("设定倒计时",350);var stack=new StackPanel{Margin=new Thickness(20)};win.Content=stack;var presets=new WrapPanel();foreach(int m in new[]{5,15,25})presets.Children.Add(Small($"{m}分钟",()=>{Timing.StartCount(m*60);Render();win.Close();}));stack.Children.Add(presets);stack.Children.Add(UI.Text("分钟数（0.1—1440）",12));var minutes=UI.Input("10");minutes.Name="CountdownMinutes";stack.Children.Add(minutes);var error=UI.Text("",11);stack.Children.Add(error);Action start=()=>{if(!double.TryParse(minutes.Text,out var value)||double.IsNaN(value)||double.IsInfinity(value)||value<.1||value>1440){error.Text="请输入0.1—1440分钟，输入已保留。";return;}Timing.StartCount(value*60);App.State.ClockPage="countdown";Render();win.Close();};stack.Children.Add(UI.Primary("开始倒计时",start));minutes.PreviewKeyDown+=(_,e)=>{if(e.Key==Key.Return){start();e.Handled=true;}};return win;}
+ internal Window CreateCountdownEditor(){var win=UI.Dialog("设定倒计时",350);var stack=new StackPanel{Margin=new Thickness(20)};win.Content=stack;var presets=new WrapPanel();foreach(int m in new[]{5,15,25})presets.Children.Add(Small($"{m}分钟",()=>{Timing.StartCount(m*60);Render();win.Close();}));stack.Children.Add(presets);stack.Children.Add(UI.Text("分钟数（0.1—1440）",12));var minutes=UI.Input("10");minutes.Name="CountdownMinutes";stack.Children.Add(minutes);var error=UI.Text("",11);stack.Children.Add(error);Action start=()=>{if(!double.TryParse(minutes.Text,out var value)||double.IsNaN(value)||double.IsInfinity(value)||value<.1||value>1440){error.Text="请输入0.1—1440分钟，输入已保留。";return;}Timing.StartCount(value*60);App.State.ClockPage="countdown";Render();win.Close();};stack.Children.Add(UI.Primary("开始倒计时",start));minutes.PreviewKeyDown+=(_,e)=>{if(e.Key==System.Windows.Input.Key.Return){start();e.Handled=true;}};return win;}
  /// <summary>
  /// Switching to the countdown page also unfolds the panel, and the placement and state are saved.
  /// </summary>
@@ -299,7 +299,7 @@ public class ClockPanel:PanelWindow{
   var text=UI.Input(alarmTextDraft93);text.Name="AlarmTitle93";OverviewMaterial.WidgetInput(text);text.Margin=new Thickness(0);text.ToolTip="提醒内容";
   text.TextChanged+=(_,_)=>alarmTextDraft93=text.Text;
   TextCompositionManager.AddPreviewTextInputStartHandler(text,(_,_)=>alarmComposing93=true);TextCompositionManager.AddPreviewTextInputHandler(text,(_,_)=>alarmComposing93=false);
-  text.PreviewKeyDown+=(_,e)=>{if(e.Key==Key.Return&&!alarmComposing93){SaveAlarm93();e.Handled=true;return;}if(e.Key==Key.Escape){alarmCreating93=false;Render();e.Handled=true;}};content.Children.Add(text);
+  text.PreviewKeyDown+=(_,e)=>{if(e.Key==System.Windows.Input.Key.Return&&!alarmComposing93){SaveAlarm93();e.Handled=true;return;}if(e.Key==System.Windows.Input.Key.Escape){alarmCreating93=false;Render();e.Handled=true;}};content.Children.Add(text);
   content.Children.Add(UI.Text("计划时间",11));
   var dateRow=new Grid();dateRow.ColumnDefinitions.Add(new ColumnDefinition());dateRow.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(48)});dateRow.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(48)});
   // Picking a day keeps the draft's time of day.
@@ -356,7 +356,7 @@ public class ClockPanel:PanelWindow{
   var actions=new Grid{Margin=new Thickness(0,4,0,0)};actions.ColumnDefinitions.Add(new ColumnDefinition());actions.ColumnDefinitions.Add(new ColumnDefinition());var cancel=Small("取消",CloseAlarmEdit94);cancel.Name="CancelAlarmEdit94";cancel.Height=36;actions.Children.Add(cancel);var save=Small("保存",SaveAlarmEdit94);save.Name="SaveAlarmEdit94";OverviewMaterial.PrimaryButton(save);Grid.SetColumn(save,1);actions.Children.Add(save);content.Children.Add(actions);
   // Enter saves only when it comes from the title text box and no composition is open, so Enter
   // inside a date picker or combo box does not save.
-  content.KeyDown+=(_,e)=>{if(e.Key==Key.Escape&&!alarmComposing93){CloseAlarmEdit94();e.Handled=true;}else if(e.Key==Key.Return&&!alarmComposing93&&e.OriginalSource==text){SaveAlarmEdit94();e.Handled=true;}};
+  content.KeyDown+=(_,e)=>{if(e.Key==System.Windows.Input.Key.Escape&&!alarmComposing93){CloseAlarmEdit94();e.Handled=true;}else if(e.Key==System.Windows.Input.Key.Return&&!alarmComposing93&&e.OriginalSource==text){SaveAlarmEdit94();e.Handled=true;}};
  }
  /// <summary>
  /// A null picker counts as valid because that field is not shown. Otherwise the typed text must

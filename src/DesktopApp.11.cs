@@ -261,7 +261,7 @@ namespace Norvetra {
             if(State.RecoveryShowsCollect(item,location))
             {
               var collectLocation=location;
-              box.Children.Add(UI.Button("放到文稿并收集",delegate{EnsureDocument();StorageEngine.Move(collectLocation.Path,Path.Combine(StateDirectory,"Documents",Path.GetFileName(collectLocation.Path)));SaveStrict();Scan();UI.Notify("已放到文稿");render();}));
+              box.Children.Add(UI.Button("放到文稿并收集",delegate{EnsureDocument();StorageEngine.Move(collectLocation.Path,Path.Combine(StateDirectory,"Documents",Path.GetFileName(collectLocation.Path)),Directory.Exists(collectLocation.Path));SaveStrict();Scan();UI.Notify("已放到文稿");render();}));
             }
           }
           if(!item.ExpectedLocationAvailable && item.CanRestore) box.Children.Add(UI.Button("恢复备份",delegate{
@@ -287,7 +287,7 @@ namespace Norvetra {
         },TaskScheduler.FromCurrentSynchronizationContext());
       };
       // While a search is running the list stays empty, so rendering waits for the results.
-      search.TextChanged += delegate{State.RecoverySearchText=search.Text; State.Save(); if(!finding) render();};
+      search.TextChanged += delegate{State.RecoverySearchText=search.Text; Save(); if(!finding) render();};
       rescan=UI.Button("重新查找",find); rescan.Name="RescanMissingFiles"; actions.Children.Add(rescan);
       actions.Children.Add(UI.Button("完成",delegate{win.Close();}));
       win.Loaded += delegate{ search.Focus(); find();};

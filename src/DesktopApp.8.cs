@@ -62,8 +62,8 @@ namespace Norvetra
                 // the try.
                 throw;
             }
-            history.Clear();
-            var validGroups=Model.Groups.Concat(State.Themes.Select(t=>t.Id)).ToList();
+            history.Clear(); redoHistory.Clear();
+            var validGroups=Model.Groups.Concat(State.Themes.Select(t=>t.Name)).ToList();
             // ToList takes a copy so Panels can be changed inside the loop.
             foreach(var files in Panels.OfType<FilesPanel>().Where(p=>!validGroups.Contains(p.Group)).ToList()) { files.Close();Panels.Remove(files); }
             foreach(var group in AllGroups)if(!Panels.Any(p=>p.Key=="group:"+group))CreatePanel(group);

@@ -129,7 +129,7 @@ namespace Norvetra {
                 // has text.
                 if (items.Count > 0) prompt.Text += (prompt.Text.Length == 0 ? "" : "\n") + items.Select(i => i.Name).JoinText("；");
             }));
-            root.Children.Add(UI.Button("加入未完成待办标题", () => prompt.Text += (prompt.Text.Length == 0 ? "" : "\n") + State.Tasks.Where(t => !t.Deleted && !t.Done).Select(t => t.Title).JoinText("；")));
+            root.Children.Add(UI.Button("加入未完成待办标题", () => prompt.Text += (prompt.Text.Length == 0 ? "" : "\n") + State.Tasks.Where(t => !t.Deleted && !t.Done).Select(t => t.Text).JoinText("；")));
             root.Children.Add(UI.Text("仅发送下方预览文本到 api.deepseek.com，按服务方计费。输出为建议，不会执行文件或任务操作。", 11));
             TextBox output = UI.Input(""); output.IsReadOnly = true;
             output.AcceptsReturn = true; output.TextWrapping = TextWrapping.Wrap;
@@ -138,44 +138,17 @@ namespace Norvetra {
             root.Children.Add(output);
             WrapPanel actions = new WrapPanel();
             actions.Children.Add(UI.Button("复制结果", () => { if (output.Text.Length > 0) { Clipboard.SetText(output.Text); UI.Notify("已复制"); } }));
-            actions.Children.Add(UI.Button("放入待办草稿", () => { if (output.Text.Length > 0) State.Tasks.Add(new Todo { Title = output.Text.Substring(0, Math.Min(500, output.Text.Length))}); Save(); RenderTasks(); UI.Notify("已作为草稿加入；请自行提交或修改。"); }));
+            // One request path serves the window: dd sends through AiClient, cancels and fills the
+            // task draft.
+            dd ai = new dd { cjb = this, key = key, model = model, mode = mode, input = prompt, output = output };
+            actions.Children.Add(UI.Button("放入待办草稿", ai.SendToTasks));
             root.Children.Add(actions);
             root.Children.Add(UI.Text("在线功能为试用：请用自己的密钥验证；应用不自动采纳结果。", 11));
-            // active holds the request currently in flight. A later send replaces it. An older
-            // request that finishes afterwards then neither writes its result nor re-enables the
-            // button.
-            object active = null;
-            Button send = null;
-            send = UI.Button("预览并发送", async () => {
-                object request = null;
-                try {
-                    // A key and model are stored only when a key is typed in. A blank box keeps
-                    // the saved key.
-                    if (key.Password.Length > 0) { State.AIModel = model.SelectedItem as string ?? "deepseek-flash"; State.AIKey = DpapiText.Protect(key.Password); Save(); }
-                    if (string.IsNullOrWhiteSpace(State.AIKey)) { UI.Notify("请输入 API Key"); return; }
-                    // The confirmation shows exactly the text that will be sent, and nothing is
-                    // sent unless OK is pressed.
-                    var dialog = MessageBox.Show("将发送：\n" + prompt.Text + "\n\n确认发送并按账户计费？", "AI 辅助", MessageBoxButton.OKCancel, MessageBoxImage.Information);
-                    if (dialog != MessageBoxResult.OK) return;
-                    string system = mode.SelectedItem as string;
-                    if (system == "分类建议") system = "你是本机桌面的物品分类助手。只根据用户提供的文件名或摘要建议最多三个分类；不得声称已经移动、编辑或删除任何文件；回复用简体中文。";
-                    else if (system == "检索建议") system = "你是本机桌面的检索助手。根据用户给出的文件名或摘要，提供简短分类或检索建议；不得猜测未提供的内容；不得宣称执行文件操作。中文。";
-                    else if (system == "待办拆解") system = "你把用户写的事项拆成最多五条中文短步骤；不要添加未提及的承诺或日期，也不要说已经创建任务。";
-                    else system = "你把用户写的资料或主题转成可复制到作图工具的简短提示词。中文。不要声称读取了桌面文件或已经生图。";
-                    send.IsEnabled = false; output.Text = "请求中…";
-                    var chat = AI.StartChat(model.SelectedItem as string ?? State.AIModel, State.AIKey, system, prompt.Text);
-                    request = chat;
-                    active = request;
-                    output.Text = await chat.Task;
-                    if (!ReferenceEquals(active, request)) return;
-                    if (output.Text.Length == 0) output.Text = await chat.Task;
-                    output.Text += (output.Text.Length > 0 ? "\n\n" : "") + "【以上为模型建议，请核对后再使用】"; UI.Notify("完成");
-                } catch (Exception ex) { output.Text = "请求失败：\n" + ex.Message; }
-                finally { if (ReferenceEquals(active, request)) { active = null; send.IsEnabled = true; } }
-            });
+            Button send = UI.Button("预览并发送", ai.Send);
+            ai.send = send;
             root.Children.Add(send);
-            root.Children.Add(UI.Button("取消请求", () => { AI.CancelActive(); send.IsEnabled = true; output.Text += "\n已请求取消。"; }));
-            w.Closed += (s, e) => send.IsEnabled=true;
+            root.Children.Add(UI.Button("取消请求", ai.Cancel));
+            w.Closed += ai.OnClosed;
             return w;
         }
 

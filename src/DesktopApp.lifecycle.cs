@@ -45,6 +45,8 @@ namespace Norvetra
                 Exclusions = State.Exclusions.Select(a => new Assignment { Path = a.Path, Group = a.Group }).ToList()
             };
             history.Push(frame);
+            // A new step ends the redo chain.
+            redoHistory.Clear();
             return frame;
         }
         public void CollectPaths(string[] paths, bool report)
@@ -162,6 +164,8 @@ namespace Norvetra
         {
             if (history.Count == 0) return;
             var undoSet = history.Peek();
+            // The redo step holds the links as they are now and each move taken back, reversed.
+            var redoSet = new UndoFrame { Links = State.Assignments.Select(a => new Assignment { Path = a.Path, Group = a.Group }).ToList(), Exclusions = State.Exclusions.Select(a => new Assignment { Path = a.Path, Group = a.Group }).ToList() };
             var errors = new System.Collections.Generic.List<string>();
             foreach (var move in undoSet.Moves.ToList())
             {
@@ -169,7 +173,7 @@ namespace Norvetra
                 if (asset == null) continue;
                 try
                 {
-                    string before = move.BeforePath ?? asset.Original;
+                    string before = move.BeforePath ?? asset.Original, was = asset.Current;
                     // WasStored means the move took the file out of storage, so undoing it
                     // collects the file again. Otherwise the move stored the file, and undoing it
                     // restores the file.
@@ -182,6 +186,7 @@ namespace Norvetra
                     if (before != asset.Current)
                         foreach (var a in undoSet.Links.Concat(undoSet.Exclusions).Where(a => a.Path == before)) a.Path = asset.Current;
                     undoSet.Moves.Remove(move);
+                    redoSet.Moves.Add(new MoveUndo { Id = move.Id, WasStored = !move.WasStored, BeforePath = was });
                 }
                 catch (Exception ex) { errors.Add(ex.Message); }
             }
@@ -190,7 +195,7 @@ namespace Norvetra
                 UI.Notify("部分撤销未完成，可重试：\n" + string.Join("\n", errors));
                 Scan(); return;
             }
-            State.Assignments = undoSet.Links; State.Exclusions = undoSet.Exclusions; history.Pop(); Save(); Scan();
+            State.Assignments = undoSet.Links; State.Exclusions = undoSet.Exclusions; history.Pop(); redoHistory.Push(redoSet); Save(); Scan();
         }
         public void SortPreview(string group = null)
         {

@@ -777,6 +777,39 @@ namespace Norvetra {
         /// Preview-only plan contents have no open popup, so they are closed first and separately.
         /// </summary>
         public void CloseFlyout() {if(ClosePlanPreview())return;if(upwardPopup!=null)upwardPopup.IsOpen=false;}
+        /// <summary>
+        /// Closes the flyout or plan card even while a pin or hover would hold it open.
+        /// </summary>
+        internal void ForceClose() {planPinned=false;if(!ClosePlanPreview()&&upwardPopup!=null)upwardPopup.IsOpen=false;}
+        /// <summary>
+        /// Ends the companion role after the plan card has closed: pinning, resizing and the
+        /// outside-click polling stop, and the partition draws its own layout again.
+        /// </summary>
+        internal void Leave() {planPinned=false;planContentsResizing=false;if(outsidePoll!=null)outsidePoll.Stop();renderedSignature=null;Render();}
+        /// <summary>
+        /// The group name, taken from the key "group:" + name.
+        /// </summary>
+        public string Group{get{return Key.Substring(6);}}
+        /// <summary>
+        /// Bounds of the file tiles shown in the panel itself, relative to the window, top to
+        /// bottom.
+        /// </summary>
+        public List<Rect> Items{get{return tiles.Values.Where(t=>t.IsVisible&&t.IsDescendantOf(this))
+            .Select(t=>new Rect(t.TransformToAncestor(this).Transform(new Point(0,0)),new Size(t.ActualWidth,t.ActualHeight)))
+            .OrderBy(r=>r.Top).ThenBy(r=>r.Left).ToList();}}
+        /// <summary>
+        /// Folds the partition into a 72 DIP square, or into a title bar with the expanded width.
+        /// </summary>
+        public void SetCompactTile(bool tile) {
+            CloseFlyout();if(!Place.Folded)Remember();
+            // A tile carries no group strip, so the strip is settled for the new style first.
+            Place.FoldStyle=tile?"tile":"bar";Place.Folded=true;RefreshGroupHandle(true,true);
+            if(tile){Place.FoldW=72;Place.FoldH=72;}else Place.FoldH=66+Place.CapInset;
+            ApplyShape();App.RefreshGroupHandles();Remember();Render();App.Save();}
+        /// <summary>
+        /// A folded partition that has no room to unfold in place opens its contents as a flyout.
+        /// </summary>
+        public override void ToggleFold() {if(HandleUpwardToggle())return;base.ToggleFold();Render();}
         public void RefreshFlyoutSurface() {
             if(flyoutBorder!=null){flyoutBorder.BorderBrush=OverviewMaterial.B("BorderBrush");flyoutBorder.BorderThickness=new Thickness(1);
                 flyoutBorder.CornerRadius=new CornerRadius(OverviewMaterial.N("CardRadius"));flyoutBorder.Effect=PanelWindow.panelFrameShadow;

@@ -151,7 +151,7 @@ namespace Norvetra {
             // The shell layout is read at most every 2 seconds. A changed layout clears the cache
             // because icon size may differ. A settings change or flag bit 1 makes shell positions
             // win.
-            if(readShell&&!App.IsIsolated&&DateTime.UtcNow>=shellReadAfter) { shellReadAfter=DateTime.UtcNow.AddSeconds(2); ShellDesktopSnapshot current=ShellDesktopSnapshot.Read(Host); if(ShellLayout==null||current.Signature!=ShellLayout.Signature) { if(ShellLayout==null||ShellLayout.SettingsSignature!=current.SettingsSignature||(current.Flags&1U)!=0) PreferShellPositions=true; force=true; cache.Clear(); } ShellLayout=current; }
+            if(readShell&&!App.IsIsolated&&DateTime.UtcNow>=shellReadAfter) { shellReadAfter=DateTime.UtcNow.AddSeconds(2); ShellDesktopSnapshot read=ShellDesktopSnapshot.Read(Host); if(ShellLayout==null||read.Signature!=ShellLayout.Signature) { if(ShellLayout==null||ShellLayout.SettingsSignature!=read.SettingsSignature||(read.Flags&1U)!=0) PreferShellPositions=true; force=true; cache.Clear(); } ShellLayout=read; }
             // knownPaths is null on the first pass, so startup items never count as new. Once any
             // new item is seen the baseline is dropped, so a remembered point serves one batch
             // only.

@@ -66,7 +66,7 @@ namespace Norvetra
                 // Genuine application refresh work: recompute/collapse sections, activate real scrollers and cycle real persisted presentations.
                 var view = (cycles % 3 == 0) ? "details" : ((cycles % 3 == 1) ? "large" : "small");
                 // cycles % 5 yields 0..4, and Max maps 0 to 1, so ScanMin stays in 1..4.
-                files.Place.View = view; files.Place.ScanMin = Math.Max(1, cycles % 5); files.HeaderText.Text = "文件 · " + view;
+                files.Place.View = view; files.Place.ScanMin = Math.Max(1, cycles % 5); files.TitleText.Text = "文件 · " + view;
                 files.SelectDocumentFilter(cycles % 2 == 0 ? "全部" : "文档"); files.Render();
                 // Every fourth cycle the persisted opacity is set to 0.2 + (cycles % 5) × 0.1, in
                 // the range 0.2–0.6 (cycle 4 → 0.6, cycle 8 → 0.5). The window Opacity set to 0
@@ -74,13 +74,13 @@ namespace Norvetra
                 if (cycles % 4 == 0) foreach (var panel in app.Panels) { panel.Place.Opacity = 0.2 + (cycles % 5) * 0.1; panel.SetSurfaceStyle(); if (panel is FilesPanel f) f.ApplyShape(); else if (panel is TasksPanel t) t.ApplyShape(); else if (panel is ClockPanel c) c.ApplyShape(); }
                 // Real editing commits without settings I/O; genuine add, status and delete operations.
                 var marker = "soak task " + cycles;
-                var added = new Todo { Text = marker }; app.State.Tasks.Add(added); app.NotifyTasksChanged();
-                Assert(tasks.Text.Text == string.Empty && tasks.Text.GetSelectionStart() > 0, "timer-driven layout refresh preserves selected draft state");
+                var added = new Todo { Text = marker }; app.State.Tasks.Add(added); app.RefreshTaskWidgets(false);
+                Assert(tasks.Text.Text == string.Empty && tasks.Text.SelectionStart > 0, "timer-driven layout refresh preserves selected draft state");
                 // Odd cycles leave a pending task behind, while even cycles add one and then
                 // remove it. The task list therefore grows by about one every two cycles over the
                 // run.
-                added.Status = (cycles % 2 == 0) ? "done" : "pending"; app.NotifyTasksChanged();
-                if (added.Status == "done") { app.State.Tasks.Remove(added); app.NotifyTasksChanged(); }
+                added.Done = cycles % 2 == 0; app.RefreshTaskWidgets(false);
+                if (added.Done) { app.State.Tasks.Remove(added); app.RefreshTaskWidgets(false); }
                 app.ActivateScroller(files.Content); app.ActivateScroller(tasks.Content);
                 // Recurring work and the continuous folder count are bounded and actually released.
                 var rec = new RecurringAttempt(); app.StartRecurring(rec, () => Thread.Sleep(25));
@@ -90,7 +90,7 @@ namespace Norvetra
                 Assert(rec.Done && rec.ExitCode == 0, "recurring soak fixture completes");
                 // A new watcher is created and disposed every cycle, and the extra file is deleted
                 // afterwards, so the desktop file count returns to its starting value.
-                var watcher = new DerivedContentWatcher(desktop, app.Synchronizer.HandleEvent);
+                var watcher = new DerivedContentWatcher(desktop, app.QueueFileScan);
                 var fixture = Path.Combine(desktop, "soak-previous.txt");
                 File.WriteAllText(fixture, "changed fixture bytes");
                 Assert(watcher.Poll(), "real continuous folder count detects an ordinary external change");
@@ -104,7 +104,7 @@ namespace Norvetra
                 var handlesLimit = Math.Max(500, 900 + cycles / 8); var threadsLimit = Math.Max(10, 40 + cycles / 20);
                 // minute holds the process CPU time, which is separate from the wall-clock
                 // watch.Elapsed.
-                samples.Add(new { minute = p.TotalProcessorTime.TotalMinutes, memoryMB = memory, handles, threads, view = files.Place.View, automatic = app.State.Automatic, recurringErrors = app.State.Errors.Count(e => e.Text.StartsWith("计划 ")), derivedAttempts = app.DerivedAttempts });
+                samples.Add(new { minute = p.TotalProcessorTime.TotalMinutes, memoryMB = memory, handles, threads, view = files.Place.View, automatic = app.State.Automatic, recurringErrors = app.State.Errors.Count(e => e.Text.StartsWith("计划 ")), derivedAttempts = app.CandidateProbeAttempts });
                 Assert(File.Exists(firstAsset.Current) && PackageDeployment.Hash(firstAsset.Current) == checksum, "real collected entity remains readable after soak cycle");
                 // Only the first failure is reported. Once code is 1, these checks stop and the
                 // block below ends the run on the same tick.

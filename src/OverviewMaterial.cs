@@ -271,5 +271,91 @@ namespace Norvetra
             if (source == null) return "no-window-handle";
             return DesktopBackdrop.Request(source.Handle);
         }
+
+        static bool Isolated { get { return Application.Current is DesktopApp app && app.IsIsolated; } }
+
+        /// <summary>
+        /// Asks for a date and time beside the target and waits for the answer. "不设时间" gives
+        /// DateTime.MinValue; closing without a choice keeps the starting value. An isolated app
+        /// shows nothing and keeps the starting value.
+        /// </summary>
+        internal static PickedDate PickDate(FrameworkElement target, DateTime start, bool allDay, Action<System.Collections.Generic.Dictionary<string, object>> observe)
+        {
+            var picked = new PickedDate { When = start, AllDay = allDay };
+            if (Isolated) return picked;
+            var win = UI.Dialog(allDay ? "选择日期" : "选择时间", 300);
+            var body = new StackPanel { Margin = new Thickness(18) };
+            win.Content = body;
+            var date = new DatePicker { SelectedDate = start == DateTime.MinValue ? DateTime.Today : start.Date };
+            body.Children.Add(date);
+            var times = new Grid { Margin = new Thickness(0, 6, 0, 6) };
+            times.ColumnDefinitions.Add(new ColumnDefinition()); times.ColumnDefinitions.Add(new ColumnDefinition());
+            var hours = new ComboBox { ItemsSource = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, 24), v => v.ToString("00"))), SelectedIndex = start == DateTime.MinValue ? 9 : start.Hour, Margin = new Thickness(0, 0, 3, 0) };
+            var minutes = new ComboBox { ItemsSource = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, 60), v => v.ToString("00"))), SelectedIndex = start == DateTime.MinValue ? 0 : start.Minute, Margin = new Thickness(3, 0, 0, 0) };
+            Grid.SetColumn(minutes, 1); times.Children.Add(hours); times.Children.Add(minutes);
+            body.Children.Add(times);
+            var whole = new CheckBox { Content = "全天", IsChecked = allDay, Margin = new Thickness(0, 0, 0, 8) };
+            whole.Click += (o, e) => hours.IsEnabled = minutes.IsEnabled = whole.IsChecked != true;
+            hours.IsEnabled = minutes.IsEnabled = !allDay;
+            body.Children.Add(whole);
+            var buttons = new WrapPanel();
+            buttons.Children.Add(UI.Primary("确定", () => { if (date.SelectedDate == null) return; bool day = whole.IsChecked == true; picked = new PickedDate { When = day ? date.SelectedDate.Value.Date : date.SelectedDate.Value.Date.AddHours(Math.Max(0, hours.SelectedIndex)).AddMinutes(Math.Max(0, minutes.SelectedIndex)), AllDay = day }; win.Close(); }));
+            buttons.Children.Add(UI.Button("不设时间", () => { picked = new PickedDate { When = DateTime.MinValue, AllDay = false }; win.Close(); }));
+            buttons.Children.Add(UI.Button("取消", () => win.Close()));
+            body.Children.Add(buttons);
+            var owner = target == null ? null : Window.GetWindow(target);
+            if (owner != null && owner.IsVisible) win.Owner = owner;
+            win.ShowDialog();
+            if (observe != null) observe(Meta.Object(Meta.Pair("when", picked.When), Meta.Pair("allDay", picked.AllDay)));
+            return picked;
+        }
+
+        /// <summary>
+        /// Lets the user choose files from the computer and hands each one to the callback. An
+        /// isolated app or a cancelled choice gives an empty list.
+        /// </summary>
+        internal static string[] PickWorkFiles(Action<WorkFilePick> each)
+        {
+            if (Isolated) return new string[0];
+            var dialog = new Microsoft.Win32.OpenFileDialog { Multiselect = true, CheckFileExists = true, Title = "选择工作文件" };
+            if (dialog.ShowDialog() != true) return new string[0];
+            foreach (string path in dialog.FileNames) each(new WorkFilePick { EntryPath = path });
+            return dialog.FileNames;
+        }
+
+        /// <summary>
+        /// The expandable list of a task's materials. Files added in this edit that are not yet in
+        /// the list are offered first; taking one adds its id and redraws the list.
+        /// </summary>
+        internal static AssetCollection CollectUncategorized(StackPanel box, System.Collections.Generic.List<string> assets, System.Collections.Generic.List<Asset> pending, Action<System.Collections.Generic.Dictionary<string, object>> observe, Action redraw)
+        {
+            var collection = new AssetCollection(box) { IsExpanded = true };
+            foreach (Asset asset in pending)
+            {
+                if (assets.Contains(asset.Id)) continue;
+                Asset item = asset;
+                var row = new DockPanel { Margin = new Thickness(0, 3, 0, 3) };
+                var take = UI.Button("加入", () => { if (!assets.Contains(item.Id)) assets.Add(item.Id); if (observe != null) observe(Meta.Object(Meta.Pair("assetId", item.Id))); redraw(); });
+                DockPanel.SetDock(take, Dock.Right);
+                row.Children.Add(take);
+                row.Children.Add(UI.Text("新添加：" + item.DisplayName, 11));
+                box.Children.Add(row);
+            }
+            collection.Header = "资料 · " + assets.Count + " 项";
+            return collection;
+        }
+    }
+
+    /// <summary>The answer of OverviewMaterial.PickDate; When is DateTime.MinValue for no time.</summary>
+    internal struct PickedDate { public DateTime When; public bool AllDay; }
+
+    /// <summary>A file chosen through OverviewMaterial.PickWorkFiles.</summary>
+    internal sealed class WorkFilePick { public string EntryPath = ""; }
+
+    /// <summary>An expander whose Assets are the rows of its list.</summary>
+    internal sealed class AssetCollection : Expander
+    {
+        internal readonly UIElementCollection Assets;
+        internal AssetCollection(StackPanel box) { Content = box; Assets = box.Children; }
     }
 }

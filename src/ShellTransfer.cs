@@ -115,7 +115,7 @@ internal sealed class ShellDesktopSnapshot {
 }
 public class ShellRenameRecord { public string Before="",After="",AssetId=""; }
 // 外部删除、搬走或手动恢复后，只根据真实文件复核，不自动补建伪成功。
-internal sealed class FoundManagedFile { internal string Path, Kind; }
+internal sealed class FoundManagedFile { internal string Path, Kind; internal string Name, Category, Status, BackupPath, AssetId; internal bool ExpectedLocationAvailable, CanRestore; internal List<FoundManagedFile> Locations = new List<FoundManagedFile>(); }
 internal static class ManagedFileFinder {
     /// <summary>
     /// Directories count as present too. Any exception, including an unavailable cloud location,

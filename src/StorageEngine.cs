@@ -15,6 +15,14 @@ namespace Norvetra {
   State state;Action persist;Action<string,string> remap;
   Dictionary<string,Asset> pathIndex;int indexedCount=-1;
   public StorageEngine(State s,Action save,Action<string,string> map){state=s;persist=save;remap=map;}
+  /// <summary>
+  /// Set by the caller before a file picker opens; true while the app runs isolated for tests.
+  /// </summary>
+  public static bool IsolationMode;
+  /// <summary>
+  /// Backups are kept under vault\recovery-backups\yyyyMMdd\Id\name.
+  /// </summary>
+  public string BackupRoot{get{return Path.Combine(state.Vault,"recovery-backups");}}
   public static bool Exists(string path){return File.Exists(path)||Directory.Exists(path);}
   /// <summary>
   /// A separator is appended so "C:\Vault2" is not within "C:\Vault". The root itself is not within
@@ -167,7 +175,19 @@ namespace Norvetra {
    RequireIdle();
    try{ArchiveCore(asset,directory);Completed(asset,"archive");}catch(Exception ex){Failed(asset,"archive",ex,directory);throw;}
   }
-  void Move(string src,string dst,bool directory){
+  // The recorded files that the older missing-files window checks.
+  public Asset[] Plan(){return state.Assets.Where(a=>a.Stage!="deleted"&&!string.IsNullOrEmpty(a.Current)).ToArray();}
+  internal FoundManagedFile[] FindMissing(){
+   return Plan().Select(a=>{
+    var item=new FoundManagedFile{Path=a.Current,Kind="收纳记录",Name=a.DisplayName,Category=Model.Classify(a.Current),AssetId=a.Id,BackupPath=a.BackupTarget,ExpectedLocationAvailable=ManagedFileFinder.Present(a.Current),CanRestore=ManagedFileFinder.Present(a.BackupTarget)};
+    if(ManagedFileFinder.Present(a.Original)&&a.Original!=a.Current)item.Locations.Add(new FoundManagedFile{Path=a.Original,Kind="原位置"});
+    if(ManagedFileFinder.Present(a.PendingTarget))item.Locations.Add(new FoundManagedFile{Path=a.PendingTarget,Kind="中断操作目标"});
+    item.Status=item.ExpectedLocationAvailable?"在记录位置":item.Locations.Count>0?"在其他位置":item.CanRestore?"仅有恢复备份":"未找到";
+    return item;}).ToArray();
+  }
+  // Puts a recovery backup back at the file's recorded place; an existing file there is never overwritten.
+  internal static void Restore(FoundManagedFile item){Move(item.BackupPath,item.Path,Directory.Exists(item.BackupPath));}
+  internal static void Move(string src,string dst,bool directory){
    CloudBoundary.RequireMove(src,dst,directory);
    Directory.CreateDirectory(Path.GetDirectoryName(dst));
    if(Exists(dst))throw new IOException("目标已存在，未覆盖文件。");

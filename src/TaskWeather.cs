@@ -20,6 +20,15 @@ namespace Norvetra
             return "";
         }
 
+        /// <summary>
+        /// A city matches a hint by its exact display name or by its normalized city name.
+        /// </summary>
+        internal static bool Matches(WeatherCity city, string hint)
+        {
+            string name = String.IsNullOrEmpty(city.CityName) ? (city.Name ?? "").Split('·')[0] : city.CityName;
+            return city.Name == hint || (DirectCitySearch.Normalize(hint).Length > 0 && DirectCitySearch.Normalize(name) == DirectCitySearch.Normalize(hint));
+        }
+
         internal static WeatherCity Home(State state)
         {
             // A set home name that no longer matches any city gives null. It does not fall back to

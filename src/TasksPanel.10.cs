@@ -270,7 +270,7 @@ namespace Norvetra
             // it, that copy would write straight back into quick.Text.
             reviewTitle.TextChanged += (o, e) => { if (syncingReviewTitle) return; quick.Text = reviewTitle.Text; };
             // Return is marked handled so Enter in the title field reaches no later key handlers.
-            reviewTitle.PreviewKeyDown += (o, e) => { if (e.Key == Key.Escape) { CancelCaptureReview(); e.Handled = true; } if (e.Key == Key.Return) e.Handled = true; };
+            reviewTitle.PreviewKeyDown += (o, e) => { if (e.Key == System.Windows.Input.Key.Escape) { CancelCaptureReview(); e.Handled = true; } if (e.Key == System.Windows.Input.Key.Return) e.Handled = true; };
             header.Children.Add(reviewTitle);
             reviewImportance = Small("未标记 ▾", () =>
             {
@@ -413,7 +413,7 @@ namespace Norvetra
                 TaskBudget saved = saveToTask ? TaskToolRules.SaveBudget(expr, value, unit.Text.Trim()) : null;
                 // When SaveBudget returns null, the window closes without applying anything.
                 if (saveToTask && saved == null) { win.Close(); return; }
-                if (saved == null) saved = new TaskBudget { Expression = expr, Result = value, Unit = unit.Text.Trim() };
+                if (saved == null) saved = new TaskBudget { Expression = expr, Result = (decimal)value, Unit = unit.Text.Trim() };
                 if (task != null) ApplyBudgetToTask(task, saved);
                 if (!independent && task == null && revision == captureDraftRevision) { draftBudget = saved; RevalidateCaptureSourceAfterToolSave(); }
                 if (independent && chooseTask.SelectedIndex > 0) { Todo target = targets[chooseTask.SelectedIndex - 1]; ApplyBudgetToTask(target, saved); }

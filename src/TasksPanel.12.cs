@@ -59,7 +59,7 @@ namespace Norvetra {
             }
             // Return is caught in PreviewKeyDown so it evaluates instead of reaching the text box.
             // The first evaluation runs only when the task text yielded a budget.
-            b.Children.Add(grid); input.PreviewKeyDown += (_, e) => { if (e.Key == Key.Return) { calculate(); e.Handled = true; } }; if (parsed != null) calculate(); return win;
+            b.Children.Add(grid); input.PreviewKeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Return) { calculate(); e.Handled = true; } }; if (parsed != null) calculate(); return win;
         }
         internal Window CreateExternalToolWindow(string tool, Todo task = null, bool independent = false) {
             if (tool == "AI") return CreateFocusedAi(task, independent);
@@ -90,8 +90,8 @@ namespace Norvetra {
             b.Children.Add(UI.Primary(image ? "复制需求并打开 MindVideo" : "复制问题并打开 AI", () => { if (task != null && (!App.State.Tasks.Contains(task) || task.Deleted)) { status.Text = "任务已移除，请重新打开。"; return; } if (task == null && !independent && (!captureReviewOpen || captureDraftRevision != revision)) { status.Text = "草稿已改变，请重新打开。"; return; } if (string.IsNullOrWhiteSpace(prompt.Text)) { status.Text = "请先填写问题。"; return; } if (chooser.SelectedIndex < 0) { status.Text = "请选择平台。"; return; } if (!CopyToolText(prompt.Text)) { status.Text = "复制失败，输入已保留，请重试。"; return; } status.Text = App.TryOpen(choices[chooser.SelectedIndex].Url, false) ? (image ? "需求已复制，请在平台上传图片并粘贴需求。" : "已复制，请在平台粘贴发送。") : "已复制，但打开失败，请重试。"; }));
             return win;
         }
-        async Task<List<WeatherCity>> FindWeatherCities(string name) => WeatherLookupForTest == null ? await App.Weather.FindCities(name) : await WeatherLookupForTest(name);
-        async Task RefreshTaskWeather(WeatherCity city) => await Services.PublishWeatherAsync(city);
+        async Task<List<WeatherCity>> FindWeatherCities(string name) => await SearchCityAsync(name);
+        async Task RefreshTaskWeather(WeatherCity city) => await RefreshWeatherCity(city);
         internal Window CreateRouteWeather(string tool, Todo task, bool independent, Func<bool> contextValid = null, ToolDraft serviceDraft = null, Action draftChanged = null) {
             var kind = task == null ? (independent ? "" : quick.Text) : task.Text;
             // The location is taken in priority order: a service draft that is initialized or
@@ -151,7 +151,7 @@ namespace Norvetra {
             retry.Click += (_, __) => refresh();
             // A reply is dropped when a newer search started, the window is hidden, the address
             // changed, or the query no longer matches the box.
-            Action search = () => { status.Text = TaskToolRules.WaitingStatus(TaskToolRules.LocationWaitingKind("天气"), AppState.UiTextLimit); int id = ++request, routeKey = address.Text.GetHashCode(); selected = null; TaskToolRules.FindCities(cityBox.Text, FindWeatherCities, (items, query, error) => { if (id != request || win == null || !win.IsVisible || routeKey != address.Text.GetHashCode() || !string.Equals(query, DirectCitySearch.CurrentQuery(cityBox), StringComparison.Ordinal)) return; results.ItemsSource = items; show(); if (items.Count == 1) { selected = items[0]; cityBox.Text = TaskWeather.DisplayName(items[0]); selected = null; status.Text = "左下角有城市建议，请选择一项"; } ToolChoiceSearchHost.SetStatus(status, TaskToolRules.CityResultStatus(items.Count, error)); }); };
+            Action search = () => { status.Text = TaskToolRules.WaitingStatus(TaskToolRules.LocationWaitingKind("天气"), AppState.UiTextLimit); int id = ++request, routeKey = address.Text.GetHashCode(); selected = null; TaskToolRules.FindCities(cityBox.Text, FindWeatherCities, (items, query, error) => { if (id != request || win == null || !win.IsVisible || routeKey != address.Text.GetHashCode() || !string.Equals(query, DirectCitySearch.CurrentQuery(cityBox), StringComparison.Ordinal)) return; results.ItemsSource = items; show(); if (items.Count == 1) { selected = items[0]; cityBox.Text = WeatherPanel.ShortName(items[0]); selected = null; status.Text = "左下角有城市建议，请选择一项"; } ToolChoiceSearchHost.SetStatus(status, TaskToolRules.CityResultStatus(items.Count, error)); }); };
             // Height is clamped to 322..560. With point.Y 80 and 100 px of results, 80+100+24=204,
             // so 322 is used. ZIndex 40 draws the results over the rows below.
             show = () => { results.Measure(new Size(win.Width - 44, 140)); var point = selectors.TransformToAncestor(win).Transform(new Point(0, 0)); results.Margin = new Thickness(0, point.Y - 135.0, 0, 0); status.Margin = results.Margin; if (selected == null || results.ItemsSource != null) win.Height = Math.Min(560, Math.Max(322, point.Y + results.DesiredSize.Height + 24)); foreach (var element in new UIElement[] { results, status }) { element.Visibility = Visibility.Visible; Panel.SetZIndex(element, 40); } };
@@ -161,12 +161,20 @@ namespace Norvetra {
             cityArrow.Click += (_, __) => { search(); show(); };
             // Choosing a city puts its display name in the box and clears the list before the
             // weather refresh.
-            results.SelectionChanged += (_, __) => { if (results.SelectedItem is WeatherCity city) { cityBox.Text = TaskWeather.DisplayName(city); results.Visibility = Visibility.Collapsed; results.ItemsSource = null; status.Text = ""; win.Height = 322; refresh(); } };
+            results.SelectionChanged += (_, __) => { if (results.SelectedItem is WeatherCity city) { cityBox.Text = WeatherPanel.ShortName(city); results.Visibility = Visibility.Collapsed; results.ItemsSource = null; status.Text = ""; win.Height = 322; refresh(); } };
             // From today the button steps to tomorrow; any other date steps back one day, so it
             // toggles between today and tomorrow.
             dateButton.Click += (_, __) => { ToolChoiceSearchHost.HideChoices(results, status); win.Height = 322; date = date.Date.AddDays(date.Date == DateTime.Today ? 1 : -1); dateButton.Content = dateText() + "  ▾"; refresh(); };
             var route = UI.Primary("查看路线", null); route.Name = "OpenRoute"; route.Height = 36; route.Margin = new Thickness(0); route.IsEnabled = !string.IsNullOrWhiteSpace(address.Text);
             stack.Children.Add(route);
+            // The forecast shown is the chosen city's cached day; a refresh fetches it again, and
+            // only the latest request may write back. cancelRefresh makes any request in flight stale.
+            WeatherCity weatherCity = null;
+            Action showWeather = () => { var lines = TaskWeather.Summary(weatherCity, date).Split('\n'); var day = weatherCity == null ? null : weatherCity.Days.FirstOrDefault(d => d.Date == date.ToString("yyyy-MM-dd")); weatherIcon.Content = day == null ? null : WidgetIcons.Weather(day.Code, 20d); weather.Text = day == null ? lines[0] : WeatherPanel.Label(day.Code); range.Text = day == null ? "" : day.Low.ToString("0") + "–" + day.High.ToString("0") + "°"; updated.Text = string.Join(" · ", lines.Skip(1)); retry.Visibility = weatherCity == null ? Visibility.Collapsed : Visibility.Visible; };
+            Action cancelRefresh = () => { weatherRequest++; refreshingTarget = null; };
+            refresh = async () => { weatherCity = selected ?? App.State.WeatherCities.FirstOrDefault(c => TaskWeather.Matches(c, cityBox.Text)); showWeather(); var city = weatherCity; if (city == null || refreshingTarget == city.Name) return; int id = ++weatherRequest; refreshingTarget = city.Name; retry.IsEnabled = false; try { await RefreshTaskWeather(city); } catch { city.Error = "更新失败，请重试"; } if (id != weatherRequest) return; refreshingTarget = null; retry.IsEnabled = true; if (weatherCity == city) showWeather(); };
+            // Like the other route buttons, the map opens through ExternalToolLinks.Map with the chosen city.
+            route.Click += (_, __) => { if (contextValid != null && !contextValid()) return; var location = address.Text.Trim(); if (location.Length == 0) return; if (App.State.DefaultExternalMap == "百度" && !CopyToolText(location)) { status.Text = "复制地点失败，请重试。"; return; } var cityName = weatherCity == null ? null : string.IsNullOrWhiteSpace(weatherCity.CityName) ? (weatherCity.Name ?? "").Split('·')[0].Trim() : weatherCity.CityName; status.Text = App.TryOpen(ExternalToolLinks.Map(location, App.State.DefaultExternalMap, cityName), contextValid != null) ? "已打开地图，请确认目的地、路线及起点。" : "打开失败，目的地已保留，请重试。"; };
             var tip = UI.Text(App.State.DefaultExternalMap == "百度" ? "在百度地图确认路线与起点" : "在高德确认路线与起点", 10); tip.Margin = new Thickness(0, 8, 0, 0); stack.Children.Add(tip); stack.Children.Add(status);
             // The weather-only tool hides the destination and route parts.
             if (tool == "天气") { destinationLabel.Visibility = Visibility.Collapsed; destinationSurface.Visibility = Visibility.Collapsed; route.Visibility = Visibility.Collapsed; tip.Visibility = Visibility.Collapsed; }

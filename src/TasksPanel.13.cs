@@ -21,7 +21,7 @@ namespace Norvetra
             foreach (var text in ((StackPanel)done.Content).Children.OfType<TextBlock>()) text.Foreground = Brushes.White;
             foreach (var icon in ((StackPanel)done.Content).Children.OfType<Viewbox>()) if (icon.Child is Canvas canvas) foreach (Path path in canvas.Children.OfType<Path>()) path.Stroke = Brushes.White;
             var stash = Small("先放一放", () => PutFocusedTaskAside()); stash.Content = WidgetIcons.Label("clock", "先放一放");
-            var timer = Small("开始计时", () => BeginOptionalTimer()); timer.Content = WidgetIcons.Label("play", "开始计时");
+            var timer = Small("开始计时", () => BeginOptionalTimer(false)); timer.Content = WidgetIcons.Label("play", "开始计时");
             foreach (var button in new[] { done, stash, timer }) { button.Height = 36; button.MinWidth = 0; button.Padding = new Thickness(2); button.Margin = new Thickness(3, 0, 3, 0); buttons.Children.Add(button); }
             // The separator goes above the buttons in the list, but below them in focus mode,
             // where the tools go to focusActionHost instead.
@@ -107,7 +107,7 @@ namespace Norvetra
             open("帮助改进由我…", "UsagePreferences", () => App.CreateUsagePreferences());
             var publicFeedback = UI.Button("公开反馈与开发者回复", () => App.OpenFeedbackPage()); publicFeedback.Name = "PublicFeedback";
             body.Children.Add(publicFeedback);
-            open("一键恢复丢失文件", "FindMissingFiles", () => App.CreateMissingFilesWindow());
+            open("一键恢复丢失文件", "FindMissingFiles", () => App.CreateManagedFilesWindow());
             return win;
         }
         internal ContextMenu FocusedPriorityMenu(Todo task)
@@ -195,8 +195,8 @@ namespace Norvetra
                     }
                     // Reports instead of committing when every selected file was already attached.
                     if (added.Count == 0) { feedback.Text = "没有可添加的新文件。"; return; }
-                    string[] beforeIds = task.AssetIds.ToArray();
-                    if (!CommitTaskChange(() => task.AssetIds = ids.ToArray(),
+                    List<string> beforeIds = task.AssetIds.ToList();
+                    if (!CommitTaskChange(() => task.AssetIds = ids,
                         () => task.AssetIds = beforeIds, "已添加文件")) feedback.Text = "保存失败，文件关联未改变，请重试。";
                     else win.Close();
                 }

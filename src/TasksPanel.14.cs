@@ -161,7 +161,7 @@ public partial class TasksPanel : PanelWindow
             foreach (var id in assets)
             {
                 var current = App.State.Assets.FirstOrDefault(a => a.Id == id);
-                string meta = current?.Pinned == true || current?.Favorite == true ? "固定" : "普通";
+                string meta = current != null && App.State.Layout.Any(p => p.PinnedFiles.Contains(current.Id)) ? "固定" : "普通";
                 var line = new StackPanel { Background = OverviewMaterial.B("ControlSurface"), Margin = new Thickness(0, 3, 0, 3) };
                 line.Children.Add(UI.Text((current == null ? "资料记录暂不可用" : current.DisplayName), 12));
                 line.Children.Add(UI.Text(meta, 11));

@@ -7,7 +7,7 @@ using WF=System.Windows.Forms;
 
 namespace Norvetra {
     public partial class TasksPanel : PanelWindow {
-        sealed partial class RouteWeatherContext {
+        sealed partial class WeatherRouteScope {
             public void CityTextChanged(object sender,TextChangedEventArgs e){
                 // Bumping both counters makes any search or weather refresh still in flight stale,
                 // so its late result is dropped. Typed text clears the chosen city, but text
@@ -21,15 +21,15 @@ namespace Norvetra {
                 cityBox.Focus();cityBox.SelectAll();
                 // When no saved city passes the check, this falls back to a live search on the box
                 // text instead of showing an empty list.
-                if(!dyb.App.State.WeatherCities.Any(c=>dyb.WeatherLookupForTest!=null||DirectCitySearch.ValidSaved(c))){search();return;}
-                results.ItemsSource=dyb.App.State.WeatherCities.Where(c=>dyb.WeatherLookupForTest!=null||DirectCitySearch.ValidSaved(c)).Select(c=>new RouteCityChoice{Name=c.Name,City=c}).ToList();
+                if(!panel.App.State.WeatherCities.Any(c=>panel.WeatherLookupForTest!=null||DirectCitySearch.ValidSaved(c))){search();return;}
+                results.ItemsSource=panel.App.State.WeatherCities.Where(c=>panel.WeatherLookupForTest!=null||DirectCitySearch.ValidSaved(c)).Select(c=>new RouteCityChoice{Name=c.Name,City=c}).ToList();
                 results.SelectedIndex=-1;results.Visibility=Visibility.Visible;
             }
             public void SelectCity(object sender,SelectionChangedEventArgs e){
                 if(!(results.SelectedItem is RouteCityChoice choice))return;
                 // If the choice cannot be remembered it is not used, and the list is deselected so
                 // the same item can be clicked again.
-                if(!DirectCitySearch.Remember(dyb.App,choice.City,out var chosen,false)){cityFeedback="城市选择未保存，请重试";results.SelectedIndex=-1;show();return;}
+                if(!DirectCitySearch.Remember(panel.App,choice.City,out var chosen,false)){cityFeedback="城市选择未保存，请重试";results.SelectedIndex=-1;show();return;}
                 // The finally block clears choosingCity even if the text write throws, so later
                 // typing still resets the selection.
                 selected=chosen;choosingCity=true;try{cityBox.Text=WeatherPanel.ShortName(selected);}finally{choosingCity=false;}
@@ -38,21 +38,21 @@ namespace Norvetra {
             }
             public void ChooseDate(object sender,RoutedEventArgs e){
                 // A cleared date (MinValue) falls back to today, and any time part is dropped.
-                dyb.DraftTimePopup=TimePopup(dateButton,date,d=>{date=d==DateTime.MinValue?DateTime.Today:d.Date;dateButton.Content=dateText()+"  ▾";if(serviceDraft!=null){serviceDraft.Date=date;draftChanged?.Invoke();}show();},null,"查看天气日期");
+                panel.DraftTimePopup=TimePopup(dateButton,date,d=>{date=d==DateTime.MinValue?DateTime.Today:d.Date;dateButton.Content=dateText()+"  ▾";if(serviceDraft!=null){serviceDraft.Date=date;draftChanged?.Invoke();}show();},null,"查看天气日期");
             }
             public void OpenMap(){
                 if(contextValid!=null&&!contextValid())return;
-                if(task!=null&&(!dyb.App.State.Tasks.Contains(task)||task.Deleted)){mapStatus.Text="任务已移除，请重新打开。";return;}
+                if(task!=null&&(!panel.App.State.Tasks.Contains(task)||task.Deleted)){mapStatus.Text="任务已移除，请重新打开。";return;}
                 // A draft context is valid only while the capture review is open at the revision
                 // this context was built for.
-                if(task==null&&!independent&&(!dyb.captureReviewOpen||dyb.captureDraftRevision!=revision)){mapStatus.Text="草稿已改变，请重新打开。";return;}
+                if(task==null&&!independent&&(!panel.captureReviewOpen||panel.captureDraftRevision!=revision)){mapStatus.Text="草稿已改变，请重新打开。";return;}
                 var location=address.Text.Trim();if(location.Length==0)return;
                 // For this map the location is copied to the clipboard first, and a failed copy
                 // stops the map from opening.
-                if(dyb.App.State.DefaultExternalMap=="百度"&&!dyb.CopyToolText(location)){mapStatus.Text="复制地点失败，请重试。";return;}
+                if(panel.App.State.DefaultExternalMap=="百度"&&!panel.CopyToolText(location)){mapStatus.Text="复制地点失败，请重试。";return;}
                 // Without a CityName, the text before the first '·' is used: "杭州·浙江" gives "杭州".
                 var cityName=selected==null?null:string.IsNullOrWhiteSpace(selected.CityName)?(selected.Name??"").Split('·')[0].Trim():selected.CityName;
-                mapStatus.Text=dyb.App.TryOpen(ExternalToolLinks.Map(location,dyb.App.State.DefaultExternalMap,cityName),contextValid!=null)?"已打开地图，请确认目的地、路线及起点。":"打开失败，目的地已保留，请重试。";
+                mapStatus.Text=panel.App.TryOpen(ExternalToolLinks.Map(location,panel.App.State.DefaultExternalMap,cityName),contextValid!=null)?"已打开地图，请确认目的地、路线及起点。":"打开失败，目的地已保留，请重试。";
             }
             public void AddressChanged(object sender,TextChangedEventArgs e){
                 route.IsEnabled=!string.IsNullOrWhiteSpace(address.Text);
@@ -75,15 +75,15 @@ namespace Norvetra {
             public async void RefreshWeather(){
                 var c=selected;
                 // Skips a second refresh while one for the same city is still running.
-                if(c==null||refreshingTarget95==c)return;
-                refreshingTarget95=c;
+                if(c==null||refreshingTarget==c)return;
+                refreshingTarget=c;
                 int r=++weatherRequest;
                 weather.Text="正在更新天气…";
                 retry.Content="刷新中…";
                 retry.Visibility=Visibility.Visible;
                 retry.IsEnabled=false;
                 try{
-                    await dyb.RefreshTaskWeather(c);
+                    await panel.RefreshTaskWeather(c);
                     // After the await, the result is used only if the window is open, the city is
                     // unchanged and no newer refresh has started.
                     if(closed||selected!=c||r!=weatherRequest)return;
@@ -91,11 +91,11 @@ namespace Norvetra {
                     show();
                     // The new weather stays on screen even when saving fails. Only the status line
                     // reports it.
-                    if(!dyb.App.TrySaveState(out _)){
+                    if(!panel.App.TrySaveState(out _)){
                         updated.Text="天气已更新，缓存未保存；可重试。";
                         retry.Visibility=Visibility.Visible;
                     }
-                    foreach(var p in dyb.App.Panels.OfType<WeatherPanel>())p.Render();
+                    foreach(var p in panel.App.Panels.OfType<WeatherPanel>())p.Render();
                 }catch{
                     if(!closed&&selected==c&&r==weatherRequest){
                         c.Error="更新失败，请重试";
@@ -108,7 +108,7 @@ namespace Norvetra {
                 }finally{
                     // Only the latest refresh clears the in-flight marker and re-enables retry, so
                     // a stale one cannot unlock the button during a newer request.
-                    if(r==weatherRequest){refreshingTarget95=null;if(!closed){retry.IsEnabled=true;retry.Content=selected!=null&&selected.Error.Length>0?"重试":"刷新天气";}}
+                    if(r==weatherRequest){refreshingTarget=null;if(!closed){retry.IsEnabled=true;retry.Content=selected!=null&&selected.Error.Length>0?"重试":"刷新天气";}}
                 }
             }
             public async void SearchCities(){
@@ -118,7 +118,7 @@ namespace Norvetra {
                 cityFeedback="正在查找城市…";
                 show();
                 try{
-                    var cities=await dyb.FindWeatherCities(text);
+                    var cities=await panel.FindWeatherCities(text);
                     // Also requires the box to still hold the searched text, so a late reply for
                     // old text is ignored.
                     if(!closed&&r==request&&cityBox.Text.Trim()==text){

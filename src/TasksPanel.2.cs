@@ -102,7 +102,7 @@ namespace Norvetra {
       // Focus goes back to the target only if it can still take it.
       popup.Closed+=(o,e)=>{if(target.IsVisible&&target.IsEnabled)target.Focus();};
       body.PreviewKeyDown+=(o,e)=>{
-        if(e.Key==Key.Escape){popup.IsOpen=false;e.Handled=true;}
+        if(e.Key==System.Windows.Input.Key.Escape){popup.IsOpen=false;e.Handled=true;}
       };
       popup.IsOpen=true;
       return popup;
@@ -230,7 +230,7 @@ namespace Norvetra {
     /// Shared contract: mutate first, then save. On failure revert, force a re-render and show the
     /// notice. Each success replaces the single undo and redo pair.
     /// </summary>
-    bool CommitTaskChange(Action apply,Action revert,string feedback){
+    bool CommitTaskChange(Action apply,Action revert,string feedback=""){
       apply();string save;
       if(!App.TrySaveState(out save)){
         revert();renderedSignature=null;SaveFailed(save);

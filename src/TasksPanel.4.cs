@@ -80,7 +80,7 @@ namespace Norvetra {
                 // range message.
                 Button start = Small("开始",() => { double value; if (!double.TryParse(focusMinutes.Text, out value) || !StartFocusCountdown(value)) { inputError.Text = "请输入0.1—1440分钟"; inputError.Visibility=Visibility.Visible; SyncOverviewPresentation(); } }); start.Height=32; start.Margin=new Thickness(6,0,0,0); Grid.SetColumn(start,1); custom.Children.Add(start);
                 // Enter in the minutes box acts as a click on the start button.
-                focusMinutes.PreviewKeyDown += (o,e) => { if (e.Key==Key.Return) { start.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); e.Handled=true; } }; content.Children.Add(custom); content.Children.Add(inputError);
+                focusMinutes.PreviewKeyDown += (o,e) => { if (e.Key==System.Windows.Input.Key.Return) { start.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); e.Handled=true; } }; content.Children.Add(custom); content.Children.Add(inputError);
             }
             WrapPanel row = new WrapPanel { Margin = new Thickness(0,2,0,2) };
             // "Completed" only applies in countdown mode. The stopwatch never finishes by itself.
@@ -275,7 +275,7 @@ namespace Norvetra {
                     border.PreviewKeyDown+=(o,e)=>{
                         // Focus goes back to the button so keyboard users are not stranded when
                         // the popup closes.
-                        if (e.Key==Key.Escape) { popup.IsOpen=false; more.Focus(); e.Handled=true; }
+                        if (e.Key==System.Windows.Input.Key.Escape) { popup.IsOpen=false; more.Focus(); e.Handled=true; }
                     };
                     popup=new Popup{PlacementTarget=more,Placement=PlacementMode.Bottom,AllowsTransparency=true,StaysOpen=false,Child=border};
                     popup.IsOpen=true;
@@ -283,7 +283,7 @@ namespace Norvetra {
                 more.MouseEnter+=(o,e)=>show();
                 more.MouseLeave+=(o,e)=>delay.Start();
                 more.Click+=(o,e)=>show();
-                more.PreviewKeyDown+=(o,e)=>{if (e.Key==Key.Down) { show(); e.Handled=true; }};
+                more.PreviewKeyDown+=(o,e)=>{if (e.Key==System.Windows.Input.Key.Down) { show(); e.Handled=true; }};
                 // Stops the pending close and hides the popup when the row is torn down by a
                 // re-render.
                 panel.Unloaded+=(o,e)=>{delay.Stop(); if(popup!=null) popup.IsOpen=false;};

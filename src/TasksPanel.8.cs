@@ -321,7 +321,7 @@ namespace Norvetra {
                 more.Margin = new Thickness(0, 4, 0, 0);
                 more.Padding = new Thickness(8, 3, 8, 3);
                 more.Background = OverviewMaterial.B("ControlSurface");
-                more.PreviewKeyDown += delegate(object o, KeyEventArgs e) { if (e.Key == Key.Down) { ShowFocusAttachments(task, more, true); e.Handled = true; } };
+                more.PreviewKeyDown += delegate(object o, KeyEventArgs e) { if (e.Key == System.Windows.Input.Key.Down) { ShowFocusAttachments(task, more, true); e.Handled = true; } };
                 more.MouseEnter += delegate { ShowFocusAttachments(task, more, false); };
                 more.MouseLeave += delegate { DelayFocusAttachmentsClose(); };
                 stack.Children.Add(more);

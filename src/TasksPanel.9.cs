@@ -57,7 +57,7 @@ public partial class TasksPanel : PanelWindow
         border.MouseEnter += delegate{ if(focusAttachmentsLeave != null) focusAttachmentsLeave.Stop(); };
         border.MouseLeave += delegate{ DelayFocusAttachmentsClose(); };
         border.PreviewKeyDown += delegate(object o, KeyEventArgs e){
-            if(e.Key == Key.Escape){ CloseFocusAttachments(); e.Handled=true; }};
+            if(e.Key == System.Windows.Input.Key.Escape){ CloseFocusAttachments(); e.Handled=true; }};
         // Placement is tried in order: to the right of the panel window with a 4 px gap, then to
         // the left. Both align with the anchor's top.
         focusAttachmentsPopup = new Popup{ PlacementTarget=this, Placement=PlacementMode.Custom,
@@ -427,7 +427,7 @@ public partial class TasksPanel : PanelWindow
             info.PlanReminderCancelled=task.Due==DateTime.MinValue||TaskTimeClass(task)=="overdue";
             info.DeadlineReminderCancelled=info.Deadline==DateTime.MinValue||TaskTimeClass(task)!="upcomingDeadline";
             // Duplicate asset ids are removed on save.
-            task.AssetIds=selected.Distinct().ToArray();
+            task.AssetIds=selected.Distinct().ToList();
             App.Save(); RefreshPanel(); win.Close();
         }));
         buttons.Children.Add(UI.Button("取消", delegate{ win.Close(); }));

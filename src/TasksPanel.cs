@@ -252,8 +252,8 @@ public partial class TasksPanel : PanelWindow {
         quick.PreviewKeyDown += (o, e) => {
             // Return while the IME is composing confirms the candidate instead of adding.
             // Auto-repeat is swallowed so a held key adds only one task.
-            if (e.Key == Key.Return && !composing) { if (!e.IsRepeat) QuickAdd(); e.Handled = true; }
-            if (e.Key == Key.Escape) {
+            if (e.Key == System.Windows.Input.Key.Return && !composing) { if (!e.IsRepeat) QuickAdd(); e.Handled = true; }
+            if (e.Key == System.Windows.Input.Key.Escape) {
                 // Escape first closes an open capture review. Otherwise it clears the text and
                 // drops any manual or ignored time.
                 if (captureReviewOpen) { CancelCaptureReview(); e.Handled = true; return; }

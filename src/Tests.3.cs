@@ -16,7 +16,7 @@ namespace Norvetra
             Directory.CreateDirectory(sandbox);
             State probe = new State { Vault = Path.Combine(sandbox, "vault") };
             string probeProfile = Path.Combine(sandbox, "settings.xml");
-            Action saveProbe = delegate { probe.Write(probeProfile); };
+            Action saveProbe = delegate { Model.Write(probeProfile, probe); };
             StorageEngine probeEngine = new StorageEngine(probe, saveProbe, delegate { });
             string duplicateSource = Path.Combine(sandbox, "SakuraCat.lnk");
             File.WriteAllText(duplicateSource, "shortcut-fixture");
@@ -82,12 +82,12 @@ namespace Norvetra
             {
                 calls++;
                 if (calls != 2 || !File.Exists(crashTarget)) return;
-                Model saved = Model.Read(probeProfile);
-                Asset record = saved.Assets.First(delegate(Asset x) { return StorageEngine.SameFile(x.Source, crashSource) || StorageEngine.SameFile(x.Original, crashSource); });
+                State saved = Model.Read(probeProfile);
+                Asset record = saved.Assets.First(delegate(Asset x) { return StorageEngine.SameFile(x.Current, crashSource) || StorageEngine.SameFile(x.Original, crashSource); });
                 // Marks the journal as a duplicate collection and reuses the existing backup path,
                 // so recovery has to finish the move rather than repeat it.
-                record.Stage = "collecting"; record.PendingTarget = crashTarget; record.CollectionMode = "duplicate"; record.BackupTarget = duplicate.BackupTarget;
-                saved.Write(probeProfile);
+                record.Stage = "deduplicating"; record.PendingTarget = crashTarget; record.BackupTarget = duplicate.BackupTarget;
+                Model.Write(probeProfile, saved);
                 throw new IOException("测试崩溃在数据移动之后");
             };
             StorageEngine crashEngine = new StorageEngine(probe, crashDuringMove, delegate { });
@@ -95,9 +95,9 @@ namespace Norvetra
             catch (IOException) { }
             // The state is read back from disk, so recovery can only use what was persisted before
             // the throw.
-            Model recovered = Model.Read(probeProfile);
+            State recovered = Model.Read(probeProfile);
             StorageEngine recoveryEngine = new StorageEngine(recovered, delegate { }, delegate { });
-            Assert(recoveryEngine.Recover().Count == 0 && recovered.Assets.First(delegate(Asset x) { return StorageEngine.SameFile(x.Source, crashSource) || StorageEngine.SameFile(x.Original, crashSource); }).Stage == "stored", "duplicate transaction completes from durable pre-move journal");
+            Assert(recoveryEngine.Recover().Count == 0 && recovered.Assets.First(delegate(Asset x) { return StorageEngine.SameFile(x.Current, crashSource) || StorageEngine.SameFile(x.Original, crashSource); }).Stage == "stored", "duplicate transaction completes from durable pre-move journal");
             Console.WriteLine("PASS: all six shortcut conflict fixtures, independent backup, re-collect cycle, different-version preservation, interrupted duplicate recovery and explicit archive identity");
         }
 

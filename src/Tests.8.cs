@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using System.Web.Script.Serialization;
@@ -33,7 +34,7 @@ namespace Norvetra
    // The "--minutes" value is read from the argument after the flag, with invariant culture.
    // Without the flag the run lasts 10 minutes.
    var minutes=int.Parse(Array.IndexOf(Environment.GetCommandLineArgs(),"--minutes")>=0?Environment.GetCommandLineArgs()[Array.IndexOf(Environment.GetCommandLineArgs(),"--minutes")+1]:"10",System.Globalization.CultureInfo.InvariantCulture);
-   FilesPanel files=app.File;TasksPanel tasks=app.Tasks;ClockPanel clock=app.Clock;
+   FilesPanel files=app.Panels.OfType<FilesPanel>().First();TasksPanel tasks=app.Panels.OfType<TasksPanel>().First();ClockPanel clock=app.Panels.OfType<ClockPanel>().First();
    var watch=Stopwatch.StartNew();var timer=new DispatcherTimer{Interval=TimeSpan.FromSeconds(10)};var samples=new List<object>();long firstMemory=0;int cycles=0,code=0;
    bool IsInitial(Asset a)=>a.Original==initial;
    // Ticks every 10 seconds, so every sixth tick falls about once a minute.

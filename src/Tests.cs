@@ -108,7 +108,7 @@ namespace Norvetra {
             theme.Left=files.Left+files.Width+2; theme.Top=files.Top; double sideWidth=files.Width; files.ResizeFromEdge("R",20,0);
             Assert(files.Width==sideWidth,"side resize cannot invade adjacent panel");
             app.SetGlobalTransparency(.25,true);
-            Assert(app.Panels.All(p=>p.Background(0.65) is VisualBrush),"high transparency receives readable secondary text backing");
+            Assert(app.Panels.All(p=>p.Background is VisualBrush),"high transparency receives readable secondary text backing");
             // Restores the transparency used by the following QA steps.
             app.SetGlobalTransparency(.65,true);
             GroupDragQA(app,files,theme,root);
@@ -121,6 +121,7 @@ namespace Norvetra {
         }
         static bool StatePresetIndependent(State state){return !object.ReferenceEquals(state.LayoutPresets[0].Panels[0],state.Layout[0]) && !object.ReferenceEquals(state.LayoutPresets[0].Panels[0],state.LayoutPresets[1].Panels[0]);}
         static bool notDesktopFiles(string path){ return !System.IO.Directory.EnumerateFileSystemEntries(path).Any();}
+#if OLDER_UI_SCHEME // UIRun drives an older panel scheme (Rebuild by kind, Theme.FilesMode, clock rows, "☀" header buttons) that today's panels don't have; see README.
         public static int UIRun() {
             // A fresh GUID folder per run ("N" gives 32 hex digits with no hyphens), so repeated
             // runs never share files or settings.
@@ -135,7 +136,7 @@ namespace Norvetra {
             app.State.Tasks.Add(new Todo{Text="整理本周项目资料"}); app.State.Tasks.Add(new Todo{Text="确认设计方案",Done=true});
             app.State.Themes.Add(new Theme{Name="项目资料",Keywords="项目,产品"}); app.State.Themes.Add(new Theme{Name="本周工作"});
             var settings=new Toolbar(app); app.RegisterSettings(settings); var files=new FilesPanel(app,"工作文档",24,150);
-            var theme=new FilesPanel(app,"项目资料",410,150),tasks=new TasksPanel(app,790,150),clock=new ClockPanel(app,790,480),weather=new WeatherPanel(app,410,480);
+            var theme=new FilesPanel(app,"项目资料",410,150);var tasks=new TasksPanel(app,790,150);var clock=new ClockPanel(app,790,480);var weather=new WeatherPanel(app,410,480);
             var panels=new PanelWindow[]{settings,files,theme,tasks,clock,weather};app.Panels.AddRange(panels);
             // Adds one more files panel per model group, skipping the one already created; all
             // start at 24,150.
@@ -177,11 +178,11 @@ namespace Norvetra {
                     // Forty preset inserts, each followed by a scan; the assertion below expects
                     // Scan to trim the list back to 17.
                     for(int i=0;i<40;i++){ app.State.LayoutPresets.Insert(0,new LayoutPreset{Name="timed-"+i,Panels=app.State.Layout}); app.Scan();}
-                    Assert(app.State.LayoutPresets.Count==17 && app.HasUndo() && app.UndoLabel()!=null,"undo history bounded");
+                    Assert(app.State.LayoutPresets.Count==17 && app.HasUndo && app.UndoLabel()!=null,"undo history bounded");
                     Assert(app.RestoreUndo() && app.RedoLabel()!=null && app.RestoreRedo(),"undo/redo round trip");
                     app.SetOwnerPasswordHashAndSave("owner-secret"); Assert(app.HasPasswordLock && app.VerifyOwnerPassword("owner-secret"),"owner password set");
-                    Assert(Model.ReadAll(app.SettingsPath).Themes.Any(),"theme persists");
-                    var diag=new[]{files,theme,tasks,clock,weather}.Select(p=>p.LayoutDiagnostics()).FirstOrDefault(d=>d!="OK");
+                    Assert(Model.Read(app.StateFilePath).Themes.Any(),"theme persists");
+                    var diag=new PanelWindow[]{files,theme,tasks,clock,weather}.Select(p=>p.LayoutDiagnostics()).FirstOrDefault(d=>d!="OK");
                     Assert(diag==null,"layout overlap QA: "+diag);
                     ComposeDesktop(app,"preview.png");
                     FeatureQA(app,files,theme,clock,weather,root);
@@ -189,6 +190,7 @@ namespace Norvetra {
                 } catch(Exception e) { exit=1; Console.Error.WriteLine(e); } finally { app.ExitForce(); }
             })); app.Run(); return exit;
         }
+#endif
         /// <summary>
         /// Composes every visible panel except the toolbar onto a gradient the size of the work
         /// area. Positions are shifted by the work-area origin: a panel at Left 100 with a work

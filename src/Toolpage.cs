@@ -46,6 +46,14 @@ namespace Norvetra
             owner.Closed += (o, e) => { closed = true; delay.Stop(); };
         }
 
+        /// <summary>
+        /// The query a search for this box runs with: its trimmed text.
+        /// </summary>
+        internal static string CurrentQuery(TextBox input)
+        {
+            return (input.Text ?? "").Trim();
+        }
+
         internal static string Value(Dictionary<string, object> row, string key)
         {
             object value;

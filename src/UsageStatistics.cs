@@ -18,6 +18,14 @@ namespace Norvetra
         public DateTime Utc;
     }
 
+    /// <summary>
+    /// Delivers one batch of usage events; true means the batch was accepted.
+    /// </summary>
+    internal interface IUsageTransport
+    {
+        bool Send(UsageEvent[] events);
+    }
+
     internal sealed class HttpUsageTransport : IUsageTransport
     {
         private readonly object requestGate = new object();

@@ -266,6 +266,51 @@ namespace Norvetra
             if (tool == "资料") return "添加工作文件";
             return "开始计时";
         }
+
+        /// <summary>
+        /// The calculator's decimal result as a double; a failed expression gives false and 0.
+        /// </summary>
+        internal static bool TryCalculate(string expression, out double value)
+        {
+            decimal exact;
+            string error;
+            bool ok = LocalCalculator.Try(expression, out exact, out error);
+            value = ok ? (double)exact : 0;
+            return ok;
+        }
+        /// <summary>
+        /// The budget keeps the exact decimal of the expression; null when it no longer calculates.
+        /// </summary>
+        internal static TaskBudget SaveBudget(string expression, double value, string unit)
+        {
+            decimal exact;
+            string error;
+            if (!LocalCalculator.Try(expression, out exact, out error)) return null;
+            return new TaskBudget { Expression = (expression ?? "").Trim(), Result = exact, Unit = unit ?? "" };
+        }
+        internal static string LocationWaitingKind(string tool) { return tool == "天气" ? "城市" : "地点"; }
+        internal static string WaitingStatus(string kind, int limit)
+        {
+            string text = "正在查找" + kind + "…";
+            return text.Length > limit ? text.Substring(0, limit) : text;
+        }
+        internal static string CityResultStatus(int count, string error)
+        {
+            return !string.IsNullOrEmpty(error) ? "城市查询失败，修改名称或回车重试" : count == 0 ? "未找到城市，请修改名称重试" : "点击城市候选完成选择";
+        }
+        /// <summary>
+        /// Looks the trimmed query up and reports the cities, the query and an error text (empty on
+        /// success). A blank query reports an empty list without a lookup.
+        /// </summary>
+        internal static async void FindCities(string text, Func<string, System.Threading.Tasks.Task<List<WeatherCity>>> lookup, Action<List<WeatherCity>, string, string> done)
+        {
+            string query = (text ?? "").Trim();
+            if (query.Length == 0) { done(new List<WeatherCity>(), query, ""); return; }
+            List<WeatherCity> cities;
+            try { cities = await lookup(query) ?? new List<WeatherCity>(); }
+            catch (Exception e) { done(new List<WeatherCity>(), query, e.Message.Length == 0 ? "查询失败" : e.Message); return; }
+            done(cities, query, "");
+        }
     }
 
     static class ExternalToolLinks

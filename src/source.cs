@@ -44,13 +44,29 @@ namespace Norvetra
         public string SearchShortcut = "none"; public List<MembershipStamp> KnownMemberships = new List<MembershipStamp>();
         public List<MembershipStamp> NewMemberships = new List<MembershipStamp>(); public List<string> IgnoredCandidates = new List<string>();
         public List<UseRecord> Uses = new List<UseRecord>(); public string AIModel = "deepseek-flash";
-        public string AIEndpoint = "https://api.deepseek.com"; public string AIKey = "";
-        public List<WeatherCity> WeatherCities = new List<WeatherCity>(); public string ClockPage = "clock"; public int OverviewVersion = 0;
+        public string AIEndpoint = "https://api.deepseek.com"; public string AIKey = ""; public string OwnerPasswordHash = "";
+        public List<WeatherCity> WeatherCities = new List<WeatherCity>(); public string ClockPage = "clock"; public int OverviewVersion = 0; public string OverviewLayout = ""; public int ThemeQuestionIndex;
         public List<LayoutPreset> LayoutPresets = new List<LayoutPreset>(); public double Latitude; public double Longitude;
         public double SurfaceOpacity=0.78; public string TextColor="#28372E"; public bool ReadabilityBacking=true; public double TextBackingOpacity=0.65;
         public bool Automatic=true, LiveSort=true, LiveCollect=true;
         public string Vault=""; public string ClockStyle="analog";
         public List<Placement> Layout = new List<Placement>(); public List<Assignment> Assignments = new List<Assignment>(); public List<Todo> Tasks = new List<Todo>();
+        public string RecoverySearchText = ""; public string CurrentWallpaper = "";
+        // Failures of recurring work in this session ("计划 " and the message); not saved.
+        [XmlIgnore] public List<StateError> Errors = new List<StateError>();
+        // What the older missing-files window (DesktopApp.CreateMissingFilesWindow) shows: the files
+        // not at their recorded place that still have a copy somewhere or a recovery backup.
+        internal IEnumerable<FoundManagedFile> RecoveryDisplayResults(FoundManagedFile[] found) { return found.Where(f => !f.ExpectedLocationAvailable && (f.Locations.Count > 0 || f.CanRestore)).OrderBy(f => f.Name, StringComparer.CurrentCultureIgnoreCase); }
+        internal FoundManagedFile[] FilterRecoveryResults(List<FoundManagedFile> entries, string text)
+        {
+            text = (text ?? "").Trim();
+            return entries.Where(f => text.Length == 0 || f.Name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0 || f.Locations.Any(l => l.Path.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)).ToArray();
+        }
+        internal string RecoveryLocationLabel(FoundManagedFile item, FoundManagedFile location) { return location.Kind; }
+        // Whatever stands at the original place is moved aside, so the backup can be restored there.
+        internal bool RecoveryShowsMove(FoundManagedFile item, FoundManagedFile location) { return item.CanRestore && location.Kind == "原位置"; }
+        // A copy outside the vault can be put into the documents folder and collected from there.
+        internal bool RecoveryShowsCollect(FoundManagedFile item, FoundManagedFile location) { return location.Kind != "收纳记录" && !StorageEngine.Within(location.Path, Vault); }
     }
     public class Entry { public string Path, Name, Type; public long Size; public DateTime Modified; public bool Directory;
         /// <summary>
