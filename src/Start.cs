@@ -12,7 +12,7 @@ namespace Norvetra
     public static class Launcher
     {
         [STAThread]
-        static int Main(string[] args)
+        internal static int Main(string[] args)
         {
             // "--qa" takes the QA class name as its second argument.
             string mode = args.Length == 0 ? "" : args[0] == "--qa" && args.Length > 1 ? "--qa " + args[1] : args[0];
