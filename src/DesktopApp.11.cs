@@ -269,7 +269,7 @@ namespace Norvetra {
             // restore itself left the wallpaper unchanged.
             var previous=State.CurrentWallpaper; bool wasDesktop=WallpaperBackup.IsDesktopBackground(item.BackupPath,Store.BackupRoot);
             EnsureUndo("恢复備份");
-            try{ StorageEngine.Restore(item); PlayEffect("restore"); ReportOperationStatus("已從恢復備份還原。"); if(wasDesktop && State.CurrentWallpaper==previous) SetWallpaper(Store.Find(item.AssetId)); } catch(Exception err){ UI.Notify("恢复未完成："+err.Message);} render();
+            try{ StorageEngine.Restore(item); PlayEffect("restore"); ReportOperationStatus("已從恢復備份還原。"); if(wasDesktop && State.CurrentWallpaper==previous) SetWallpaper(State.Assets.FirstOrDefault(a=>a.Id==item.AssetId)); } catch(Exception err){ UI.Notify("恢复未完成："+err.Message);} render();
           }));
           expander.Content=box; rows.Children.Add(expander);
         }

@@ -216,7 +216,7 @@ namespace Norvetra
                 var viewer = node as ScrollViewer;
                 if (viewer != null)
                 {
-                    viewer.ScrollToVerticalOffset(viewer.VerticalOffset + viewer.ViewportHeight >= viewer.ScrollableHeight ? 0 : viewer.VerticalOffset + viewer.ViewportHeight);
+                    viewer.ScrollToVerticalOffset(viewer.VerticalOffset >= viewer.ScrollableHeight - .5 ? 0 : viewer.VerticalOffset + viewer.ViewportHeight);
                     viewer.UpdateLayout();
                 }
                 if (node is Visual) for (int i = 0; i < VisualTreeHelper.GetChildrenCount(node); i++) pending.Push(VisualTreeHelper.GetChild(node, i));

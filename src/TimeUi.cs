@@ -68,10 +68,11 @@ public static class NaturalTime
         string work = input;
         string repeat = "none";
         // A leading recurrence is stored as a code.
-        var recurring = Regex.Match(work, @"^(每天|每日|每周)\s*");
+        // Before a weekday (每周一) only 每 is taken, so the date parser still reads 周一.
+        var recurring = Regex.Match(work, @"^(每天|每日|每(?=周[一二三四五六日天])|每周)\s*");
         if (recurring.Success)
         {
-            repeat = recurring.Value.Trim() == "每周" ? "weekly" : "daily";
+            repeat = recurring.Value.Trim() == "每周" || recurring.Value.Trim() == "每" ? "weekly" : "daily";
             work = work.Substring(recurring.Length);
         }
         // A separate reminder preference must follow the deadline, so that a time like 4点 is not mistaken for a reminder.
@@ -162,8 +163,8 @@ public static class NaturalTime
             }
             // Once a period word is present, the hour must be at most 12.
             if (hour < 0 || hour > 23 || minute < 0 || minute > 59 || (period != "" && hour > 12)) { result.Note = "时间无效，请点选时间"; return result; }
-            // 下午3点 becomes 15:00.
-            if ((period == "下午" || period == "傍晚" || period == "晚上" || period == "晚间" || period == "晚") && hour < 12) hour += 12;
+            // 下午3点 becomes 15:00; 晚上12点 is the midnight that ends the day.
+            if ((period == "下午" || period == "傍晚") && hour < 12 || (period == "晚上" || period == "晚间" || period == "晚") && hour <= 12) hour += 12;
             // 中午1点 to 3点 become 13:00 to 15:00. 11 and 12 stay as they are, and anything earlier
             // is rejected.
             if (period == "中午" && hour >= 1 && hour <= 3) hour += 12;

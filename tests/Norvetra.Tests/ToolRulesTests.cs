@@ -4,6 +4,7 @@ using System.Windows;
 using Norvetra;
 using Xunit;
 
+[Collection("CloudBoundary")]
 public class ToolRulesTests
 {
     [Fact]
