@@ -222,11 +222,7 @@ namespace Norvetra {
             if (overviewReady && !captureReviewOpen && !string.IsNullOrWhiteSpace(quick.Text)) BeginCaptureReview();
             RefreshCaptureReview();
         }
-        string[] PickFiles() {
-            if (App.IsIsolated) return null;
-            var dialog = new OpenFileDialog { Multiselect = true, CheckFileExists = true, Title = "选择工作文件" };
-            return dialog.ShowDialog(this) == true ? dialog.FileNames : null;
-        }
+        string[] PickFiles() { return OverviewMaterial.PickWorkFiles(_ => { }); }
 
         /// <summary>The host that observes tool actions; null when none is attached.</summary>
         internal ITaskToolHost ToolHost { get; set; }
