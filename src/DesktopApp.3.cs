@@ -43,7 +43,8 @@ namespace Norvetra
             // Available height reaches the work-area bottom plus the card inset. The work area
             // comes from the panel's screen when it has a presentation source.
             double available=(PresentationSource.FromVisual(panel)==null?SystemParameters.WorkArea:panel.WorkAreaAt(panel.PointToScreen(new Point(0,0)))).Bottom-panel.Top+CardInset(panel);
-            foreach(PanelWindow next in Panels.Where(p=>p!=panel&&p.Key!="toolbar"&&p.Place.Visible))available=Math.Min(available,next.Top-panel.Top);
+            // Only visible panels below this one that overlap it horizontally take room.
+            foreach(PanelWindow next in Panels.Where(p=>p!=panel&&p.Key!="toolbar"&&p.Place.Visible&&p.Top>panel.Top&&p.Left<panel.Left+panel.Width-.5&&p.Left+p.Width>panel.Left+.5))available=Math.Min(available,next.Top-panel.Top);
             // MinHeight wins when the space left is smaller than it.
             panel.Height=Math.Max(panel.MinHeight,Math.Min(panel.Height,available));
             // Folded and expanded heights are stored separately, so folding keeps the expanded

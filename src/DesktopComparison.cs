@@ -185,7 +185,7 @@ internal sealed class DesktopComparison : Window {
         // Fixture files are written only while settings.xml is absent, which means the first run
         // of a session.
         if (!File.Exists(settingsPath)) foreach (string name in new[] { "项目说明.txt", "会议记录.txt", "本周计划.txt" }) File.WriteAllText(Path.Combine(desktop, name), "Norvetra comparison fixture\r\n" + name);
-        DesktopApp instance = new DesktopApp(settingsPath, new[] { desktop }, true);
+        DesktopApp instance = new DesktopApp(settingsPath, new[] { desktop }, inPlace);
         // Live collection is off, so files are collected only by explicit action.
         instance.State.LiveCollect = false;
         instance.Start();

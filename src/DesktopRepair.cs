@@ -101,7 +101,7 @@ namespace Norvetra {
                 }
                 Model.Write(profile, state);
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(report));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(report)));
             File.WriteAllText(report, new JavaScriptSerializer().Serialize(new { applied = apply, profile, desktop, vault = state.Vault, items }));
             Console.WriteLine("Ready/collected: " + items.Count(item => item["status"] == "ready" || item["status"] == "collected") + "; skipped: " + items.Count(item => item["status"] == "skipped") + "; failed: " + items.Count(item => item["status"] == "failed" || item["status"] == "verification-failed"));
             // Skipped items do not make the run fail.

@@ -18,7 +18,8 @@ namespace Norvetra
             string mode = args.Length == 0 ? "" : args[0] == "--qa" && args.Length > 1 ? "--qa " + args[1] : args[0];
             switch (mode)
             {
-                case "": return Desktop();
+                case "": return Desktop(false);
+                case "--in-place": return Desktop(true);
                 // The forms that StartMaintenanceHelper and DesktopIconLease launch: mode, quoted path, id.
                 case "--restart": return PackageDeployment.Restart(args[1], int.Parse(args[2]));
                 case "--cleanup": return PackageDeployment.Cleanup(args[1], int.Parse(args[2]));
@@ -59,10 +60,15 @@ namespace Norvetra
         /// it, puts the files back and shuts down with 1, which Run then returns.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        static int Desktop()
+        static int Desktop(bool inPlace)
         {
-            var app = new DesktopApp();
-            try { app.Start(); app.ShowReleaseNotices(); }
+            var app = new DesktopApp(null, null, inPlace);
+            try
+            {
+                app.Start();
+                app.InitializeStartupPreference(); app.InitializeUsageStatistics(); app.ResumeSessionCollections();
+                app.ShowReleaseNotices();
+            }
             catch (Exception error) { app.HandleFatalExit(error); }
             return app.Run();
         }
