@@ -28,6 +28,8 @@ public class ClockPanel:PanelWindow{
   // Only width changes over half a pixel rebuild, because width feeds the layout and the view
   // cache key. Changes made during Render itself are ignored.
   SizeChanged+=(_,e)=>{if(!renderingWidget&&Math.Abs(e.NewSize.Width-e.PreviousSize.Width)>.5)Render();};
+  // The page tabs show while the pointer or the keyboard focus is inside the panel.
+  MouseEnter+=(_,_)=>ShowClockFunctions(IsMouseOver||IsKeyboardFocusWithin);MouseLeave+=(_,_)=>ShowClockFunctions(IsMouseOver||IsKeyboardFocusWithin);IsKeyboardFocusWithinChanged+=(_,_)=>ShowClockFunctions(IsMouseOver||IsKeyboardFocusWithin);
   Render();
  }
  public string Page=>App.State.ClockPage;

@@ -282,7 +282,7 @@ namespace Norvetra {
       tasks.Show();
       tasks.Add();
     }
-    void LegacyShowSettings() {
+    internal void LegacyShowSettings() {
       if (toolbar == null) return;
       toolbar.Place.Folded = false;
       // Same minimum toolbar size as the version 6 step.

@@ -62,7 +62,7 @@ namespace Norvetra
                 // the try.
                 throw;
             }
-            history.Clear(); redoHistory.Clear();
+            history.Clear();
             var validGroups=Model.Groups.Concat(State.Themes.Select(t=>t.Name)).ToList();
             // ToList takes a copy so Panels can be changed inside the loop.
             foreach(var files in Panels.OfType<FilesPanel>().Where(p=>!validGroups.Contains(p.Group)).ToList()) { files.Close();Panels.Remove(files); }

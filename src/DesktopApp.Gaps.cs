@@ -4,9 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Media;
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
 using System.Windows.Automation;
@@ -19,8 +17,6 @@ namespace Norvetra
     {
         // Behind PartitionHoverPreferenceChanged and IconPreferenceChanged.
         private Action acl, acm;
-        private readonly Stack<UndoFrame> redoHistory = new Stack<UndoFrame>();
-        private readonly ConditionalWeakTable<UndoFrame, string> undoLabels = new ConditionalWeakTable<UndoFrame, string>();
 
         /// <summary>
         /// The literal search behind SearchAll: tasks whose text contains the query come first, then
@@ -112,95 +108,13 @@ namespace Norvetra
             if (IsIsolated) return;
             try { (effect == "remove" ? SystemSounds.Asterisk : SystemSounds.Exclamation).Play(); } catch { }
         }
-        void EnsureUndo(string label) { undoLabels.Add(Checkpoint(), label); }
+        void EnsureUndo(string label) { Checkpoint(); }
         void SetWallpaper(Asset asset)
         {
             if (asset == null || IsIsolated || !StorageEngine.Exists(asset.Current)) return;
             WallpaperBackup.Apply(asset.Current); State.CurrentWallpaper = asset.Current;
         }
 
-        // Undo and redo as the self-tests reach them.
-        internal string UndoLabel()
-        {
-            if (history.Count == 0) return null;
-            string label;
-            return undoLabels.TryGetValue(history.Peek(), out label) ? label : "撤销上一步整理";
-        }
-        internal bool RestoreUndo()
-        {
-            int count = history.Count;
-            if (count == 0) return false;
-            Undo();
-            return history.Count < count;
-        }
-        internal string RedoLabel() { return redoHistory.Count == 0 ? null : "重做上一步整理"; }
-        /// <summary>
-        /// Replays the step the last Undo took back, the same way Undo reverses one: every move
-        /// first, links and exclusions only once all moves succeeded. The replayed step can be
-        /// undone again.
-        /// </summary>
-        internal bool RestoreRedo()
-        {
-            if (redoHistory.Count == 0) return false;
-            var redoSet = redoHistory.Peek();
-            var undoSet = new UndoFrame { Links = State.Assignments.Select(a => new Assignment { Path = a.Path, Group = a.Group }).ToList(), Exclusions = State.Exclusions.Select(a => new Assignment { Path = a.Path, Group = a.Group }).ToList() };
-            var errors = new List<string>();
-            foreach (var move in redoSet.Moves.ToList())
-            {
-                var asset = State.Assets.FirstOrDefault(a => a.Id == move.Id);
-                if (asset == null) continue;
-                try
-                {
-                    string was = asset.Current;
-                    if (move.WasStored) Store.Collect(asset.Current);
-                    else Store.Restore(asset, false, null);
-                    if (move.BeforePath != asset.Current)
-                        foreach (var a in redoSet.Links.Concat(redoSet.Exclusions).Where(a => a.Path == move.BeforePath)) a.Path = asset.Current;
-                    redoSet.Moves.Remove(move);
-                    undoSet.Moves.Add(new MoveUndo { Id = move.Id, WasStored = !move.WasStored, BeforePath = was });
-                }
-                catch (Exception ex) { errors.Add(ex.Message); }
-            }
-            if (errors.Count > 0) { UI.Notify("部分重做未完成，可重试：\n" + string.Join("\n", errors)); Scan(); return false; }
-            State.Assignments = redoSet.Links; State.Exclusions = redoSet.Exclusions; redoHistory.Pop(); history.Push(undoSet); Save(); Scan();
-            return true;
-        }
-
-        // The owner password: a salted PBKDF2 hash, "salt:hash" in Base64, kept in State.
-        internal bool HasPasswordLock { get { return !string.IsNullOrEmpty(State.OwnerPasswordHash); } }
-        internal void SetOwnerPasswordHashAndSave(string password)
-        {
-            var salt = new byte[16];
-            using (var random = RandomNumberGenerator.Create()) random.GetBytes(salt);
-            State.OwnerPasswordHash = Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(OwnerPasswordHash(password, salt));
-            SaveStrict();
-        }
-        internal bool VerifyOwnerPassword(string password)
-        {
-            var parts = (State.OwnerPasswordHash ?? "").Split(':');
-            if (parts.Length != 2) return false;
-            byte[] salt, expected;
-            try { salt = Convert.FromBase64String(parts[0]); expected = Convert.FromBase64String(parts[1]); } catch (FormatException) { return false; }
-            var actual = OwnerPasswordHash(password ?? "", salt);
-            // Every byte is compared, so the time taken does not tell where a mismatch lies.
-            int difference = actual.Length ^ expected.Length;
-            for (int i = 0; i < Math.Min(actual.Length, expected.Length); i++) difference |= actual[i] ^ expected[i];
-            return difference == 0;
-        }
-        static byte[] OwnerPasswordHash(string password, byte[] salt)
-        {
-            using (var derive = new Rfc2898DeriveBytes(password, salt, 10000)) return derive.GetBytes(32);
-        }
-
-        /// <summary>
-        /// True follows the Windows app theme; false keeps the current light or dark look as an
-        /// explicit choice. Both are saved.
-        /// </summary>
-        internal void SetThemeModeAndSave(bool followSystem)
-        {
-            if (followSystem) { State.FollowSystemTheme = true; RefreshSystemTheme(); Save(); }
-            else SetBaseAppearance(State.BaseAppearance);
-        }
         /// <summary>
         /// Moves every scroll viewer inside the content on by one page, back to the top after the
         /// last page.
@@ -290,8 +204,10 @@ namespace Norvetra
     }
 
     /// <summary>
-    /// Orders a panel's files by its SortMode: 名称, 修改时间 (newest first), 类型, or 最近使用 (most
-    /// recently used first, from the use records). Ties fall back to the name.
+    /// Orders a panel's files: pinned files first (Place.PinnedFiles holds the asset id, else the
+    /// path, as FilesPanel.FileIdentity records it), then by its SortMode: 名称, 修改时间 (newest
+    /// first), 类型, or 最近使用 (most recently used first, from the use records). Ties fall back to
+    /// the name.
     /// </summary>
     internal static class FileSortRules
     {
@@ -299,15 +215,16 @@ namespace Norvetra
         {
             var byName = StringComparer.CurrentCultureIgnoreCase;
             string mode = place == null ? "名称" : place.SortMode;
-            IOrderedEnumerable<Entry> ordered;
-            if (mode == "修改时间") ordered = entries.OrderByDescending(e => e.Modified);
-            else if (mode == "类型") ordered = entries.OrderBy(e => e.Type ?? "", byName);
+            var pinned = place == null ? new List<string>() : place.PinnedFiles;
+            var ordered = entries.OrderByDescending(e => pinned.Contains(app.Store.Find(e.Path)?.Id ?? e.Path));
+            if (mode == "修改时间") ordered = ordered.ThenByDescending(e => e.Modified);
+            else if (mode == "类型") ordered = ordered.ThenBy(e => e.Type ?? "", byName);
             else if (mode == "最近使用")
             {
                 var used = entries.Distinct().ToDictionary(e => e, e => app.FileLastUsed(e.Path));
-                ordered = entries.OrderByDescending(e => used[e]);
+                ordered = ordered.ThenByDescending(e => used[e]);
             }
-            else ordered = entries.OrderBy(e => e.DisplayName ?? "", byName);
+            else ordered = ordered.ThenBy(e => e.DisplayName ?? "", byName);
             return ordered.ThenBy(e => e.DisplayName ?? "", byName).ToList();
         }
     }

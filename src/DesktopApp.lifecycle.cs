@@ -45,8 +45,6 @@ namespace Norvetra
                 Exclusions = State.Exclusions.Select(a => new Assignment { Path = a.Path, Group = a.Group }).ToList()
             };
             history.Push(frame);
-            // A new step ends the redo chain.
-            redoHistory.Clear();
             return frame;
         }
         public void CollectPaths(string[] paths, bool report)
@@ -164,8 +162,6 @@ namespace Norvetra
         {
             if (history.Count == 0) return;
             var undoSet = history.Peek();
-            // The redo step holds the links as they are now and each move taken back, reversed.
-            var redoSet = new UndoFrame { Links = State.Assignments.Select(a => new Assignment { Path = a.Path, Group = a.Group }).ToList(), Exclusions = State.Exclusions.Select(a => new Assignment { Path = a.Path, Group = a.Group }).ToList() };
             var errors = new System.Collections.Generic.List<string>();
             foreach (var move in undoSet.Moves.ToList())
             {
@@ -173,7 +169,7 @@ namespace Norvetra
                 if (asset == null) continue;
                 try
                 {
-                    string before = move.BeforePath ?? asset.Original, was = asset.Current;
+                    string before = move.BeforePath ?? asset.Original;
                     // WasStored means the move took the file out of storage, so undoing it
                     // collects the file again. Otherwise the move stored the file, and undoing it
                     // restores the file.
@@ -186,7 +182,6 @@ namespace Norvetra
                     if (before != asset.Current)
                         foreach (var a in undoSet.Links.Concat(undoSet.Exclusions).Where(a => a.Path == before)) a.Path = asset.Current;
                     undoSet.Moves.Remove(move);
-                    redoSet.Moves.Add(new MoveUndo { Id = move.Id, WasStored = !move.WasStored, BeforePath = was });
                 }
                 catch (Exception ex) { errors.Add(ex.Message); }
             }
@@ -195,7 +190,7 @@ namespace Norvetra
                 UI.Notify("部分撤销未完成，可重试：\n" + string.Join("\n", errors));
                 Scan(); return;
             }
-            State.Assignments = undoSet.Links; State.Exclusions = undoSet.Exclusions; history.Pop(); redoHistory.Push(redoSet); Save(); Scan();
+            State.Assignments = undoSet.Links; State.Exclusions = undoSet.Exclusions; history.Pop(); Save(); Scan();
         }
         public void SortPreview(string group = null)
         {

@@ -85,6 +85,7 @@ namespace Norvetra
             var layout = group("分区与布局");
             add(layout, "分区管理…", () => App.GroupManager());
             add(layout, "保存 / 切换布局…", () => App.LayoutManager());
+            add(layout, "重新排列组件", () => App.Reset());
             var files = group("文件与搜索");
             var find = new MenuItem { Header = "搜索文件 / 待办…", InputGestureText = "Ctrl+F" }; find.Click += (o, e) => App.SearchDialog(); files.Items.Add(find);
             add(files, "整理桌面…", () => App.SortPreview());

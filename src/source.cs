@@ -44,7 +44,7 @@ namespace Norvetra
         public string SearchShortcut = "none"; public List<MembershipStamp> KnownMemberships = new List<MembershipStamp>();
         public List<MembershipStamp> NewMemberships = new List<MembershipStamp>(); public List<string> IgnoredCandidates = new List<string>();
         public List<UseRecord> Uses = new List<UseRecord>(); public string AIModel = "deepseek-flash";
-        public string AIEndpoint = "https://api.deepseek.com"; public string AIKey = ""; public string OwnerPasswordHash = "";
+        public string AIEndpoint = "https://api.deepseek.com"; public string AIKey = "";
         public List<WeatherCity> WeatherCities = new List<WeatherCity>(); public string ClockPage = "clock"; public int OverviewVersion = 0; public string OverviewLayout = ""; public int ThemeQuestionIndex;
         public List<LayoutPreset> LayoutPresets = new List<LayoutPreset>(); public double Latitude; public double Longitude;
         public double SurfaceOpacity=0.78; public string TextColor="#28372E"; public bool ReadabilityBacking=true; public double TextBackingOpacity=0.65;
