@@ -95,14 +95,15 @@ public partial class TasksPanel : PanelWindow
         };
         // The label index is clamped at 0. Each click steps importance and wraps to 0 after 3; any
         // value above 1 shows the top label.
-        level = Small(new[] { "普通", "重要", "很重要" }[Math.Max(0, importance)], () =>
+        level = Small(new[] { "普通", "重要", "很重要" }[Math.Max(0, Math.Min(2, importance))], () =>
         {
             importance = (importance + 1) % 4;
             paint(level);
-            var text = level.Content as TextBlock;
-            text.Text = importance == 0 ? "普通" : importance == 1 ? "重要" : "很重要";
+            level.Content = importance == 0 ? "普通" : importance == 1 ? "重要" : "很重要";
         });
         level.Name = "EditTaskImportance";
+        // A task with a reminder keeps its lead time when saved (reminder choice 5).
+        if (task.RemindAt != DateTime.MinValue) level.Tag = 5;
         level.Height = 26;
         level.Margin = new Thickness(6, 0, 0, 0);
         Grid.SetColumn(level, 1);
@@ -117,7 +118,7 @@ public partial class TasksPanel : PanelWindow
             // Clearing the plan time also clears all-day, so an unset time never keeps the flag.
             if (picked.When == DateTime.MinValue) { due = DateTime.MinValue; allDay = false; }
             else { due = picked.When; allDay = picked.AllDay; }
-            ((TextBlock)plan.Content).Text = due == DateTime.MinValue ? "暂不设置"
+            plan.Content = due == DateTime.MinValue ? "暂不设置"
                 : due.ToString(allDay ? "M/d · 全天" : "M/d HH:mm");
         });
         plan.Name = "EditTaskDue";
@@ -131,7 +132,7 @@ public partial class TasksPanel : PanelWindow
             // 23:59.
             deadline = picked.When == DateTime.MinValue ? DateTime.MinValue
                 : picked.When.Date.AddHours(23).AddMinutes(59);
-            ((TextBlock)end.Content).Text = deadline == DateTime.MinValue ? "暂不设置"
+            end.Content = deadline == DateTime.MinValue ? "暂不设置"
                 : deadline.ToString("M/d HH:mm");
         });
         end.Name = "EditTaskDeadline";

@@ -252,8 +252,8 @@ namespace Norvetra {
       CommitTaskChange(()=>task.Group=value,()=>task.Group=previous,"已关联");}
     public void SetDue(Todo task,DateTime due){
       // The reminder keeps its lead time. Due 10:00 with reminder 09:30, moved to 15:00, reminds
-      // at 14:30. A zero RemindAt stays unset.
-      SetSchedule(task,due,task.RemindAt==DateTime.MinValue?DateTime.MinValue:due-(task.Due-task.RemindAt),
+      // at 14:30. A zero RemindAt stays unset, and clearing the time clears the reminder.
+      SetSchedule(task,due,task.RemindAt==DateTime.MinValue||due==DateTime.MinValue?DateTime.MinValue:due-(task.Due-task.RemindAt),
         task.ReminderDisabled,false,task.Repeat);
     }
     /// <summary>

@@ -354,11 +354,11 @@ public partial class TasksPanel : PanelWindow {
             // With a manual time, the reminder keeps the offset the text implied. If the text gave
             // due 15:00 with reminder 14:45 and the user picks 16:00, the reminder becomes 15:45.
             // Clearing the time keeps the raw text as the title, without the parser stripping time
-            // words.
+            // words, and clears the reminder.
             if (manualTime) return new ParsedTime {
                 Title = draftDue == DateTime.MinValue ? quick.Text : auto.Title,
                 Due = draftDue, Repeat = auto.Repeat,
-                RemindAt = auto.RemindAt == DateTime.MinValue ? DateTime.MinValue : draftDue - (auto.Due - auto.RemindAt)
+                RemindAt = auto.RemindAt == DateTime.MinValue || draftDue == DateTime.MinValue ? DateTime.MinValue : draftDue - (auto.Due - auto.RemindAt)
             };
             // Ignored time returns only the raw text, with no due time, reminder or repeat.
             return ignoredTime ? new ParsedTime { Title = quick.Text } : auto;
