@@ -34,7 +34,7 @@ internal Func<Point?> DesktopPointerForTest;
 internal Func<Point,IntPtr> DesktopWindowForTest;
 public State State;
 public List<PanelWindow> Panels=new List<PanelWindow>();
-public List<Entry> Entries;
+public List<Entry> Entries=new List<Entry>();
 public string Search;
 public bool Exiting;
 public StorageEngine Store;
