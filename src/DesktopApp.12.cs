@@ -21,8 +21,9 @@ public partial class DesktopApp: Application {
         if (string.IsNullOrEmpty(from) || string.IsNullOrEmpty(to)) return; Func<string,string> map = p => StorageEngine.Within(p, from) ? Path.Combine(to, p.Substring(from.TrimEnd(Path.DirectorySeparatorChar).Length + 1)) : p;
         foreach (var a in State.Assignments.Concat(State.Exclusions).Where(x => StorageEngine.Within(x.Path, from)))
             a.Path = map(a.Path);
-        // Moved assets take their new path as their original and re-read their identity there.
-        foreach (var a in State.Assets.Where(x => StorageEngine.Within(x.Current, from))) { a.Current = map(a.Current); a.Original = a.Current; a.FileIdentity = FileIdentity.Read(a.Current); }
+        // Moved assets take their new path as their original and re-read their identity there;
+        // a file dropped from tracking has no path and stays as it is.
+        foreach (var a in State.Assets.Where(x => !string.IsNullOrEmpty(x.Current) && StorageEngine.Within(x.Current, from))) { a.Current = map(a.Current); a.Original = a.Current; a.FileIdentity = FileIdentity.Read(a.Current); }
         for (int i = 0; i < State.IgnoredCandidates.Count; i++) if (StorageEngine.Within(State.IgnoredCandidates[i], from)) State.IgnoredCandidates[i] = map(State.IgnoredCandidates[i]);
     }
     internal void RemapInPlaceRename(string from, string to) {
