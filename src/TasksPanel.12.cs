@@ -159,7 +159,9 @@ namespace Norvetra {
             // Every edit hides old results, resets the height, starts a new search and goes into
             // the service draft; the text a pick writes does neither.
             cityBox.TextChanged += (_, __) => { if (choosingCity) return; results.Visibility = Visibility.Collapsed; status.Visibility = Visibility.Collapsed; win.Height = 322; search(); if (serviceDraft != null) { serviceDraft.City = cityBox.Text; draftChanged?.Invoke(); } };
-            DirectCitySearch.Bind(cityBox, win, search, () => selected != null);
+            // Like WeatherRouteScope.HasNoCity: a delayed or Enter search runs only while no city
+            // is chosen, so a picked city is not searched again.
+            DirectCitySearch.Bind(cityBox, win, search, () => selected == null);
             cityArrow.Click += (_, __) => { search(); show(); };
             // Choosing a city remembers it, puts its display name in the box and clears the list
             // before the weather refresh. A city that can't be remembered is not used.
