@@ -93,7 +93,7 @@ public partial class TasksPanel : PanelWindow
             border.BorderBrush = OverviewMaterial.B("SecondaryAction");
             border.BorderThickness = new Thickness(0.5);
         };
-        // The label index is clamped at 0. Each click steps importance and wraps to 0 after 3; any
+        // The label index is clamped to 0..2. Each click steps importance and wraps to 0 after 3; any
         // value above 1 shows the top label.
         level = Small(new[] { "普通", "重要", "很重要" }[Math.Max(0, Math.Min(2, importance))], () =>
         {
