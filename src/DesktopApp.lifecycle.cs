@@ -233,7 +233,7 @@ namespace Norvetra
             if (UI.Message("将 " + items.Count + " 项放回原桌面。遇到同名文件会另起名字，不覆盖。", "放回桌面", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) != MessageBoxResult.OK) return;
             var undoSet = Checkpoint();
             var errors = new System.Collections.Generic.List<string>();
-            foreach (var item in items) try { var before = item.Current; Store.Restore(item, false, null); undoSet.Moves.Add(new MoveUndo { Id = item.Id, WasStored = true, BeforePath = before }); } catch (Exception ex) { errors.Add(ex.Message); }
+            foreach (var item in items) try { var before = item.Current; Store.Restore(item, false, null); if (!State.IgnoredCandidates.Contains(item.Current)) State.IgnoredCandidates.Add(item.Current); undoSet.Moves.Add(new MoveUndo { Id = item.Id, WasStored = true, BeforePath = before }); } catch (Exception ex) { errors.Add(ex.Message); }
             Scan(); Save(); if (errors.Count > 0) ReportErrors(errors.ToArray());
         }
         public void StorageOptions()

@@ -62,10 +62,11 @@ namespace Norvetra {
    case "fog":d="M3,7 L21,7 M3,12 L21,12 M3,17 L21,17";break;case "cloud":d="M5,18 C-1,18 0,9 6,9 C7,1 20,3 20,10 C26,10 25,18 20,18 Z";break;default:return OverviewVisual.Icon(kind,size,null);}
    return new System.Windows.Controls.Viewbox{Width=size,Height=size,Child=new System.Windows.Controls.Canvas{Width=24,Height=24,Children={new System.Windows.Shapes.Path{Data=Shape(d),Stroke=OverviewMaterial.B("Ink"),StrokeThickness=1.6,StrokeStartLineCap=System.Windows.Media.PenLineCap.Round,StrokeEndLineCap=System.Windows.Media.PenLineCap.Round,StrokeLineJoin=System.Windows.Media.PenLineJoin.Round}}}};}
   /// <summary>
-  /// Codes of 3 or less, including negatives, show a cloud, except 0, which shows the sun. "bolt"
-  /// is not in Make's switch and falls through to OverviewVisual.Icon.
+  /// Codes of 3 or less, including negatives, show a cloud, except 0, which shows the sun. Snow
+  /// showers (85, 86) show snow; "bolt" is not in Make's switch and falls through to
+  /// OverviewVisual.Icon.
   /// </summary>
-  internal static System.Windows.FrameworkElement Weather(int code,double size)=>Make(code==0?"sun":code<=3?"cloud":code<=48?"fog":code<=67?"rain":code<=77?"snow":code<=82?"rain":"bolt",size);
+  internal static System.Windows.FrameworkElement Weather(int code,double size)=>Make(code==0?"sun":code<=3?"cloud":code<=48?"fog":code<=67?"rain":code<=77?"snow":code<=82?"rain":code<=86?"snow":"bolt",size);
   internal static System.Windows.Controls.Button Control(string icon,string label,Action action){var b=UI.Button("",action);b.Content=Make(icon,16);b.Width=24;b.Height=24;b.MinWidth=0;b.MinHeight=0;b.Padding=new System.Windows.Thickness(4);b.Margin=new System.Windows.Thickness(0);b.Background=System.Windows.Media.Brushes.Transparent;b.ToolTip=label;System.Windows.Automation.AutomationProperties.SetName(b,label);return b;}
   internal static System.Windows.FrameworkElement Label(string icon,string text){var p=new System.Windows.Controls.StackPanel{Orientation=System.Windows.Controls.Orientation.Horizontal,VerticalAlignment=System.Windows.VerticalAlignment.Center};var v=Make(icon,16);v.Margin=new System.Windows.Thickness(0,0,6,0);p.Children.Add(v);var t=UI.Text(text,12);t.Margin=new System.Windows.Thickness(0);t.VerticalAlignment=System.Windows.VerticalAlignment.Center;p.Children.Add(t);return p;}
  }

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Threading;
 
 namespace Norvetra
 {
@@ -57,20 +58,27 @@ namespace Norvetra
 
         /// <summary>
         /// A failure in Start goes the same way as one in the dispatcher: HandleFatalExit records
-        /// it, puts the files back and shuts down with 1, which Run then returns.
+        /// it, puts the files back and shuts down with 1, which Run then returns. Both modes share
+        /// one mutex, so a second start exits instead of taking the running one's session for an
+        /// unclean exit. The release notices are modal, so they run inside Run, where quitting
+        /// from the tray during them ends Run normally.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         static int Desktop(bool inPlace)
         {
-            var app = new DesktopApp(null, null, inPlace);
-            try
+            using (Mutex single = new Mutex(true, "Local\\NorvetraDesktop", out bool owned))
             {
-                app.Start();
-                app.InitializeStartupPreference(); app.InitializeUsageStatistics(); app.ResumeSessionCollections();
-                app.ShowReleaseNotices();
+                if (!owned) { System.Windows.MessageBox.Show("由我已在运行。"); return 0; }
+                var app = new DesktopApp(null, null, inPlace);
+                try
+                {
+                    app.Start();
+                    app.InitializeStartupPreference(); app.InitializeUsageStatistics(); app.ResumeSessionCollections();
+                    app.Dispatcher.BeginInvoke(new Action(app.ShowReleaseNotices));
+                }
+                catch (Exception error) { app.HandleFatalExit(error); }
+                return app.Run();
             }
-            catch (Exception error) { app.HandleFatalExit(error); }
-            return app.Run();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

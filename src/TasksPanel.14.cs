@@ -93,11 +93,11 @@ public partial class TasksPanel : PanelWindow
             border.BorderBrush = OverviewMaterial.B("SecondaryAction");
             border.BorderThickness = new Thickness(0.5);
         };
-        // The label index is clamped to 0..2. Each click steps importance and wraps to 0 after 3; any
-        // value above 1 shows the top label.
+        // The label index is clamped to 0..2. Each click steps importance through the three labels
+        // and wraps to 0 after 2.
         level = Small(new[] { "普通", "重要", "很重要" }[Math.Max(0, Math.Min(2, importance))], () =>
         {
-            importance = (importance + 1) % 4;
+            importance = (importance + 1) % 3;
             paint(level);
             level.Content = importance == 0 ? "普通" : importance == 1 ? "重要" : "很重要";
         });
