@@ -115,42 +115,6 @@ namespace Norvetra
             WallpaperBackup.Apply(asset.Current); State.CurrentWallpaper = asset.Current;
         }
 
-        /// <summary>
-        /// Moves every scroll viewer inside the content on by one page, back to the top after the
-        /// last page.
-        /// </summary>
-        internal void ActivateScroller(object content)
-        {
-            var root = content as DependencyObject;
-            if (root == null) return;
-            var pending = new Stack<DependencyObject>(); pending.Push(root);
-            while (pending.Count > 0)
-            {
-                var node = pending.Pop();
-                var viewer = node as ScrollViewer;
-                if (viewer != null)
-                {
-                    viewer.ScrollToVerticalOffset(viewer.VerticalOffset >= viewer.ScrollableHeight - .5 ? 0 : viewer.VerticalOffset + viewer.ViewportHeight);
-                    viewer.UpdateLayout();
-                }
-                if (node is Visual) for (int i = 0; i < VisualTreeHelper.GetChildrenCount(node); i++) pending.Push(VisualTreeHelper.GetChild(node, i));
-            }
-        }
-        /// <summary>
-        /// Runs one attempt of recurring work off the UI thread; the attempt reports when it is done
-        /// and how it ended.
-        /// </summary>
-        internal void StartRecurring(RecurringAttempt attempt, Action work)
-        {
-            System.Threading.Tasks.Task.Run(() =>
-            {
-                try { work(); attempt.ExitCode = 0; }
-                catch (Exception e) { attempt.ExitCode = 1; Dispatcher.BeginInvoke(new Action(() => State.Errors.Add(new StateError { Text = "计划 " + e.Message }))); }
-                finally { attempt.Done = true; }
-            });
-        }
-        internal int CountFolders() { return Entries.Count(e => e.Directory); }
-
         // What the task editor asks of the app.
         internal DateTime UserNow { get { return DateTime.Now; } }
         /// <summary>

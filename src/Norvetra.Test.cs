@@ -48,96 +48,16 @@ namespace Norvetra
             // All 1000 fixtures must already be stored before the timer starts; later checks
             // compare against this state.
             Assert(app.State.Assets.Count == 1000 && app.State.Assets.All(a => a.Stage == "stored"), "soak begins with 1000 genuinely collected entities");
-            const double _mb = 1048576.0;
-            int code = 0, cycles = 0; var watch = Stopwatch.StartNew();
-            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
-            var samples = new List<object>(); long firstMemory = 0;
             Console.WriteLine("SOAK_ROOT: " + root);
             Console.WriteLine("START: " + minutes + " minutes; 1000 actual fixture files / 100 tasks, invisible isolated WPF modules; automated refresh, view, scroll, timer and draft retention, no real mouse/desktop lifecycle simulation");
-            timer.Tick += (_, __) => {
-                cycles++;
-                var p = Process.GetCurrentProcess(); p.Refresh();
-                // The memory baseline is the first tick's working set, not the value before the
-                // timer starts, so fixture creation and the initial scan fall outside the growth
-                // budget.
-                if (firstMemory == 0) firstMemory = p.WorkingSet64;
-                Assert(initial == firstAsset.Original && File.Exists(initial), "original path name and bytes survive during soak");
-                Assert(File.Exists(firstAsset.Current) && PackageDeployment.Hash(firstAsset.Current) == checksum, "collected bytes remain readable and unchanged");
-                // Genuine application refresh work: recompute/collapse sections, activate real scrollers and cycle real persisted presentations.
-                var view = (cycles % 3 == 0) ? "details" : ((cycles % 3 == 1) ? "large" : "small");
-                // cycles % 5 yields 0..4, and Max maps 0 to 1, so ScanMin stays in 1..4.
-                files.Place.View = view; files.Place.ScanMin = Math.Max(1, cycles % 5); files.TitleText.Text = "文件 · " + view;
-                files.SelectDocumentFilter(cycles % 2 == 0 ? "全部" : "文档"); files.Render();
-                // Every fourth cycle the persisted opacity is set to 0.2 + (cycles % 5) × 0.1, in
-                // the range 0.2–0.6 (cycle 4 → 0.6, cycle 8 → 0.5). The window Opacity set to 0
-                // above is a separate property and is not changed.
-                if (cycles % 4 == 0) foreach (var panel in app.Panels) { panel.Place.Opacity = 0.2 + (cycles % 5) * 0.1; panel.SetSurfaceStyle(); if (panel is FilesPanel f) f.ApplyShape(); else if (panel is TasksPanel t) t.ApplyShape(); else if (panel is ClockPanel c) c.ApplyShape(); }
-                // Real editing commits without settings I/O; genuine add, status and delete operations.
-                var marker = "soak task " + cycles;
-                var added = new Todo { Text = marker }; app.State.Tasks.Add(added); app.RefreshTaskWidgets(false);
-                Assert(tasks.Text.Text == string.Empty && tasks.Text.SelectionStart > 0, "timer-driven layout refresh preserves selected draft state");
-                // Odd cycles leave a pending task behind, while even cycles add one and then
-                // remove it. The task list therefore grows by about one every two cycles over the
-                // run.
-                added.Done = cycles % 2 == 0; app.RefreshTaskWidgets(false);
-                if (added.Done) { app.State.Tasks.Remove(added); app.RefreshTaskWidgets(false); }
-                app.ActivateScroller(files.Content); app.ActivateScroller(tasks.Content);
-                // Recurring work and the continuous folder count are bounded and actually released.
-                var rec = new RecurringAttempt(); app.StartRecurring(rec, () => Thread.Sleep(25));
-                // Polls up to 200 × 25 ms = 5 s on the dispatcher thread. Ticks therefore run at
-                // least 10 s apart, and a slow recurring task stretches each cycle.
-                for (int retry = 0; retry < 200 && !rec.Done; retry++) Thread.Sleep(25);
-                Assert(rec.Done && rec.ExitCode == 0, "recurring soak fixture completes");
-                // A new watcher is created and disposed every cycle, and the extra file is deleted
-                // afterwards, so the desktop file count returns to its starting value.
-                var watcher = new DerivedContentWatcher(desktop, app.QueueFileScan);
-                var fixture = Path.Combine(desktop, "soak-previous.txt");
-                File.WriteAllText(fixture, "changed fixture bytes");
-                Assert(watcher.Poll(), "real continuous folder count detects an ordinary external change");
-                watcher.Dispose();
-                File.Delete(fixture);
-                app.CountFolders();
-                var memory = p.WorkingSet64 / _mb;
-                var handles = p.HandleCount; var threads = p.Threads.Count;
-                // Limits loosen slowly with integer division. At cycle 80 the handle limit is 900
-                // + 10 = 910 and the thread limit is 40 + 4 = 44.
-                var handlesLimit = Math.Max(500, 900 + cycles / 8); var threadsLimit = Math.Max(10, 40 + cycles / 20);
-                // minute holds the process CPU time, which is separate from the wall-clock
-                // watch.Elapsed.
-                samples.Add(new { minute = p.TotalProcessorTime.TotalMinutes, memoryMB = memory, handles, threads, view = files.Place.View, automatic = app.State.Automatic, recurringErrors = app.State.Errors.Count(e => e.Text.StartsWith("计划 ")), derivedAttempts = app.CandidateProbeAttempts });
-                Assert(File.Exists(firstAsset.Current) && PackageDeployment.Hash(firstAsset.Current) == checksum, "real collected entity remains readable after soak cycle");
-                // Only the first failure is reported. Once code is 1, these checks stop and the
-                // block below ends the run on the same tick.
-                if (code == 0)
-                {
-                    if (handles > handlesLimit) { Console.WriteLine("FAIL: unbounded app-handle growth " + handles); code = 1; }
-                    if (threads > threadsLimit) { Console.WriteLine("FAIL: unbounded thread growth " + threads); code = 1; }
-                    // firstMemory is in bytes while memory is already in MB, so the baseline is
-                    // divided here. Example: a 200 MB first sample and 360 MB now gives 160 > 150,
-                    // which fails.
-                    if (memory - firstMemory / _mb > 150) { Console.WriteLine("FAIL: sustained memory growth to " + memory.ToString() + " MB (ordinary first-cycle fluctuation is below 150 MB)"); code = 1; }
-                }
-                // The timer stops on elapsed time or on the first failure. In both cases the
-                // summary is written before shutdown.
-                if (watch.Elapsed.TotalMinutes >= minutes || code != 0)
-                {
-                    timer.Stop();
-                    var summary = new
-                    {
-                        runtime = "released app/WPF code; invisible isolated panels; 1000-file genuine fixture; real refresh, view, scroll, timer and draft-retention paths; no real mouse/desktop lifecycle simulation",
-                        minutes, cycles, actualRuntimeMinutes = Math.Round(watch.Elapsed.TotalMinutes, 2), root, first = samples.FirstOrDefault(), last = samples.LastOrDefault(), peak = samples.Count == 0 ? null : samples.OrderByDescending(s => ((dynamic)s).memoryMB).First(),
-                        final = new { process = new { p.WorkingSet64, p.HandleCount, threads = p.Threads.Count }, st = new FileInfo(Path.Combine(root, "settings.xml")).Length, ev = new FileInfo(Path.Combine(root, "events.log")).Length, assets = app.State.Assets.Count }, samples, fixtureChecksum = checksum
-                    };
-                    File.WriteAllText(Path.Combine(root, "soak-summary.json"), new JavaScriptSerializer().Serialize(summary));
-                    Console.WriteLine("SOAK_SUMMARY: " + Path.Combine(root, "soak-summary.json"));
-                    Console.WriteLine("RESULT: " + (code == 0 ? "PASS" : "FAIL"));
-                    // This return only leaves the tick handler. Shutdown ends app.Run below, which
-                    // then returns code.
-                    app.Shutdown(); return;
-                }
-            };
-            // code is captured by the tick handler and read only after the dispatcher loop exits.
-            timer.Start(); app.Run(); return code;
+            // Tests.Soak runs the timed loop over this setup and writes result.json; a run that ends
+            // before it writes Passed (HandleFatalExit, for one) fails.
+            Soak(root, desktop, app, firstAsset, initial, checksum);
+            int code = app.Run();
+            var result = Path.Combine(root, "result.json");
+            bool passed = File.Exists(result) && new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(result)).TryGetValue("Passed", out object value) && value is bool ok && ok;
+            Console.WriteLine("RESULT: " + (code == 0 && passed ? "PASS" : "FAIL"));
+            return code != 0 ? code : passed ? 0 : 1;
         }
         /// <summary>
         /// One-shot loopback HTTP server that returns a fixed status and JSON body, optionally

@@ -60,5 +60,4 @@ namespace Norvetra
     /// The Win32 POINT filled by GetCursorPos.
     /// </summary>
     public struct AttachmentPoint { public int X; public int Y; }
-    public class StateError { public string Text = ""; }
 }

@@ -74,21 +74,15 @@ namespace Norvetra
             File.Copy(crashTarget, crashSource);
             crash.Current = crashSource;
             crash.Stage = "desktop";
-            // The hook fires only on the second save and only once the vault copy exists. It then
-            // rewrites the saved profile as an unfinished "collecting" record and throws, so the
-            // crash lands after the data has moved.
+            // The first save writes the engine's own "deduplicating" journal to disk. The second
+            // save comes after the desktop copy has moved to the recovery backup; it throws without
+            // saving, so the crash lands after the data has moved.
             int calls = 0;
             Action crashDuringMove = delegate
             {
                 calls++;
-                if (calls != 2 || !File.Exists(crashTarget)) return;
-                State saved = Model.Read(probeProfile);
-                Asset record = saved.Assets.First(delegate(Asset x) { return StorageEngine.SameFile(x.Current, crashSource) || StorageEngine.SameFile(x.Original, crashSource); });
-                // Marks the journal as a duplicate collection and reuses the existing backup path,
-                // so recovery has to finish the move rather than repeat it.
-                record.Stage = "deduplicating"; record.PendingTarget = crashTarget; record.BackupTarget = duplicate.BackupTarget;
-                Model.Write(probeProfile, saved);
-                throw new IOException("测试崩溃在数据移动之后");
+                if (calls == 1) saveProbe();
+                else if (calls == 2) throw new IOException("测试崩溃在数据移动之后");
             };
             StorageEngine crashEngine = new StorageEngine(probe, crashDuringMove, delegate { });
             try { crashEngine.Collect(crashSource); }
@@ -97,7 +91,7 @@ namespace Norvetra
             // the throw.
             State recovered = Model.Read(probeProfile);
             StorageEngine recoveryEngine = new StorageEngine(recovered, delegate { }, delegate { });
-            Assert(recoveryEngine.Recover().Count == 0 && recovered.Assets.First(delegate(Asset x) { return StorageEngine.SameFile(x.Current, crashSource) || StorageEngine.SameFile(x.Original, crashSource); }).Stage == "stored", "duplicate transaction completes from durable pre-move journal");
+            Assert(recoveryEngine.Recover().Count == 0 && recovered.Assets.First(delegate(Asset x) { return x.Id == crash.Id; }).Stage == "stored", "duplicate transaction completes from durable pre-move journal");
             Console.WriteLine("PASS: all six shortcut conflict fixtures, independent backup, re-collect cycle, different-version preservation, interrupted duplicate recovery and explicit archive identity");
         }
 

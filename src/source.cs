@@ -52,8 +52,6 @@ namespace Norvetra
         public string Vault=""; public string ClockStyle="analog";
         public List<Placement> Layout = new List<Placement>(); public List<Assignment> Assignments = new List<Assignment>(); public List<Todo> Tasks = new List<Todo>();
         public string RecoverySearchText = ""; public string CurrentWallpaper = "";
-        // Failures of recurring work in this session ("计划 " and the message); not saved.
-        [XmlIgnore] public List<StateError> Errors = new List<StateError>();
         // What the older missing-files window (DesktopApp.CreateMissingFilesWindow) shows: the files
         // not at their recorded place that still have a copy somewhere or a recovery backup.
         internal IEnumerable<FoundManagedFile> RecoveryDisplayResults(FoundManagedFile[] found) { return found.Where(f => !f.ExpectedLocationAvailable && (f.Locations.Count > 0 || f.CanRestore)).OrderBy(f => f.Name, StringComparer.CurrentCultureIgnoreCase); }
