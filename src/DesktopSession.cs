@@ -336,7 +336,7 @@ namespace Norvetra
             Point pointer;
             if (!app.TryReadDesktopPointer(out pointer)) return;
             Rect entry = Bounds(anchor), content = ContentBounds();
-            if (entry.Contains(pointer) || content.Contains(pointer) || Gap(entry, content).Contains(pointer)) return;
+            if (entry.Contains(pointer) || content.Contains(pointer) || (Gap(entry, content).Contains(pointer) && app.PointerAllowsDesktopBridge(pointer))) return;
             Close();
         }
         Rect ContentBounds()
