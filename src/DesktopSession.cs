@@ -106,8 +106,15 @@ namespace Norvetra
                     {
                         if (!OwnerAlive(entry)) { RestoreAbandoned(path, icons); return 0; }
                         // A layer that stopped answering would leave the desktop without icons, so
-                        // the Windows icons come back and the marker tells the owner to stop the layer.
-                        if (entry.Managed && !shown && LayerHung(path, entry)) { File.WriteAllText(path + ".disabled", DateTime.UtcNow.Ticks.ToString()); icons.Hidden = entry.OriginalHidden; shown = true; }
+                        // the Windows icons come back, the marker tells the owner to stop the layer
+                        // and, as a hung owner never reads it, the owner's layer windows are hidden
+                        // (0 is SW_HIDE).
+                        if (entry.Managed && !shown && LayerHung(path, entry))
+                        {
+                            File.WriteAllText(path + ".disabled", DateTime.UtcNow.Ticks.ToString()); icons.Hidden = entry.OriginalHidden;
+                            foreach (long layer in entry.LayerWindows) { uint process; ManagedDesktopNative.GetWindowThreadProcessId(new IntPtr(layer), out process); if (process == entry.ProcessId) ManagedDesktopNative.ShowWindowAsync(new IntPtr(layer), 0); }
+                            shown = true;
+                        }
                         failures = 0;
                     }
                     catch { if (++failures >= 30) return 1; }
