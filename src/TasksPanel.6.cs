@@ -20,6 +20,7 @@ namespace Norvetra {
         /// </summary>
         internal void OpenOverviewPlan(){if(!overviewReady)return;CloseFocusAttachments();overviewPlanPeek=activePlanId!=null;overviewFocus=false;SetOverviewExpanded(true);}
         internal bool ToggleOverview(){if(!overviewReady)return false;if(overviewExpanded){CloseOverviewCompanion(true);SetOverviewExpanded(false);}else SetOverviewExpanded(true);return true;}
+        public override void ToggleFold(){if(!ToggleOverview())base.ToggleFold();}
         /// <summary>
         /// overviewChanging also makes RememberOverview skip, so setting Width and Height here
         /// never overwrites the saved sizes. The height slot picked per mode mirrors the one
