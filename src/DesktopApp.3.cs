@@ -48,7 +48,8 @@ namespace Norvetra
             // MinHeight wins when the space left is smaller than it.
             panel.Height=Math.Max(panel.MinHeight,Math.Min(panel.Height,available));
             // Folded and expanded heights are stored separately, so folding keeps the expanded
-            // height.
+            // height. The plan card stores its own card height, without the resize bands.
+            if(panel is TasksPanel plan&&plan.RememberOverview())return;
             if(panel.Place.Folded)panel.Place.FoldH=panel.Height;else panel.Place.H=panel.Height;
         }
         public void ResolveResize(PanelWindow panel)
