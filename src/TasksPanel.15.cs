@@ -109,11 +109,7 @@ public partial class TasksPanel : PanelWindow {
   if(WeatherRefreshForTest!=null){await WeatherRefreshForTest(city);return;}
   // Isolated mode throws instead of returning, so callers must handle the exception.
   if(App.IsIsolated)throw new InvalidOperationException("隔离模式不联网");
-  // Invariant culture keeps the decimal point a dot in any locale (39.9, not 39,9).
-  // forecast_days=6 limits the choosable dates to today plus five. timezone=auto dates the days in
-  // the city's local time.
-  var forecast=await WeatherPanel.Fetch("https://api.open-meteo.com/v1/forecast?latitude="+city.Latitude.ToString(CultureInfo.InvariantCulture)+"&longitude="+city.Longitude.ToString(CultureInfo.InvariantCulture)+"&current=temperature_2m,weather_code,uv_index&hourly=temperature_2m,precipitation_probability,precipitation&daily=temperature_2m_max,temperature_2m_min,weather_code,precipitation_probability_max&forecast_days=6&timezone=auto");
-  WeatherPanel.ApplyForecast(city,forecast);}
+  await WeatherPanel.FetchForecast(city);}
  private sealed partial class WeatherRouteScope{public long revision;public TextBox cityBox;public string hint;public WeatherCity selected;public bool choosingCity;public DateTime date;public Func<string> dateText;public Button dateButton;public Grid selectors;public Button cityArrow;public TextBlock placeholder;public TextBox address;public TextBlock weather;public TextBlock range;public TextBlock updated;public Button retry;public ContentControl weatherIcon;public TextBlock mapStatus;public string cityFeedback;public bool closed;public int request;public int weatherRequest;public ListBox results;public Action show;public WeatherCity refreshingTarget;public Action refresh;public Action search;public Button route;public bool started;public TasksPanel panel;public Todo task;public bool independent;public Func<bool> contextValid;public ToolDraft serviceDraft;public Action draftChanged;
   /// <summary>
   /// Matches either the exact display name or the normalized city name.

@@ -105,10 +105,10 @@ namespace Norvetra
                     bool known = city.Updated != DateTime.MinValue;
                     var now = new DockPanel { LastChildFill = true };
                     var icon = WidgetIcons.Weather(city.Code, 34); icon.Margin = new Thickness(2, 0, 10, 0); icon.VerticalAlignment = VerticalAlignment.Center; icon.Visibility = known ? Visibility.Visible : Visibility.Collapsed; DockPanel.SetDock(icon, Dock.Left); now.Children.Add(icon);
-                    var temperature = UI.Text(known ? city.Temperature.ToString("0") + "°" : "—", 32); temperature.Name = "WeatherTemperature"; temperature.Foreground = EffectiveTextBrush; temperature.Margin = new Thickness(0); temperature.TextWrapping = TextWrapping.NoWrap; temperature.VerticalAlignment = VerticalAlignment.Center; DockPanel.SetDock(temperature, Dock.Left); now.Children.Add(temperature);
+                    var temperature = WidgetText(known ? city.Temperature.ToString("0") + "°" : "—", 32); temperature.Name = "WeatherTemperature"; temperature.VerticalAlignment = VerticalAlignment.Center; DockPanel.SetDock(temperature, Dock.Left); now.Children.Add(temperature);
                     var facts = new StackPanel { Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-                    var label = UI.Text(known ? Label(city.Code) : "尚无天气数据", 12); label.Foreground = EffectiveTextBrush; label.Margin = new Thickness(0); label.TextWrapping = TextWrapping.NoWrap; label.TextTrimming = TextTrimming.CharacterEllipsis; facts.Children.Add(label);
-                    var uv = UI.Text(UVLabel(city), 11); uv.Name = "WeatherUV"; uv.Foreground = EffectiveTextBrush; uv.Margin = new Thickness(0); uv.TextWrapping = TextWrapping.NoWrap; facts.Children.Add(uv);
+                    var label = WidgetText(known ? Label(city.Code) : "尚无天气数据", 12); label.TextTrimming = TextTrimming.CharacterEllipsis; facts.Children.Add(label);
+                    var uv = WidgetText(UVLabel(city), 11); uv.Name = "WeatherUV"; facts.Children.Add(uv);
                     now.Children.Add(facts);
                     content.Children.Add(now);
                     var days = new UniformGrid { Name = "WeatherDays", Columns = InlineForecastCount, Rows = 1, Margin = new Thickness(0, 8, 0, 0) };
@@ -119,7 +119,7 @@ namespace Norvetra
                     string line = status.Length > 0 ? status : refreshing.Contains(city) ? "正在更新天气…" : city.Error != "" ? city.Error + (known ? " · 显示上次数据" : "") : known ? "更新于 " + city.Updated.ToString("M/d HH:mm") : App.IsIsolated ? "" : "尚未更新";
                     if (line.Length > 0)
                     {
-                        var note = UI.Text(line, 11); note.Name = "WeatherStatus"; note.Foreground = EffectiveTextBrush; note.Opacity = .75; note.Margin = new Thickness(0, 6, 0, 0); note.TextWrapping = TextWrapping.NoWrap; note.TextTrimming = TextTrimming.CharacterEllipsis; content.Children.Add(note);
+                        var note = WidgetText(line, 11); note.Name = "WeatherStatus"; note.Opacity = .75; note.Margin = new Thickness(0, 6, 0, 0); note.TextTrimming = TextTrimming.CharacterEllipsis; content.Children.Add(note);
                     }
                 }
                 Body.Children.Add(OverviewMaterial.Surface(content, OverviewMaterial.B("ControlSurface"), new Thickness(8, 6, 8, 6), 8));
@@ -133,11 +133,20 @@ namespace Norvetra
         FrameworkElement DayCell(WeatherDay day)
         {
             var cell = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, ToolTip = Label(day.Code) + (day.RainProbability.HasValue ? " · 降水概率 " + day.RainProbability.Value.ToString("0") + "%" : "") };
-            var name = UI.Text(DayName(day.Date), 11); name.Foreground = EffectiveTextBrush; name.Margin = new Thickness(0); name.TextWrapping = TextWrapping.NoWrap; name.HorizontalAlignment = HorizontalAlignment.Center; cell.Children.Add(name);
+            var name = WidgetText(DayName(day.Date), 11); name.HorizontalAlignment = HorizontalAlignment.Center; cell.Children.Add(name);
             var icon = WidgetIcons.Weather(day.Code, 16); icon.Margin = new Thickness(0, 3, 0, 3); icon.HorizontalAlignment = HorizontalAlignment.Center; cell.Children.Add(icon);
-            var high = UI.Text(day.High.ToString("0") + "°", 11); high.Foreground = EffectiveTextBrush; high.Margin = new Thickness(0); high.TextWrapping = TextWrapping.NoWrap; high.HorizontalAlignment = HorizontalAlignment.Center; cell.Children.Add(high);
-            var low = UI.Text(day.Low.ToString("0") + "°", 11); low.Foreground = EffectiveTextBrush; low.Opacity = .7; low.Margin = new Thickness(0); low.TextWrapping = TextWrapping.NoWrap; low.HorizontalAlignment = HorizontalAlignment.Center; cell.Children.Add(low);
+            var high = WidgetText(day.High.ToString("0") + "°", 11); high.HorizontalAlignment = HorizontalAlignment.Center; cell.Children.Add(high);
+            var low = WidgetText(day.Low.ToString("0") + "°", 11); low.Opacity = .7; low.HorizontalAlignment = HorizontalAlignment.Center; cell.Children.Add(low);
             return cell;
+        }
+
+        /// <summary>
+        /// One line of the widget in the panel's text colour, without margin or wrapping.
+        /// </summary>
+        TextBlock WidgetText(string text, double size)
+        {
+            var line = UI.Text(text, size); line.Foreground = EffectiveTextBrush; line.Margin = new Thickness(0); line.TextWrapping = TextWrapping.NoWrap;
+            return line;
         }
 
         /// <summary>
@@ -324,15 +333,22 @@ namespace Norvetra
             if (city == null || App.IsIsolated || refreshing.Contains(city)) return;
             refreshing.Add(city);
             Render();
-            try
-            {
-                var data = await Fetch("https://api.open-meteo.com/v1/forecast?latitude=" + city.Latitude.ToString(CultureInfo.InvariantCulture) + "&longitude=" + city.Longitude.ToString(CultureInfo.InvariantCulture) + "&current=temperature_2m,weather_code,uv_index&hourly=temperature_2m,precipitation_probability,precipitation&daily=temperature_2m_max,temperature_2m_min,weather_code,precipitation_probability_max&forecast_days=6&timezone=auto");
-                ApplyForecast(city, data);
-            }
+            try { await FetchForecast(city); }
             catch (Exception) { city.Error = "更新失败，请重试"; }
             finally { refreshing.Remove(city); }
             if (App.State.WeatherCities.Contains(city)) { string error; App.TrySaveState(out error); }
             Render();
+        }
+
+        /// <summary>
+        /// Fetches the city's forecast and applies it. Invariant culture keeps the decimal point a
+        /// dot in any locale (39.9, not 39,9). forecast_days=6 limits the choosable dates to today
+        /// plus five. timezone=auto dates the days in the city's local time.
+        /// </summary>
+        internal static async Task FetchForecast(WeatherCity city)
+        {
+            var forecast = await Fetch("https://api.open-meteo.com/v1/forecast?latitude=" + city.Latitude.ToString(CultureInfo.InvariantCulture) + "&longitude=" + city.Longitude.ToString(CultureInfo.InvariantCulture) + "&current=temperature_2m,weather_code,uv_index&hourly=temperature_2m,precipitation_probability,precipitation&daily=temperature_2m_max,temperature_2m_min,weather_code,precipitation_probability_max&forecast_days=6&timezone=auto");
+            ApplyForecast(city, forecast);
         }
 
         /// <summary>
