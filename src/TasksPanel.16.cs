@@ -47,12 +47,7 @@ namespace Norvetra {
                 // this context was built for.
                 if(task==null&&!independent&&(!panel.captureReviewOpen||panel.captureDraftRevision!=revision)){mapStatus.Text="草稿已改变，请重新打开。";return;}
                 var location=address.Text.Trim();if(location.Length==0)return;
-                // For this map the location is copied to the clipboard first, and a failed copy
-                // stops the map from opening.
-                if(panel.App.State.DefaultExternalMap=="百度"&&!panel.CopyToolText(location)){mapStatus.Text="复制地点失败，请重试。";return;}
-                // Without a CityName, the text before the first '·' is used: "杭州·浙江" gives "杭州".
-                var cityName=selected==null?null:string.IsNullOrWhiteSpace(selected.CityName)?(selected.Name??"").Split('·')[0].Trim():selected.CityName;
-                mapStatus.Text=panel.App.TryOpen(ExternalToolLinks.Map(location,panel.App.State.DefaultExternalMap,cityName),contextValid!=null)?"已打开地图，请确认目的地、路线及起点。":"打开失败，目的地已保留，请重试。";
+                mapStatus.Text=panel.OpenRouteMap(location,selected,contextValid!=null);
             }
             public void AddressChanged(object sender,TextChangedEventArgs e){
                 route.IsEnabled=!string.IsNullOrWhiteSpace(address.Text);

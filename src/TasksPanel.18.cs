@@ -188,6 +188,16 @@ namespace Norvetra {
             if (!App.IsIsolated) win.Show();
         }
 
+        /// <summary>
+        /// Opens the default map at the location, in the city's short name when one is chosen, and
+        /// returns the status line. For 百度 the location is copied to the clipboard first, and a
+        /// failed copy stops the map from opening.
+        /// </summary>
+        string OpenRouteMap(string location, WeatherCity city, bool quiet) {
+            if (App.State.DefaultExternalMap == "百度" && !CopyToolText(location)) return "复制地点失败，请重试。";
+            return App.TryOpen(ExternalToolLinks.Map(location, App.State.DefaultExternalMap, city == null ? null : WeatherPanel.ShortName(city)), quiet) ? "已打开地图，请确认目的地、路线及起点。" : "打开失败，目的地已保留，请重试。";
+        }
+
         /// <summary>A tool reported a result for the task; the feedback line shows it.</summary>
         void RecordToolResult(Todo task, string tool, string result) {
             if (!string.IsNullOrEmpty(result)) SetFeedback(result);
