@@ -183,12 +183,7 @@ namespace Norvetra
             var ordered = entries.OrderByDescending(e => pinned.Contains(app.Store.Find(e.Path)?.Id ?? e.Path));
             if (mode == "修改时间") ordered = ordered.ThenByDescending(e => e.Modified);
             else if (mode == "类型") ordered = ordered.ThenBy(e => e.Type ?? "", byName);
-            else if (mode == "最近使用")
-            {
-                var used = entries.Distinct().ToDictionary(e => e, e => app.FileLastUsed(e.Path));
-                ordered = ordered.ThenByDescending(e => used[e]);
-            }
-            else ordered = ordered.ThenBy(e => e.DisplayName ?? "", byName);
+            else if (mode == "最近使用") ordered = ordered.ThenByDescending(e => app.FileLastUsed(e.Path));
             return ordered.ThenBy(e => e.DisplayName ?? "", byName).ToList();
         }
     }

@@ -45,7 +45,7 @@ namespace Norvetra
             if (journal != null) { icons.Hidden = true; return; }
             RestoreAbandoned(journalPath, icons);
             if (File.Exists(journalPath)) throw new IOException("桌面状态仍由另一会话保护。");
-            Delete(journalPath + ".heartbeat"); Delete(journalPath + ".disabled");
+            Clear(journalPath);
             var entry = new IconJournal { ProcessId = Process.GetCurrentProcess().Id, StartTicks = Process.GetCurrentProcess().StartTime.ToUniversalTime().Ticks, Token = Guid.NewGuid().ToString("N"), OriginalHidden = icons.Hidden, Managed = managed, LayerWindows = layerWindows };
             Write(journalPath, entry);
             // If the guardian cannot start or the icons cannot be hidden, the original state is put
@@ -61,7 +61,7 @@ namespace Norvetra
         {
             if (journal == null) return;
             icons.Hidden = journal.OriginalHidden;
-            Delete(journalPath); Delete(journalPath + ".heartbeat"); Delete(journalPath + ".disabled");
+            Clear(journalPath);
             journal = null;
         }
         internal void UpdateWindows(long[] handles)
@@ -82,7 +82,7 @@ namespace Norvetra
             try { entry = Read(path); } catch (InvalidOperationException) { entry = null; }
             if (entry != null && OwnerAlive(entry)) return;
             icons.Hidden = entry != null && entry.OriginalHidden;
-            Delete(path); Delete(path + ".heartbeat"); Delete(path + ".disabled");
+            Clear(path);
         }
         /// <summary>
         /// The work of "--icon-guard journal token". Returns 0 once the owner released the lease,
@@ -161,6 +161,10 @@ namespace Norvetra
             if (File.Exists(path)) File.Replace(temp, path, null); else File.Move(temp, path);
         }
         static void Delete(string path) { if (File.Exists(path)) File.Delete(path); }
+        /// <summary>
+        /// Removes the journal with its heartbeat and disabled marker.
+        /// </summary>
+        static void Clear(string path) { Delete(path); Delete(path + ".heartbeat"); Delete(path + ".disabled"); }
     }
     /// <summary>
     /// Keeps a desktop layer's input to its icon rectangles, so blank desktop belongs to Windows.

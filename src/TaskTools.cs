@@ -43,8 +43,7 @@ namespace Norvetra
         internal static void HideChoices(ListBox results, TextBlock status)
         {
             results.Visibility = Visibility.Collapsed;
-            status.Text = "";
-            status.Visibility = Visibility.Collapsed;
+            SetStatus(status, "");
         }
     }
 

@@ -243,16 +243,19 @@ namespace Norvetra {
             if (companions.Any(p => p.IsMouseOver) || (focusAttachmentsPopup != null && focusAttachmentsPopup.IsOpen && focusAttachmentsPopup.IsMouseOver)) return true;
             Point screen;
             if (!App.TryReadDesktopPointer(out screen) || PresentationSource.FromVisual(this) == null) return IsMouseOver;
-            Point p = PointFromScreen(screen);
+            return InsideCard(PointFromScreen(screen));
+        }
+
+        /// <summary>True for a window point on the card, inside the resize band.</summary>
+        bool InsideCard(Point local) {
             double band = OverviewMaterial.N("ResizeBand");
-            return p.X >= band && p.Y >= band && p.X <= ActualWidth - band && p.Y <= ActualHeight - band;
+            return local.X >= band && local.Y >= band && local.X <= ActualWidth - band && local.Y <= ActualHeight - band;
         }
 
         /// <summary>A pointer resting on the collapsed card expands it after the hover delay.</summary>
         void TryOverviewHover(Point local) {
             if (!overviewReady || overviewExpanded || overviewResizing || App.IsDragging) return;
-            double band = OverviewMaterial.N("ResizeBand");
-            if (local.X < band || local.Y < band || local.X > ActualWidth - band || local.Y > ActualHeight - band) { overviewHover.Stop(); return; }
+            if (!InsideCard(local)) { overviewHover.Stop(); return; }
             overviewLeave.Stop();
             if (!overviewHover.IsEnabled) overviewHover.Start();
         }
