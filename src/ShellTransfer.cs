@@ -86,7 +86,9 @@ internal sealed class ShellDesktopSnapshot {
                 // Items whose position or name cannot be read are skipped rather than failing the
                 // snapshot.
                 NativePoint point; if(Method<Position>(view,11)(view,pidl,out point)<0) continue;
-                if(SHGetNameFromIDList(pidl,0x80018000,out text)<0) continue;
+                // The desktop-absolute parsing name is the full path (or ::{CLSID}), the key the
+                // managed icon layer looks positions up by.
+                if(SHGetNameFromIDList(pidl,0x80028000,out text)<0) continue;
                 var name=Marshal.PtrToStringUni(text);
                 // 原生SFVM_GETITEMPOSITION返回桌面客户区坐标；转换为屏幕点后才相减。
                 if(!ClientToScreen(listView,ref point)) throw new System.IO.IOException("Windows桌面坐标暂不可读取");
