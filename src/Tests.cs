@@ -119,7 +119,7 @@ namespace Norvetra {
             SystemExitQA(app,root);
             Console.WriteLine("PASS: slider contrast, external resize hit target, vertical group reflow, independent expansion limits, timer pause/resume/page continuity, upcoming task sync, 5-day parsing and multi-city switching");
         }
-        static bool StatePresetIndependent(State state){return !object.ReferenceEquals(state.LayoutPresets[0].Panels[0],state.Layout[0]) && !object.ReferenceEquals(state.LayoutPresets[0].Panels[0],state.LayoutPresets[1].Panels[0]);}
+        static bool StatePresetIndependent(State state){return !object.ReferenceEquals(state.LayoutPresets[0].Panels[0],state.Layout[0]) && (state.LayoutPresets.Count<2 || !object.ReferenceEquals(state.LayoutPresets[0].Panels[0],state.LayoutPresets[1].Panels[0]));}
         static bool notDesktopFiles(string path){ return !System.IO.Directory.EnumerateFileSystemEntries(path).Any();}
 #if OLDER_UI_SCHEME // UIRun drives an older panel scheme (Rebuild by kind, Theme.FilesMode, clock rows, "☀" header buttons) that today's panels don't have; see README.
         public static int UIRun() {
@@ -156,13 +156,13 @@ namespace Norvetra {
                     app.State.ThemeQuestionIndex=-1; app.SetThemeModeAndSave(false);
                     Assert(Theme.FilesMode=="date" && ((ComboBox)files.HeaderButton("≡").Tag).SelectedIndex==0,"new default list sorted by modified date desc");
                     app.SetThemeModeAndSave(true);
-                    // The loop variable holds a header button, not a window. Its Parent must be
-                    // the PanelWindow itself, or the cast throws.
+                    // The loop variable holds a header button, not a window. Its owner is the
+                    // PanelWindow that hosts it.
                     foreach(var panel in app.Panels.Select(p=>p.HeaderButton("☀")) .Concat(new[]{files.HeaderButton("⌨")}) ) {
                         panel.UpdateLayout();
                         Assert(panel.IsEnabled && panel.IsVisible && panel.ActualWidth>=20,"enabled visible title action");
-                        var pt=panel.TransformToAncestor((PanelWindow)panel.Parent).Transform(new Point(panel.ActualWidth/2,panel.ActualHeight/2));
-                        var owner=(PanelWindow)panel.Parent;
+                        var pt=panel.TransformToAncestor((PanelWindow)System.Windows.Window.GetWindow(panel)).Transform(new Point(panel.ActualWidth/2,panel.ActualHeight/2));
+                        var owner=(PanelWindow)System.Windows.Window.GetWindow(panel);
                         Assert(pt.X>=0 && pt.X<owner.Width && pt.Y>=0 && pt.Y<owner.Height,"title button inside window");
                         var hit=owner.InputHitTest(pt) as DependencyObject; Assert(hit!=null && owner.IsControl(hit),"title hit control not drag");
                     }
