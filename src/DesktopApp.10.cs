@@ -158,7 +158,7 @@ public partial class DesktopApp : System.Windows.Application {
             x = helper.Left - 16;
         }
     }
-    internal Window CreateAlarmAlert93(IEnumerable<TaskAlarm93> due) {
+    internal Window CreateAlarmAlert(IEnumerable<TaskAlarm> due) {
         var dialog = UI.Dialog("由我 · 提醒", 430); var panel = new StackPanel { Margin = new Thickness(20) };
         dialog.Content = new ScrollViewer { Content = panel, MaxHeight = Math.Max(120, SystemParameters.WorkArea.Height - 140), VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         foreach (var alarm in due) panel.Children.Add(UI.Text(alarm.Task.Text + " · " + alarm.Label + " " + alarm.At.ToString("M/d HH:mm"), 16));
@@ -166,21 +166,21 @@ public partial class DesktopApp : System.Windows.Application {
         dialog.Topmost = true;
         return dialog;
     }
-    internal List<TaskAlarm93> Alarms93() {
-        var result = new List<TaskAlarm93>(); var details = State.PlanDetails.ToLookup(d => d.Id);
+    internal List<TaskAlarm> Alarms() {
+        var result = new List<TaskAlarm>(); var details = State.PlanDetails.ToLookup(d => d.Id);
         foreach (var task in State.Tasks.Where(t => !t.Done && !t.Deleted)) {
             // DateTime.MinValue means no reminder, for both plan and deadline. An all-day task
             // never gets a plan reminder.
             var detail = details[task.Id].FirstOrDefault(); var deadline = detail == null || detail.DeadlineReminderCancelled ? DateTime.MinValue : detail.Deadline;
             var plan = task.AllDay || (detail != null && detail.PlanReminderCancelled) ? DateTime.MinValue : Model.ReminderAt(task);
             // Kind is a bit set: 1 plan, 2 deadline, 3 both at the same moment.
-            if (plan != DateTime.MinValue) result.Add(new TaskAlarm93 { Task = task, At = plan, Kind = 1, Fired = task.Fired });
+            if (plan != DateTime.MinValue) result.Add(new TaskAlarm { Task = task, At = plan, Kind = 1, Fired = task.Fired });
             // The plan alarm added just above is the one merged here, since plan equals deadline
             // and deadline is not the sentinel. A merged alarm counts as fired only when both the
             // plan flag and the deadline record are set.
             if (deadline != DateTime.MinValue) { var coincident = plan == deadline ? result[result.Count - 1] : null;
                 if (coincident != null) { coincident.Kind = 1 | 2; coincident.Fired = task.Fired && detail.DeadlineNotified == deadline; }
-                else result.Add(new TaskAlarm93 { Task = task, At = deadline, Kind = 2, Fired = detail.DeadlineNotified == deadline }); }
+                else result.Add(new TaskAlarm { Task = task, At = deadline, Kind = 2, Fired = detail.DeadlineNotified == deadline }); }
         }
         return result;
     }
@@ -188,10 +188,10 @@ public partial class DesktopApp : System.Windows.Application {
     /// Kind and ticks are part of the key, so a moved reminder or a split plan and deadline gets a
     /// new key.
     /// </summary>
-    string AlarmDeliveryKey(TaskAlarm93 alarm) { return alarm.Task.Id + ":" + alarm.Kind + ":" + alarm.At.Ticks; }
-    internal bool DeliverAlarms93(DateTime now, bool show) {
+    string AlarmDeliveryKey(TaskAlarm alarm) { return alarm.Task.Id + ":" + alarm.Kind + ":" + alarm.At.Ticks; }
+    internal bool DeliverAlarms(DateTime now, bool show) {
         // Kind 2 alarms exist only when a plan detail exists, so First always finds one here.
-        var due = Alarms93().Where(a => a.At <= now && !a.Task.ReminderDisabled && (((a.Kind & 1) != 0 && !a.Task.Fired) || ((a.Kind & 2) != 0 && State.PlanDetails.First(d => d.Id == a.Task.Id).DeadlineNotified != a.At))).ToList();
+        var due = Alarms().Where(a => a.At <= now && !a.Task.ReminderDisabled && (((a.Kind & 1) != 0 && !a.Task.Fired) || ((a.Kind & 2) != 0 && State.PlanDetails.First(d => d.Id == a.Task.Id).DeadlineNotified != a.At))).ToList();
         if (due.Count == 0) return true;
         if (show && (!IsIsolated || PresentAlarmsForTest != null)) {
             // Keys stay in presentedAlarms until the state is saved, so a call after a failed save
@@ -202,7 +202,7 @@ public partial class DesktopApp : System.Windows.Application {
                 try {
                     if (PresentAlarmsForTest != null) { PresentAlarmsForTest(present); }
                     else {
-                        CreateAlarmAlert93(present).Show();
+                        CreateAlarmAlert(present).Show();
                         try { SystemSounds.Exclamation.Play(); } catch { }
                     }
                     foreach (var alarm in present) presentedAlarms.Add(AlarmDeliveryKey(alarm));
@@ -219,7 +219,7 @@ public partial class DesktopApp : System.Windows.Application {
         string error;
         // On a failed save the marks are rolled back so the alarms come due again, while their
         // presented keys are kept.
-        if (!TrySaveState(out error)) { foreach (var value in old) { value.Task.Fired = value.Fired; if (value.Detail != null) value.Detail.DeadlineNotified = value.Notified; } foreach (var plan in Panels.OfType<TasksPanel>()) plan.ReminderFailure93(error); return false; }
+        if (!TrySaveState(out error)) { foreach (var value in old) { value.Task.Fired = value.Fired; if (value.Detail != null) value.Detail.DeadlineNotified = value.Notified; } foreach (var plan in Panels.OfType<TasksPanel>()) plan.ReminderFailure(error); return false; }
         // Keys are released only after a successful save.
         foreach (var alarm in due) presentedAlarms.Remove(AlarmDeliveryKey(alarm));
         foreach (var plan in Panels.OfType<TasksPanel>()) plan.Render();

@@ -249,7 +249,7 @@ namespace Norvetra {
       poll.Tick += (s, e) => Scan();
       poll.Start();
       var alarmPoll = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
-      alarmPoll.Tick += (s, e) => DeliverAlarms93(DateTime.Now, true);
+      alarmPoll.Tick += (s, e) => DeliverAlarms(DateTime.Now, true);
       alarmPoll.Start();
       Save();
     }

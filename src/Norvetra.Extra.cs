@@ -45,7 +45,7 @@ namespace Norvetra {
    return found.OrderBy(x=>x.Score).ThenBy(x=>Rank(x.Row.City)).ThenByDescending(x=>x.Row.City.Population).ThenBy(x=>x.Row.City.Name).Take(20).Select(x=>Clone(x.Row.City)).ToList();}
   static WeatherCity Clone(WeatherCity c)=>new WeatherCity{Name=c.Name,CityName=c.CityName,Region=c.Region,Country=c.Country,FeatureCode=c.FeatureCode,Population=c.Population,Latitude=c.Latitude,Longitude=c.Longitude};
  }
- public sealed class TaskAlarm93{public Todo Task;public DateTime At;public int Kind;public bool Fired;public string Label=>Kind==3?"计划／截止":Kind==2?"截止":"计划";}
+ public sealed class TaskAlarm{public Todo Task;public DateTime At;public int Kind;public bool Fired;public string Label=>Kind==3?"计划／截止":Kind==2?"截止":"计划";}
  internal static class WidgetIcons{
   static readonly System.Collections.Generic.Dictionary<string,System.Windows.Media.Geometry> shapes=new System.Collections.Generic.Dictionary<string,System.Windows.Media.Geometry>();
   /// <summary>

@@ -86,7 +86,7 @@ namespace Norvetra
             foreach(var task in here) {
                 // Rows where both a cancelled-reminder text and a time status exist need 58
                 // instead of 42 to fit the extra line.
-                var row=new Grid { Height=CancelledReminderText95(task).Length>0 && TimeStatus93(task,DateTime.Now).Length>0?58:42, Margin=new Thickness(0,0,0,4) };
+                var row=new Grid { Height=CancelledReminderText(task).Length>0 && TimeStatus(task,DateTime.Now).Length>0?58:42, Margin=new Thickness(0,0,0,4) };
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width=new GridLength(16) }); row.ColumnDefinitions.Add(new ColumnDefinition()); row.ColumnDefinitions.Add(new ColumnDefinition { Width=new GridLength(104) });
                 row.Children.Add(new Ellipse { Width=9,Height=9,Fill=OverviewLevelBrush(task) });
                 var title=UI.Text(task.Text,13); title.Margin=new Thickness(0); title.VerticalAlignment=VerticalAlignment.Center; title.Foreground=OverviewMaterial.B("Ink"); title.TextWrapping=TextWrapping.NoWrap; title.TextTrimming=TextTrimming.CharacterEllipsis;
@@ -99,7 +99,7 @@ namespace Norvetra
                 // This overrides the alignment and margin set just above. Time sits at the top and
                 // status at the bottom of the same column so they don't overlap.
                 time.HorizontalAlignment=HorizontalAlignment.Right; Grid.SetColumn(time,2); time.VerticalAlignment=VerticalAlignment.Top; time.Margin=new Thickness(0,6,0,0); row.Children.Add(time);
-                var status=TimeStatusMark93(task,DateTime.Now); status.VerticalAlignment=VerticalAlignment.Bottom; status.Margin=new Thickness(0,0,0,3); Grid.SetColumn(status,2); row.Children.Add(status);
+                var status=TimeStatusMark(task,DateTime.Now); status.VerticalAlignment=VerticalAlignment.Bottom; status.Margin=new Thickness(0,0,0,3); Grid.SetColumn(status,2); row.Children.Add(status);
                 // Handling the second press of a double-click opens the full editor and keeps the
                 // button from treating it as another click.
                 var button=Small("",() => OpenRecommendedTask(task)); button.PreviewMouseLeftButtonDown+=(o,e)=>{ if(e.ClickCount==2){ OpenFullTaskEditor(task); e.Handled=true; } }; button.Content=row; button.HorizontalContentAlignment=HorizontalAlignment.Stretch; button.Background=Brushes.Transparent; button.Padding=new Thickness(0); button.ToolTip=task.Text;
@@ -108,7 +108,7 @@ namespace Norvetra
             if(here.Count==0) lines.Children.Add(UI.Text("从一件小事开始",15));
             // The viewer shows at most three rows: 54 each, or 70 when any row is tall. Example:
             // five normal tasks give 3*54=162. An empty list gives 36.
-            overviewSummary.Children.Add(new ScrollViewer{ Content=lines,Height=here.Count==0?36:Math.Min(3,here.Count)*(here.Any(t=>CancelledReminderText95(t).Length>0 && TimeStatus93(t,DateTime.Now).Length>0)?70:54),Style=OverviewMaterial.ScrollStyle,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled });
+            overviewSummary.Children.Add(new ScrollViewer{ Content=lines,Height=here.Count==0?36:Math.Min(3,here.Count)*(here.Any(t=>CancelledReminderText(t).Length>0 && TimeStatus(t,DateTime.Now).Length>0)?70:54),Style=OverviewMaterial.ScrollStyle,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled });
         }
         void LegacyOpenTaskToolsMenu()
         {

@@ -302,8 +302,8 @@ namespace Norvetra
             if (Height < wanted || Place.AutoHeight) Height = Math.Max(MinHeight, wanted);
             overviewFooterHost.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
         }
-        internal void ReminderFailure93(string error) => SaveFailed(error);
-        internal string TimeStatus93(Todo task, DateTime now)
+        internal void ReminderFailure(string error) => SaveFailed(error);
+        internal string TimeStatus(Todo task, DateTime now)
         {
             if (task.Done || task.Deleted) return "";
             DateTime deadline = PlanInfo(task).Deadline;
@@ -319,7 +319,7 @@ namespace Norvetra
             return deadline == DateTime.MinValue && task.Due != DateTime.MinValue && !task.AllDay && task.Due < now
                 ? "计划已过" : "";
         }
-        internal string CancelledReminderText95(Todo task)
+        internal string CancelledReminderText(Todo task)
         {
             var plan = PlanInfo(task);
             if (task.Done || task.Deleted) return "";
@@ -330,14 +330,14 @@ namespace Norvetra
                 : plannedCancelled ? "计划提醒已取消"
                 : deadlineCancelled ? "截止提醒已取消" : "";
         }
-        TextBlock TimeStatusMark93(Todo task, DateTime now)
+        TextBlock TimeStatusMark(Todo task, DateTime now)
         {
-            string overdue = TimeStatus93(task, now);
-            string cancelled = CancelledReminderText95(task);
+            string overdue = TimeStatus(task, now);
+            string cancelled = CancelledReminderText(task);
             // The line break is added only when both marks are present.
             var mark = UI.Text(overdue + (overdue.Length > 0 && cancelled.Length > 0 ? "\n" : "") + cancelled, 10);
             if (cancelled.Length > 0) mark.ToolTip = "待办和时间保留；右键待办可恢复对应提醒";
-            mark.Name = "TaskTimeStatus93"; mark.Margin = new Thickness(0);
+            mark.Name = "TaskTimeStatus"; mark.Margin = new Thickness(0);
             mark.Foreground = overdue.Length > 0
                 ? new SolidColorBrush(Color.FromRgb(177, 121, 32)) : UI.Muted;
             mark.HorizontalAlignment = HorizontalAlignment.Right;
@@ -345,7 +345,7 @@ namespace Norvetra
             mark.Visibility = overdue.Length == 0 && cancelled.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
             return mark;
         }
-        internal bool SetAlarmCancelled95(Todo task, int kind, bool cancelled)
+        internal bool SetAlarmCancelled(Todo task, int kind, bool cancelled)
         {
             // Kind 1 is the plan reminder and 2 the deadline reminder; any other value is refused.
             if (!App.State.Tasks.Contains(task) || task.Done || task.Deleted || (kind != 1 && kind != 2)) return false;
@@ -361,8 +361,8 @@ namespace Norvetra
             if (saved) { renderedSignature = null; Render(); }
             return saved;
         }
-        internal string AlarmEditRevision94(Todo task) => TaskEditorRevision(task);
-        internal bool SaveAlarmEdit94(Todo task, string revision, string title, DateTime due, DateTime deadline, out string error)
+        internal string AlarmEditRevision(Todo task) => TaskEditorRevision(task);
+        internal bool SaveAlarmEdit(Todo task, string revision, string title, DateTime due, DateTime deadline, out string error)
         {
             error = "";
             // The revision is taken when the editor opens. A mismatch means the task was changed

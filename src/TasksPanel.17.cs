@@ -85,10 +85,10 @@ namespace Norvetra {
             content.Children.Add(title);
             var parts = new List<string>();
             if (task.Due != DateTime.MinValue) parts.Add(NaturalTime.Describe(task.Due, task.AllDay));
-            string mark = TimeStatus93(task, now);
+            string mark = TimeStatus(task, now);
             if (mark.Length > 0) parts.Add(mark);
             else if (!task.Done && !task.Deleted && !task.AllDay && task.Due != DateTime.MinValue && task.Due > now) parts.Add(SoftDue(task.Due, now));
-            string cancelled = CancelledReminderText95(task);
+            string cancelled = CancelledReminderText(task);
             if (cancelled.Length > 0) parts.Add(cancelled);
             if (parts.Count > 0) { var status = UI.Text(string.Join(" · ", parts), 11); status.Foreground = UI.Muted; content.Children.Add(status); }
             if (task.AssetIds.Count > 0) content.Children.Add(BuildAttachmentEntry(task));
@@ -110,7 +110,7 @@ namespace Norvetra {
                 task.Pinned.ToString(), task.TodayPinned.ToString(), task.ReminderDisabled.ToString(), task.Repeat, task.Group, string.Join(",", task.AssetIds),
                 info.Priority.ToString(), info.Urgency.ToString(), info.Deadline.Ticks.ToString(), info.Location, info.Note, info.Budget == null ? "" : info.Budget.Describe(), info.PrimaryAction, info.PrimaryAssetId,
                 info.PlanReminderCancelled.ToString(), info.DeadlineReminderCancelled.ToString(), (task.Id == activePlanId).ToString(),
-                UrgencyLevel(task, now).ToString(), TimeStatus93(task, now), overviewReady ? "" : task.Due == DateTime.MinValue || task.Due <= now ? "" : SoftDue(task.Due, now) });
+                UrgencyLevel(task, now).ToString(), TimeStatus(task, now), overviewReady ? "" : task.Due == DateTime.MinValue || task.Due <= now ? "" : SoftDue(task.Due, now) });
         }
 
         /// <summary>
@@ -118,7 +118,7 @@ namespace Norvetra {
         /// </summary>
         internal void RefreshStatuses() {
             var now = DateTime.Now;
-            string key = filter + "|" + string.Join("|", VisibleAt(now).Select(t => t.Id + ":" + UrgencyLevel(t, now) + ":" + TimeStatus93(t, now) + ":" + CancelledReminderText95(t) + (overviewReady || t.Due == DateTime.MinValue || t.Due <= now ? "" : ":" + SoftDue(t.Due, now))));
+            string key = filter + "|" + string.Join("|", VisibleAt(now).Select(t => t.Id + ":" + UrgencyLevel(t, now) + ":" + TimeStatus(t, now) + ":" + CancelledReminderText(t) + (overviewReady || t.Due == DateTime.MinValue || t.Due <= now ? "" : ":" + SoftDue(t.Due, now))));
             if (key == statusKey) return;
             statusKey = key;
             Render();

@@ -132,7 +132,7 @@ namespace Norvetra {
         /// Chooses stored files for the details dialog. Only the dialog's list changes; the task is
         /// saved with the dialog.
         /// </summary>
-        internal Window CreateTaskAssetPicker95(List<string> selected, Window owner, Action refresh) {
+        internal Window CreateTaskAssetPicker(List<string> selected, Window owner, Action refresh) {
             var win = UI.Dialog("选择已收纳资料", 520); var body = new StackPanel { Margin = new Thickness(20) }; win.Content = body;
             if (owner != null && owner.IsVisible) win.Owner = owner;
             var list = new StackPanel(); var checks = new List<Tuple<string, CheckBox>>();

@@ -121,7 +121,7 @@ namespace Norvetra {
                     deadline.Background = Brushes.Transparent; deadline.Foreground = OverviewMaterial.B("Muted"); deadline.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; deadline.Padding = new Thickness(0, 1, 0, 1); deadline.Margin = new Thickness(OverviewFocused ? 0 : 22, 0, 0, 0);
                     info.Children.Add(deadline);
                 }
-                var clock = TimeStatusMark93(task, now);
+                var clock = TimeStatusMark(task, now);
                 if (clock.Visibility == Visibility.Visible) info.Children.Add(clock);
                 if (task.AssetIds.Count > 0) info.Children.Add(BuildFocusAttachments(task));
                 if (running) {

@@ -256,8 +256,8 @@ public partial class TasksPanel : PanelWindow
         {
             if(kind==1 && !info.PlanReminderCancelled) continue;
             if(kind==2 && !info.DeadlineReminderCancelled) continue;
-            var restore = new MenuItem { Header=(kind==1?"恢复计划提醒":"恢复截止提醒"), Name=(kind==1 ? "RestorePlanAlarm95" : "RestoreDeadlineAlarm95") };
-            restore.Click += delegate { SetAlarmCancelled95(task, kind, false); };
+            var restore = new MenuItem { Header=(kind==1?"恢复计划提醒":"恢复截止提醒"), Name=(kind==1 ? "RestorePlanAlarm" : "RestoreDeadlineAlarm") };
+            restore.Click += delegate { SetAlarmCancelled(task, kind, false); };
             menu.Items.Add(restore);
         }
         var complete = new MenuItem { Header = task.Done ? "恢复未完成" : "完成事项" };
@@ -374,7 +374,7 @@ public partial class TasksPanel : PanelWindow
             }
         };
         list.Children.Add(chosen); refresh();
-        list.Children.Add(UI.Button("选择已收纳资料…", delegate { CreateTaskAssetPicker95(selected, win, refresh).Show(); }));
+        list.Children.Add(UI.Button("选择已收纳资料…", delegate { CreateTaskAssetPicker(selected, win, refresh).Show(); }));
         var groupKeys = App.AllGroups.ToArray();
         var groups = new ComboBox{Name="DetailGroup", ItemsSource=new[]{"不关联分区"}.Concat(groupKeys.Select(g=>App.GroupName(g))).ToArray(),
             SelectedIndex = task.Group=="" ? 0 : Math.Max(0,Array.IndexOf(groupKeys,task.Group)+1)};
