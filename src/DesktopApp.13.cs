@@ -6,13 +6,12 @@ using System.Net;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using MediaApplication = System.Windows.Application;
 
 namespace Norvetra
 {
-    public partial class DesktopApp : MediaApplication
+    public partial class DesktopApp : Application
     {
-        private sealed partial class dd
+        private sealed partial class AiDialogSession
         {
             public void SendToTasks()
             {
@@ -23,7 +22,7 @@ namespace Norvetra
                 // Replies over 2000 characters are refused, so the user picks a shorter part
                 // before it becomes a task.
                 if (text.Length > 2000) { UI.Notify("请先选择一段适合作为事项的内容。"); return; }
-                TasksPanel tasks = cjb.Panels.OfType<TasksPanel>().FirstOrDefault();
+                TasksPanel tasks = app.Panels.OfType<TasksPanel>().FirstOrDefault();
                 if (tasks == null) return;
                 // An unsubmitted draft is replaced only after the user presses OK; Cancel keeps
                 // it.
@@ -36,7 +35,7 @@ namespace Norvetra
             public async void Send()
             {
                 // A key typed into the box takes precedence over the stored encrypted key.
-                string apiKey = string.IsNullOrWhiteSpace(key.Password) ? AiClient.Decrypt(cjb.State.AIKey) : key.Password;
+                string apiKey = string.IsNullOrWhiteSpace(key.Password) ? AiClient.Decrypt(app.State.AIKey) : key.Password;
                 if (string.IsNullOrWhiteSpace(apiKey)) { output.Text = "请填写自己的 API Key。"; return; }
                 if (string.IsNullOrWhiteSpace(input.Text)) return;
                 // The whole prompt, including the mode and the instructions, is shown in the
@@ -44,10 +43,10 @@ namespace Norvetra
                 string prompt = Convert.ToString(mode.SelectedItem) + "。请用中文回答。只提出可供用户选择的建议。\n" + input.Text;
                 // Without confirmation nothing is saved or sent.
                 if (UI.Message(prompt, "确认发送这些文本到 DeepSeek", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) != MessageBoxResult.OK) return;
-                cjb.State.AIModel = Convert.ToString(model.SelectedItem) ?? "deepseek-flash";
+                app.State.AIModel = Convert.ToString(model.SelectedItem) ?? "deepseek-flash";
                 // Only a newly typed key is stored, and it is stored encrypted.
-                if (!string.IsNullOrWhiteSpace(key.Password)) cjb.State.AIKey = AiClient.Encrypt(key.Password);
-                cjb.Save();
+                if (!string.IsNullOrWhiteSpace(key.Password)) app.State.AIKey = AiClient.Encrypt(key.Password);
+                app.Save();
                 // The plain key is removed from the box once saved.
                 key.Clear();
                 // Stays disabled until the finally block, so only one request runs at a time.
@@ -60,8 +59,8 @@ namespace Norvetra
                     try
                     {
                         // Kept in a field so that Cancel and closing can abort it.
-                        active = AiClient.Request("https://api.deepseek.com", apiKey, cjb.State.AIModel, prompt);
-                        output.Text = await AiClient.Ask(active, cjb.State.AIModel, prompt);
+                        active = AiClient.Request("https://api.deepseek.com", apiKey, app.State.AIModel, prompt);
+                        output.Text = await AiClient.Ask(active, app.State.AIModel, prompt);
                     }
                     catch (WebException ex) { output.Text = AiClient.ErrorMessage(ex); }
                     catch (Exception ex) { output.Text = AiClient.ErrorMessage(ex); }

@@ -138,9 +138,9 @@ namespace Norvetra {
             root.Children.Add(output);
             WrapPanel actions = new WrapPanel();
             actions.Children.Add(UI.Button("复制结果", () => { if (output.Text.Length > 0) { Clipboard.SetText(output.Text); UI.Notify("已复制"); } }));
-            // One request path serves the window: dd sends through AiClient, cancels and fills the
+            // One request path serves the window: AiDialogSession sends through AiClient, cancels and fills the
             // task draft.
-            dd ai = new dd { cjb = this, key = key, model = model, mode = mode, input = prompt, output = output };
+            AiDialogSession ai = new AiDialogSession { app = this, key = key, model = model, mode = mode, input = prompt, output = output };
             actions.Children.Add(UI.Button("放入待办草稿", ai.SendToTasks));
             root.Children.Add(actions);
             root.Children.Add(UI.Text("在线功能为试用：请用自己的密钥验证；应用不自动采纳结果。", 11));

@@ -156,9 +156,9 @@ namespace Norvetra
         }
         internal void RestoreMaterials(Todo task, List<string> assetIds) { task.AssetIds = new List<string>(assetIds); }
 
-        private sealed partial class dd
+        private sealed partial class AiDialogSession
         {
-            public DesktopApp cjb;
+            public DesktopApp app;
             public TextBox output, input;
             public PasswordBox key;
             public ComboBox mode, model;
