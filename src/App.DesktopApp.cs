@@ -205,8 +205,8 @@ namespace Norvetra
         }
         event Action PartitionHoverPreferenceChanged
         {
-            add { acl += value; }
-            remove { acl -= value; }
+            add { partitionHoverPreferenceChanged += value; }
+            remove { partitionHoverPreferenceChanged -= value; }
         }
         internal void OpenHoverPartition(FilesPanel panel, FrameworkElement anchor, TasksPanel owner)
         {
@@ -224,7 +224,7 @@ namespace Norvetra
             // restored before anything is notified.
             if (!TrySaveState(out error)) { State.HoverExpandPartitions = old; return false; }
             if (!value && partitionHover != null) partitionHover.Disable();
-            if (acl != null) acl();
+            if (partitionHoverPreferenceChanged != null) partitionHoverPreferenceChanged();
             return true;
         }
         internal System.Windows.Controls.MenuItem CreatePartitionHoverMenuItem()

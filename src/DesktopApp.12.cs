@@ -104,8 +104,8 @@ public partial class DesktopApp: Application {
         EnsureInPlaceWatches();
     }
 
-    event Action IconPreferenceChanged { add { acm += value; } remove { acm -= value; } } string IconJournalPath { get { return StateFilePath + ".desktop-icons.xml"; } }
-    internal void FailManagedDesktop(Exception error) { RestoreIconSession(); State.HideDesktopIcons = false; Save(); if (acm != null) acm(); ReportOperationStatus("已恢复Windows桌面：" + error.Message); }
+    event Action IconPreferenceChanged { add { iconPreferenceChanged += value; } remove { iconPreferenceChanged -= value; } } string IconJournalPath { get { return StateFilePath + ".desktop-icons.xml"; } }
+    internal void FailManagedDesktop(Exception error) { RestoreIconSession(); State.HideDesktopIcons = false; Save(); if (iconPreferenceChanged != null) iconPreferenceChanged(); ReportOperationStatus("已恢复Windows桌面：" + error.Message); }
     internal void InitializeIconSession() {
         if (!InPlaceMode || IsIsolated && DesktopIconsForTest == null) return;
         try {
@@ -153,7 +153,7 @@ public partial class DesktopApp: Application {
         if (iconMonitor == null) { iconMonitor = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) }; iconMonitor.Tick += (o, e) => CheckDesktopIconSession(); }
         // The timer runs only while icons are hidden and a lease is held.
         if (State.HideDesktopIcons && iconLease != null) iconMonitor.Start(); else iconMonitor.Stop();
-        if (acm != null) acm();
+        if (iconPreferenceChanged != null) iconPreferenceChanged();
     }
     internal void CheckDesktopIconSession() {
         if (!State.HideDesktopIcons || iconLease == null || Exiting) return;
@@ -182,11 +182,11 @@ public partial class DesktopApp: Application {
             State.HideDesktopIcons = false;
             // If the save fails, the icons are still restored, but the user is told the preference
             // was not stored.
-            try { SaveStrict(); } catch { RestoreIconSession(); if (acm != null) acm(); ReportOperationStatus("Windows已显示图标；偏好尚未保存，下次启动前请检查设置。"); return; }
-            RestoreIconSession(); if (acm != null) acm(); ReportOperationStatus("Windows已显示桌面图标，由我保留这次选择。");
+            try { SaveStrict(); } catch { RestoreIconSession(); if (iconPreferenceChanged != null) iconPreferenceChanged(); ReportOperationStatus("Windows已显示图标；偏好尚未保存，下次启动前请检查设置。"); return; }
+            RestoreIconSession(); if (iconPreferenceChanged != null) iconPreferenceChanged(); ReportOperationStatus("Windows已显示桌面图标，由我保留这次选择。");
         } catch (Exception ex) {
             RestoreIconSession(); State.HideDesktopIcons = false; try { SaveStrict(); } catch {}
-            if (acm != null) acm(); ReportOperationStatus("已恢复Windows桌面：" + ex.Message);
+            if (iconPreferenceChanged != null) iconPreferenceChanged(); ReportOperationStatus("已恢复Windows桌面：" + ex.Message);
         }
     }
     internal void RestoreIconSession() {

@@ -307,7 +307,7 @@ namespace Norvetra
                     group = "group-" + groupNumber;
                     groups[category] = group;
                 }
-                return new { Type = panel.PanelType, Group = group, Visible = panel.IsVisible, TodoFilter = !String.IsNullOrEmpty(panel.TaskFilter), City = !String.IsNullOrEmpty(panel.CityKey), Left = panel.Left, Top = panel.Top, Width = panel.Width, Height = panel.Height, State = panel.ShelfState ?? "", Rate = panel.RateValue };
+                return new { Type = panel.PanelType, Group = group, Visible = panel.IsVisible, TodoFilter = !String.IsNullOrEmpty(panel.TaskFilter), City = !String.IsNullOrEmpty(panel.CityKey), Left = panel.Left, Top = panel.Top, Width = panel.Width, Height = panel.Height, State = panel.FoldState ?? "", Rate = panel.EffectiveOpacity };
             }).ToArray();
             var memory = Process.GetCurrentProcess();
             var payload = new { Schema = 1, Version = Assembly.GetExecutingAssembly().GetName().Version.ToString(), GeneratedUTC = DateTime.UtcNow.ToString("o"), Platform = Environment.OSVersion.VersionString, Runtime = Environment.Version.ToString(), Isolated = IsIsolated,

@@ -207,7 +207,7 @@ namespace Norvetra
             OverviewMaterial.BackingOpacity = State.TextBackingOpacity;
             if (partitionHover != null)
                 partitionHover.Disable();
-            if (acl != null) acl();
+            if (partitionHoverPreferenceChanged != null) partitionHoverPreferenceChanged();
             // Native desktop icons are touched only in in-place mode when not isolated. On failure
             // the Windows desktop is left as it is and the notice explains why.
             if (InPlaceMode && !IsIsolated)

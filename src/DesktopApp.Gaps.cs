@@ -15,8 +15,7 @@ namespace Norvetra
 {
     public partial class DesktopApp : Application
     {
-        // Behind PartitionHoverPreferenceChanged and IconPreferenceChanged.
-        private Action acl, acm;
+        private Action partitionHoverPreferenceChanged, iconPreferenceChanged;
 
         /// <summary>
         /// The literal search behind SearchAll: tasks whose text contains the query come first, then
