@@ -128,7 +128,7 @@ namespace Norvetra {
             Grid.SetColumn(dateButton, 2); selectors.Children.Add(dateButton); stack.Children.Add(selectors);
             // Only on the first layout does the city box take the row height.
             selectors.SizeChanged += (_, e) => { if (e.PreviousSize.Height <= 0) cityBox.Height = e.NewSize.Height; };
-            var destinationLabel = UI.Text("目的地", 12); stack.Children.Add(destinationLabel); var address = UI.Input(saved); address.Name = "ToolLocation"; OverviewMaterial.Input(address); OverviewMaterial.WidgetInput(address); address.Padding = new Thickness(10, 6, 10, 6); address.Margin = new Thickness(0); address.Height = 42; address.FontSize = 14; address.MaxLength = 2000; address.ToolTip = "输入地点名称或具体地址";
+            var destinationLabel = UI.Text("目的地", 12); stack.Children.Add(destinationLabel); var address = UI.Input(saved); address.Name = "ToolLocation"; OverviewMaterial.Input(address); OverviewMaterial.WidgetInput(address); address.Padding = new Thickness(10, 6, 10, 6); address.Margin = new Thickness(0); address.Height = 42; address.FontSize = 14; address.MaxLength = AppState.UiTextLimit; address.ToolTip = "输入地点名称或具体地址";
             var destinationSurface = OverviewMaterial.Surface(address, OverviewMaterial.B("ControlSurface"), new Thickness(8, 4, 8, 4), 8); stack.Children.Add(destinationSurface);
             var weather = UI.Text("", 13); weather.Name = "TaskWeatherSummary"; weather.Margin = new Thickness(0);
             var range = UI.Text("", 23); range.Name = "TaskWeatherRange"; range.FontWeight = FontWeights.SemiBold; range.Margin = new Thickness(10, 0, 0, 0); range.TextWrapping = TextWrapping.NoWrap;

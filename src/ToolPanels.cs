@@ -269,7 +269,7 @@ namespace Norvetra
             // It is stored so later renders keep the user's edits.
             if (!expressions.TryGetValue(ContextKey, out expression)) { TaskBudget budget; TaskToolRules.Budget(TitleContext, out budget); expression = budget == null ? "" : budget.Expression; expressions[ContextKey] = expression; }
             input = UI.Input(expression); input.Name = "CalculatorExpression";
-            input.MaxLength = 2000;
+            input.MaxLength = AppState.UiTextLimit;
             input.TextAlignment = TextAlignment.Right;
             input.TextChanged += (o, e) => expressions[ContextKey] = input.Text;
             body.Children.Add(Soft(input));
