@@ -275,7 +275,7 @@ namespace Norvetra {
             foreach (Entry entry in Entries) {
                 Asset asset = Store.Find(entry.Path);
                 // Assets already moved off the desktop are skipped. The exception is
-                // reference-only assets while in-place mode is on.
+                // reference-only assets outside in-place mode, as in CandidateCount.
                 if (asset != null && asset.Stage != "desktop" && (!asset.ReferenceOnly || InPlaceMode)) continue;
                 // With no group every entry is offered. An unruled group also takes every entry,
                 // not only those matching its rule.
