@@ -34,7 +34,7 @@ namespace Norvetra {
           EnsureTaskTools(); var panel=Panels.FirstOrDefault(p=>p.Key==selected); if(panel==null) return;
           // The tool binds to the task active in the overview, or to nothing when that task is
           // done, deleted or missing.
-          var task=Panels.OfType<TasksPanel>().FirstOrDefault(); var current=task==null?null:State.Tasks.FirstOrDefault(t=>t.Id==task.OverviewActiveId&&!t.Done&&!t.Deleted);
+          var tasks=Panels.OfType<TasksPanel>().FirstOrDefault(); var current=tasks==null?null:State.Tasks.FirstOrDefault(t=>t.Id==tasks.OverviewActiveId&&!t.Done&&!t.Deleted);
           var service=panel as TaskServicePanel;
           // IsChecked has already toggled by the time Click runs. If binding or saving fails, it
           // is reset to the panel's real visibility.
@@ -45,7 +45,7 @@ namespace Norvetra {
       }
       menu.Items.Add(new Separator());
       var preferences=new MenuItem{Header="工具偏好…"};
-      preferences.Click += delegate { var task=Panels.OfType<TasksPanel>().FirstOrDefault(); if(task!=null){var window=task.CreateToolPreferences(); if(!IsIsolated)window.Show();} };
+      preferences.Click += delegate { var tasks=Panels.OfType<TasksPanel>().FirstOrDefault(); if(tasks!=null){var window=tasks.CreateToolPreferences(); if(!IsIsolated)window.Show();} };
       menu.Items.Add(preferences);
       return menu;
     }

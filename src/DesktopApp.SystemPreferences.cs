@@ -245,7 +245,7 @@ namespace Norvetra
             if(IsIsolated && WriteStartupForTest==null) return;
             // Rewriting the stored preference at launch also refreshes the Run entry to this
             // executable's current location.
-            string _;if(!SetStartup(State.StartWithWindows,out _)) { RecordDiagnostic("startup-preference",_,1);ReportOperationStatus(_); }
+            string feedback;if(!SetStartup(State.StartWithWindows,out feedback)) { RecordDiagnostic("startup-preference",feedback,1);ReportOperationStatus(feedback); }
         }
         internal CheckBox CreateStartupToggle(TextBlock status)
         {

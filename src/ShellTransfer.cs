@@ -144,8 +144,8 @@ internal static class ManagedFileFinder {
                 // Example: "D:\Store\files\<id>\a.txt" yields root "D:\Store". Index 0 is rejected
                 // so an empty root is never added.
                 var marker=Path.DirectorySeparatorChar+"files"+Path.DirectorySeparatorChar+asset.Id+Path.DirectorySeparatorChar;
-                int apiIndex=p.IndexOf(marker,StringComparison.OrdinalIgnoreCase);
-                if(apiIndex>0) roots.Add(p.Substring(0,apiIndex));
+                int filesIndex=p.IndexOf(marker,StringComparison.OrdinalIgnoreCase);
+                if(filesIndex>0) roots.Add(p.Substring(0,filesIndex));
                 if(p==asset.BackupTarget) {
                     var backupIndex=p.IndexOf(Path.DirectorySeparatorChar+"recovery-backups"
                         +Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase);

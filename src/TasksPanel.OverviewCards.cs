@@ -140,17 +140,17 @@ namespace Norvetra {
                     if (focusActions != null) {
                         info.Children.Remove(focusActions);
                         container.Children.Remove(grid); container.Children.Remove(info);
-                        var grip = new Grid();
-                        grip.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                        grip.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                        grip.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                        grip.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                        grip.Children.Add(grid);
+                        var cardGrid = new Grid();
+                        cardGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                        cardGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                        cardGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                        cardGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                        cardGrid.Children.Add(grid);
                         Grid.SetRow(info, 1);
-                        grip.Children.Add(info);
+                        cardGrid.Children.Add(info);
                         focusActions.Margin = new Thickness(0);
-                        Grid.SetRow(focusActions, 3); grip.Children.Add(focusActions);
-                        cardContent = grip;
+                        Grid.SetRow(focusActions, 3); cardGrid.Children.Add(focusActions);
+                        cardContent = cardGrid;
                     }
                 }
                 // Minimum heights: a running row in focus mode without tools is 88 with

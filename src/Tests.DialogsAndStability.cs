@@ -208,9 +208,9 @@ namespace Norvetra
                 // The column is rebuilt exactly as before, so the cancel check starts from a
                 // capped first member.
                 a.Left = b.Left = 100; a.Top = 80; b.Top = 146; a.Remember(); b.Remember(); app.AutoJoinColumn(a, null);
-                Rect beforeCancelDetach = new Rect(a.Left, a.Top, a.Width, a.Height); string memberPath = a.Place.ColumnGroup;
+                Rect beforeCancelDetach = new Rect(a.Left, a.Top, a.Width, a.Height); string memberGroup = a.Place.ColumnGroup;
                 app.BeginPanelDrag(a, false); a.MoveForDrag(650, 100, work, true); app.CancelPanelDrag(a);
-                Assert(a.Place.ColumnGroup == memberPath && a.Place.CapInset == 18 && Math.Abs(a.Top - beforeCancelDetach.Top) < .75 && Math.Abs(a.Height - beforeCancelDetach.Height) < .75,"cancel first-member detach restores cap, group and exact starting geometry");
+                Assert(a.Place.ColumnGroup == memberGroup && a.Place.CapInset == 18 && Math.Abs(a.Top - beforeCancelDetach.Top) < .75 && Math.Abs(a.Height - beforeCancelDetach.Height) < .75,"cancel first-member detach restores cap, group and exact starting geometry");
                 Console.WriteLine("PASS: first-member detach geometry and obsolete magnetic target release");
                 int initialRecoveries = app.DesktopRecoveryCount;
                 // Each healthy check must be a no-op. Any recovery would raise the count.

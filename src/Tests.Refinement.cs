@@ -26,7 +26,7 @@ namespace Norvetra{
   /// each panel type exists.
   /// </summary>
   static void RefinementQA(DesktopApp app,FilesPanel files,string root){
-   TasksPanel task=app.Panels.OfType<TasksPanel>().First();ClockPanel clock=app.Panels.OfType<ClockPanel>().First();WeatherPanel weather=app.Panels.OfType<WeatherPanel>().First();app.SetMode(false);app.Search="";
+   TasksPanel tasks=app.Panels.OfType<TasksPanel>().First();ClockPanel clock=app.Panels.OfType<ClockPanel>().First();WeatherPanel weather=app.Panels.OfType<WeatherPanel>().First();app.SetMode(false);app.Search="";
    string desktop=Path.Combine(root,"desktop");string pdf=Path.Combine(desktop,"本轮待收入.pdf");string xlsx=Path.Combine(desktop,"本轮保留.xlsx");string loose=Path.Combine(desktop,"本轮非文档.zip");
    File.WriteAllText(pdf,"pdf fixture");File.WriteAllText(xlsx,"xlsx fixture");File.WriteAllText(loose,"zip fixture");app.Scan();
    var cancel=app.CreateCollectionPreview("工作文档",false);cancel.Close();Assert(File.Exists(pdf)&&File.Exists(xlsx),"cancel preview leaves desktop entities intact");
@@ -67,18 +67,18 @@ namespace Norvetra{
    // the drag point, and the title must end where it was when the drag ended, not where it
    // started.
    double[] before=top.HeaderGeometry();top.Place.H=180;top.ToggleFold();Assert(before.Zip(top.HeaderGeometry(),(a,b)=>Math.Abs(a-b)).All(v=>v<.3),"new badge and group strip do not resize header during fold");top.ToggleFold();double beforeTop=top.Top;double beforeTitle=top.HeaderGeometry()[3];app.BeginPanelDrag(top,false);top.MoveForDrag(600,50,SystemParameters.WorkArea,true);double critical=top.Top+top.HeaderGeometry()[3];app.CommitDrop(top,new Point(100,50));Assert(String.IsNullOrEmpty(top.Place.ColumnGroup)&&Math.Abs(top.Top+top.HeaderGeometry()[3]-critical)<.3,"top member detaches with title position preserved on release");
-   var status=files.BuildSectionMenu();Assert(status.Items.Count==6&&((MenuItem)status.Items[0]).Header.ToString()=="整理到此分区…"&&((MenuItem)status.Items[3]).Items.Cast<MenuItem>().Any(i=>i.Header.ToString()=="保存 / 切换布局…"),"simplified partition menu keeps six discoverable entries and grouped layout actions");
+   var menu=files.BuildSectionMenu();Assert(menu.Items.Count==6&&((MenuItem)menu.Items[0]).Header.ToString()=="整理到此分区…"&&((MenuItem)menu.Items[3]).Items.Cast<MenuItem>().Any(i=>i.Header.ToString()=="保存 / 切换布局…"),"simplified partition menu keeps six discoverable entries and grouped layout actions");
    files.SectionMenu();Pump(80);CaptureElement(files.HeaderButton("⚙").ContextMenu,Path.Combine(root,"settings-menu-v010.png"));files.HeaderButton("⚙").ContextMenu.IsOpen=false;
    Toolbar tools=app.Panels.OfType<Toolbar>().First();Assert(tools.BuildMoreMenu().Items.Count==5,"application settings menu reduces to five categories");
    app.SetGlobalTransparency(.65,true);Window opacity=app.CreateTransparencyDialog(files);StackPanel layout=(StackPanel)opacity.Content;var opacitySlider=layout.Children.OfType<Slider>().Single();
    // The slider holds transparency in percent and the alpha is its complement, so 25 gives 0.75
    // and 45 gives 0.55. 0.75 is exact in binary and can be compared with ==, while 0.55 is not and
    // needs the tolerance.
-   opacitySlider.Value=25;Assert(files.SurfaceAlpha==.75&&task.SurfaceAlpha==.65&&!files.Place.UseGlobalOpacity,"local slider leaves other modules unchanged");var scope=layout.Children.OfType<ComboBox>().Single();scope.SelectedIndex=1;Assert(files.SurfaceAlpha==.75&&task.SurfaceAlpha==.65,"changing scope does not immediately overwrite appearances");opacitySlider.Value=45;Assert(app.Panels.All(p=>Math.Abs(p.SurfaceAlpha-.55)<.001&&p.Place.UseGlobalOpacity),"all slider explicitly synchronizes local overrides");
+   opacitySlider.Value=25;Assert(files.SurfaceAlpha==.75&&tasks.SurfaceAlpha==.65&&!files.Place.UseGlobalOpacity,"local slider leaves other modules unchanged");var scope=layout.Children.OfType<ComboBox>().Single();scope.SelectedIndex=1;Assert(files.SurfaceAlpha==.75&&tasks.SurfaceAlpha==.65,"changing scope does not immediately overwrite appearances");opacitySlider.Value=45;Assert(app.Panels.All(p=>Math.Abs(p.SurfaceAlpha-.55)<.001&&p.Place.UseGlobalOpacity),"all slider explicitly synchronizes local overrides");
    // The global value here is 0.55 from the "all" slider step. Changing it to 0.5 and then loading
    // the preset must bring 0.55 back for panels without a local override.
    opacity.Close();app.SetLocalTransparency(files,.85,true);app.SaveLayoutPreset("独立透明度验证");app.SetGlobalTransparency(.5,true);app.LoadLayoutPreset("独立透明度验证");
-   Assert(files.SurfaceAlpha==.85&&!files.Place.UseGlobalOpacity&&task.SurfaceAlpha==.55,"layout restore retains local and global opacity choices");app.SetGlobalTransparency(.65,true);
+   Assert(files.SurfaceAlpha==.85&&!files.Place.UseGlobalOpacity&&tasks.SurfaceAlpha==.55,"layout restore retains local and global opacity choices");app.SetGlobalTransparency(.65,true);
    foreach(PanelWindow panel in app.Panels){panel.Place.ColumnGroup="";panel.Place.Visible=ReferenceEquals(panel,files);if(panel.Place.Visible)panel.Show();else panel.Hide();}app.RefreshGroupHandles();
    // FoldY sits 66 above the work-area bottom, the same as FoldH, so the folded dock is flush with
    // the bottom edge and can only expand upward.
@@ -93,19 +93,19 @@ namespace Norvetra{
    // Moving the dock to Top 100 takes it away from the bottom edge, so the next expansion unfolds
    // in place instead of as a popup.
    Button close=Descendants<Button>(files.FlyoutVisual).First(b=>Convert.ToString(b.Content)=="×");close.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));Assert(!files.FlyoutActive&&files.Top==localY,"popup close retains dock position");Pump(200);files.ToggleFold();Assert(files.FlyoutActive,"upward popup can reopen");files.CloseFlyout();files.Top=100;files.Remember();Pump(200);files.ToggleFold();Assert(!files.Place.Folded&&!files.FlyoutActive&&files.Top==100,"middle-screen expansion stays in normal window");
-   task.Place.Visible=true;task.Place.Folded=false;task.Place.W=330;task.Place.H=340;task.Place.X=650;task.Place.Y=100;task.ApplyShape();task.Show();
-   task.Draft="明天下午三点开会";Assert(task.PreviewTime.Due.Date==DateTime.Today.AddDays(1)&&task.PreviewTime.Due.Hour==15,"input previews naturally recognized reminder");task.QuickAdd();Todo meeting=app.State.Tasks.Last();Assert(meeting.Text=="开会"&&meeting.Due.Hour==15&&meeting.Due.Date==DateTime.Today.AddDays(1),"Enter stores recognized time and clean title");Assert(task.VisibleTasks.Contains(meeting),"created timed task is immediately visible under active filter");
-   task.Draft="明天不需要提醒的笔记";task.IgnoreRecognizedTime();task.QuickAdd();Assert(app.State.Tasks.Last().Due==DateTime.MinValue,"user can override recognition with no reminder");
-   task.Draft="明天提交材料";task.QuickAdd();Assert(app.State.Tasks.Last().AllDay,"date-only draft persists all-day task semantics");
+   tasks.Place.Visible=true;tasks.Place.Folded=false;tasks.Place.W=330;tasks.Place.H=340;tasks.Place.X=650;tasks.Place.Y=100;tasks.ApplyShape();tasks.Show();
+   tasks.Draft="明天下午三点开会";Assert(tasks.PreviewTime.Due.Date==DateTime.Today.AddDays(1)&&tasks.PreviewTime.Due.Hour==15,"input previews naturally recognized reminder");tasks.QuickAdd();Todo meeting=app.State.Tasks.Last();Assert(meeting.Text=="开会"&&meeting.Due.Hour==15&&meeting.Due.Date==DateTime.Today.AddDays(1),"Enter stores recognized time and clean title");Assert(tasks.VisibleTasks.Contains(meeting),"created timed task is immediately visible under active filter");
+   tasks.Draft="明天不需要提醒的笔记";tasks.IgnoreRecognizedTime();tasks.QuickAdd();Assert(app.State.Tasks.Last().Due==DateTime.MinValue,"user can override recognition with no reminder");
+   tasks.Draft="明天提交材料";tasks.QuickAdd();Assert(app.State.Tasks.Last().AllDay,"date-only draft persists all-day task semantics");
    DateTime deadline=new DateTime(2030,1,1,12,0,0);Todo timedDone=new Todo{Text="验收截止",Due=deadline};
    // The task list is swapped for one fixed task so that other tasks cannot become the nearest
    // item. It is put back after the expiry checks.
    List<Todo> realTasks=app.State.Tasks;app.State.Tasks=new List<Todo>{timedDone};Assert(ReferenceEquals(clock.NearestAt(deadline.AddSeconds(-1)),timedDone)&&NaturalTime.Urgent(timedDone,deadline.AddSeconds(-1)),"one second before deadline remains urgent in clock");
    // At the exact deadline the task leaves the clock but stays unfinished and is listed under the
    // expired filter. One second earlier it is still urgent.
-   Assert(clock.NearestAt(deadline)==null&&NaturalTime.Expired(timedDone,deadline)&&!timedDone.Done,"deadline drops clock item but marks unfinished task expired");task.Filter="过期";Assert(task.VisibleAt(deadline).Contains(timedDone),"expired task remains available in list filter");app.State.Tasks=realTasks;task.Filter="今天";
-   Todo next=task.CreateTask("核对收入清单",DateTime.Now.AddMinutes(12),"",false,false);task.CreateTask("发送昨日会议纪要",DateTime.Now.AddMinutes(-20),"",false,false);clock.Render();Assert(ReferenceEquals(clock.Nearest,next)&&clock.UpcomingCountdown.Length==8&&!clock.UpcomingCountdown.Contains("已到期"),"live clock shows prominent ticking deadline without past item");
-   clock.Tick();task.RefreshStatuses();task.Render();Capture(task,Path.Combine(root,"tasks-v010.png"));Capture(clock,Path.Combine(root,"clock-v010.png"));
+   Assert(clock.NearestAt(deadline)==null&&NaturalTime.Expired(timedDone,deadline)&&!timedDone.Done,"deadline drops clock item but marks unfinished task expired");tasks.Filter="过期";Assert(tasks.VisibleAt(deadline).Contains(timedDone),"expired task remains available in list filter");app.State.Tasks=realTasks;tasks.Filter="今天";
+   Todo next=tasks.CreateTask("核对收入清单",DateTime.Now.AddMinutes(12),"",false,false);tasks.CreateTask("发送昨日会议纪要",DateTime.Now.AddMinutes(-20),"",false,false);clock.Render();Assert(ReferenceEquals(clock.Nearest,next)&&clock.UpcomingCountdown.Length==8&&!clock.UpcomingCountdown.Contains("已到期"),"live clock shows prominent ticking deadline without past item");
+   clock.Tick();tasks.RefreshStatuses();tasks.Render();Capture(tasks,Path.Combine(root,"tasks-v010.png"));Capture(clock,Path.Combine(root,"clock-v010.png"));
    string sample=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"qa","weather-live-v010.json");if(!File.Exists(sample))throw new Exception("Missing public weather response fixture");WeatherCity city=new WeatherCity{Name="北京",Latitude=39.9,Longitude=116.4};WeatherPanel.ApplyForecast(city,WeatherPanel.Parse(File.ReadAllText(sample)));
    // The null temperature must make ApplyForecast throw InvalidDataException before it changes the
    // city. The inner throw is a plain Exception, so the catch lets it through and the run fails if
