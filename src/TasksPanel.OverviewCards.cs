@@ -55,7 +55,7 @@ namespace Norvetra {
                 grid.ColumnDefinitions.Add(new ColumnDefinition());
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(76) });
                 if (!OverviewFocused) {
-                    var idx = UI.Text(number.ToString(), 11) as TextBlock;
+                    var idx = UI.Text(number.ToString(), 11);
                     idx.Foreground = UI.Muted; idx.Margin = new Thickness(0);
                     grid.Children.Add(idx);
                 }
@@ -68,7 +68,7 @@ namespace Norvetra {
                 level.Content = new WinShapes.Ellipse { Width = 9, Height = 9, Fill = OverviewLevelBrush(task) };
                 level.ToolTip = "修改重要性";
                 Grid.SetColumn(level, 1); grid.Children.Add(level);
-                var text = UI.Text(task.Text, OverviewFocused ? 16 : 15) as TextBlock;
+                var text = UI.Text(task.Text, OverviewFocused ? 16 : 15);
                 text.Foreground = OverviewVisual.Navy;
                 text.FontFamily = (FontFamily)OverviewMaterial.Tokens["Font"];
                 text.FontWeight = FontWeights.SemiBold;
@@ -86,7 +86,7 @@ namespace Norvetra {
                 text.Width = text.MaxWidth;
                 left.Children.Add(text);
                 if (running && !OverviewFocused) {
-                    var badge = UI.Text("正在做", 11) as TextBlock; badge.Margin = new Thickness(4, 2, 2, 2); badge.Foreground = OverviewMaterial.B("Green"); badge.FontWeight = FontWeights.SemiBold; badge.ToolTip = "点击回到焦点"; badge.Cursor = Cursors.Hand;
+                    var badge = UI.Text("正在做", 11); badge.Margin = new Thickness(4, 2, 2, 2); badge.Foreground = OverviewMaterial.B("Green"); badge.FontWeight = FontWeights.SemiBold; badge.ToolTip = "点击回到焦点"; badge.Cursor = Cursors.Hand;
                     badge.MouseLeftButtonUp += delegate(object o, MouseButtonEventArgs e) { EnterOverviewFocus(); e.Handled = true; };
                     left.Children.Add(OverviewMaterial.Surface(badge, OverviewMaterial.B("CurrentBadgeSurface"), new Thickness(4, 1, 4, 1), 5));
                 }
@@ -258,7 +258,7 @@ namespace Norvetra {
             // falls through to "D".
             bool spreadsheet = extension.Contains("xls") || extension == ".csv";
             bool pdf = extension == ".pdf";
-            var label = UI.Text(spreadsheet ? "X" : pdf ? "P" : "D", 10) as TextBlock;
+            var label = UI.Text(spreadsheet ? "X" : pdf ? "P" : "D", 10);
             label.Foreground = Brushes.White; label.Margin = new Thickness(0); label.HorizontalAlignment = System.Windows.HorizontalAlignment.Center; label.VerticalAlignment = VerticalAlignment.Center;
             return new Border { Width = 14, Height = 16, Margin = new Thickness(0,1,4,0), CornerRadius = new CornerRadius(2), Background = new SolidColorBrush(spreadsheet ? Color.FromRgb(65, 130, 91) : pdf ? Color.FromRgb(190, 89, 81) : Color.FromRgb(102, 139, 177)), Child = label };
         }
@@ -286,7 +286,7 @@ namespace Norvetra {
                 mark.Margin = new Thickness(0);
                 content.Children.Add(mark);
             }
-            var name = UI.Text(source == null ? "资料暂不可用" : source.DisplayName, 12) as TextBlock;
+            var name = UI.Text(source == null ? "资料暂不可用" : source.DisplayName, 12);
             name.Margin = new Thickness(0); name.TextWrapping = TextWrapping.NoWrap; name.TextTrimming = TextTrimming.CharacterEllipsis; name.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(name, 1); content.Children.Add(name);
             open.Content = content;
