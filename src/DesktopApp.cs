@@ -150,7 +150,7 @@ internal void OpenFeedbackPage() {
 // Without a configured site nothing opens; isolated runs also skip the notice.
 if(releaseServices.Website.Length==0){if(!IsIsolated)UI.Notify("公开反馈页还未配置，本候选尚未上线。请通过当前验收对话反馈。");return;}
 // The version is escaped so it stays a single query value.
-TryOpen(releaseServices.Website+"/feedback.html?version="+Uri.EscapeDataString("0.95.3"),false);
+TryOpen(releaseServices.Website+"/feedback.html?version="+Uri.EscapeDataString(UsageStatistics.CurrentVersion),false);
 }
 internal Window CreateUsagePreferences() {
 // Same fit rule as the consent dialog: work area minus 180, at least 240; 1040 gives 860.

@@ -185,7 +185,7 @@ namespace Norvetra
                 // then makes a the first member, which carries the 18 px cap.
                 a.Top = 80; b.Top = 146; a.Remember(); b.Remember();
                 app.AutoJoinColumn(a, null);
-                Assert(a.Place.CapInset == 18, "fixture includes first-member group cap");
+                Assert(a.Place.CapInset == PanelWindow.GroupCap, "fixture includes first-member group cap");
                 Rect work = SystemParameters.WorkArea;
                 Point startDetach = new Point(a.Left, a.Top);
                 app.BeginPanelDrag(a, false); a.MoveForDrag(startDetach.X + 380, startDetach.Y + 50, work, true);
@@ -210,7 +210,7 @@ namespace Norvetra
                 a.Left = b.Left = 100; a.Top = 80; b.Top = 146; a.Remember(); b.Remember(); app.AutoJoinColumn(a, null);
                 Rect beforeCancelDetach = new Rect(a.Left, a.Top, a.Width, a.Height); string memberGroup = a.Place.ColumnGroup;
                 app.BeginPanelDrag(a, false); a.MoveForDrag(650, 100, work, true); app.CancelPanelDrag(a);
-                Assert(a.Place.ColumnGroup == memberGroup && a.Place.CapInset == 18 && Math.Abs(a.Top - beforeCancelDetach.Top) < .75 && Math.Abs(a.Height - beforeCancelDetach.Height) < .75,"cancel first-member detach restores cap, group and exact starting geometry");
+                Assert(a.Place.ColumnGroup == memberGroup && a.Place.CapInset == PanelWindow.GroupCap && Math.Abs(a.Top - beforeCancelDetach.Top) < .75 && Math.Abs(a.Height - beforeCancelDetach.Height) < .75,"cancel first-member detach restores cap, group and exact starting geometry");
                 Console.WriteLine("PASS: first-member detach geometry and obsolete magnetic target release");
                 int initialRecoveries = app.DesktopRecoveryCount;
                 // Each healthy check must be a no-op. Any recovery would raise the count.
