@@ -162,8 +162,7 @@ public class ClockPanel:PanelWindow{
   var mainText=Timing.CountRunning?"暂停":Timing.Remaining>0?"继续":"设定";
   // With time left this pauses or resumes. Otherwise it goes through SetCountdown.
   var main=UI.Primary(mainText,()=>{if(Timing.Remaining>0)Timing.ToggleCount();else SetCountdown();Render();});main.Name="CountdownPrimary";OverviewMaterial.PrimaryButton(main);main.Width=88;main.Margin=new Thickness(0,0,12,0);actions.Children.Add(main);
-  var resetText="重置";
-  var reset=Small(resetText,()=>{Timing.ResetCount();Render();});reset.Name="ResetInlineCountdown";reset.Background=Brushes.Transparent;reset.Height=36;reset.Width=70;actions.Children.Add(reset);
+  var reset=Small("重置",()=>{Timing.ResetCount();Render();});reset.Name="ResetInlineCountdown";reset.Background=Brushes.Transparent;reset.Height=36;reset.Width=70;actions.Children.Add(reset);
   clockPrimaryAction=main;content.Children.Add(actions);
  }
  /// <summary>
@@ -280,7 +279,7 @@ public class ClockPanel:PanelWindow{
   // The hero's task is left out of the list. Tasks are ordered by their earliest future alarm, and
   // tasks with only past alarms sort last through DateTime.MaxValue.
   var list=new StackPanel();var panel=App.Panels.OfType<TasksPanel>().FirstOrDefault();foreach(var grouped in visible.Where(a=>next==null||a.Task.Id!=next.Task.Id).GroupBy(a=>a.Task.Id).OrderBy(g=>g.Where(a=>a.At>=now).Select(a=>a.At).DefaultIfEmpty(DateTime.MaxValue).Min())){var task=grouped.First().Task;var active=new Grid();active.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(15)});active.ColumnDefinitions.Add(new ColumnDefinition());active.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(12)});var marker=new Ellipse{Width=7,Height=7,Fill=panel==null?UI.Accent:panel.OverviewLevelBrush(task),VerticalAlignment=VerticalAlignment.Top,Margin=new Thickness(0,5,5,0)};active.Children.Add(marker);var labels=new StackPanel();Grid.SetColumn(labels,1);active.Children.Add(labels);var name=UI.Text(task.Text,13);name.FontWeight=FontWeights.SemiBold;name.Margin=new Thickness(0);name.TextWrapping=TextWrapping.NoWrap;name.TextTrimming=TextTrimming.CharacterEllipsis;labels.Children.Add(name);var times=new WrapPanel{Margin=new Thickness(0,2,0,0)};foreach(var alarm in grouped){string suffix=alarm.At<now?((alarm.Kind&2)!=0?" · 已过期":alarm.Fired?" · 已提醒":" · 计划已过"):task.ReminderDisabled?" · 不提醒":"";var time=UI.Text(alarm.Label+" "+alarm.At.ToString(alarm.At.Date==now.Date?"HH:mm":"M/d HH:mm")+suffix,11);time.Name="AlarmTime";time.Margin=new Thickness(0,0,10,0);time.Foreground=alarm.At<now?new SolidColorBrush(Color.FromRgb(177,121,32)):UI.Muted;times.Children.Add(time);}labels.Children.Add(times);var arrow=UI.Text("›",16);arrow.Margin=new Thickness(0);arrow.VerticalAlignment=VerticalAlignment.Center;Grid.SetColumn(arrow,2);active.Children.Add(arrow);
-   // 需求单 62：指定活动条目右键单击，不再整块列表使用最近位置。
+   // 指定活动条目右键单击，不再整块列表使用最近位置。
    var item=Small("",()=>OpenAlarmEdit(task));item.Name="AlarmTask";item.ContextMenu=AlarmCancelMenu(task);item.Tag=task.Id;item.Content=active;item.Padding=new Thickness(0,5,0,5);item.Margin=new Thickness(0);item.HorizontalContentAlignment=HorizontalAlignment.Stretch;item.Background=Brushes.Transparent;item.ToolTip="单击编辑；右键取消对应提醒："+task.Text;list.Children.Add(new Border{Child=item,BorderBrush=new SolidColorBrush(Color.FromArgb(55,117,130,137)),BorderThickness=new Thickness(0,0,0,1)});}
   if(visible.Count==0){var empty=UI.Text("创建闹钟，或在待办右键恢复提醒",11);empty.Margin=new Thickness(0,10,0,0);list.Children.Add(empty);}
   // 历史闹钟不挤占文本输入框；滚动使列表、闹钟页和输入页保持一致。

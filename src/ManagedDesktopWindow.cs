@@ -129,7 +129,7 @@ namespace Norvetra {
 
         internal void UpdateMetadata(string path,WindowsShellObject item) {
             Border tile;if(!tiles.TryGetValue(path,out tile))return;StackPanel panel=(StackPanel)tile.Child;
-            ((Image)panel.Children.OfType<Image>().First()).Source=item.Icon;((TextBlock)panel.Children.OfType<TextBlock>().First()).Text=item.Name;
+            panel.Children.OfType<Image>().First().Source=item.Icon;panel.Children.OfType<TextBlock>().First().Text=item.Name;
             tile.ToolTip=item.Name;AutomationProperties.SetName(tile,item.Name);
         }
         internal void Refresh(string[] paths){
