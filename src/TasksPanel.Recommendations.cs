@@ -196,9 +196,9 @@ namespace Norvetra
             var panel = new StackPanel { Margin = new Thickness(14) }; win.Content = panel;
             var context = UI.Text(independent ? "独立使用 · 结果不会关联任务" : "关联："+title, 12); context.TextWrapping = TextWrapping.Wrap; context.TextTrimming = TextTrimming.CharacterEllipsis; context.MaxHeight = 42; context.ToolTip = context.Text; panel.Children.Add(context);
             var status = UI.Text("", 12); status.TextWrapping = TextWrapping.Wrap;
-            // `&&` binds tighter than `||`, so `has(task)` counts only when a task exists.
+            // `&&` binds tighter than `||`, so `HasTaskMaterial(task)` counts only when a task exists.
             // Independent windows never report draft material.
-            Func<bool> valid = () => !independent && (reviewFiles.Length > 0 || !string.IsNullOrWhiteSpace(draftLocation) || draftBudget != null || !string.IsNullOrWhiteSpace(draftToolNote) || task != null && has(task));
+            Func<bool> valid = () => !independent && (reviewFiles.Length > 0 || !string.IsNullOrWhiteSpace(draftLocation) || draftBudget != null || !string.IsNullOrWhiteSpace(draftToolNote) || task != null && HasTaskMaterial(task));
             TextBox location = null, prompt = null; ComboBox platform = null;
             var aiTool = tool == "AI"; var noteTool = tool == "记下结果／下一步";
             var choices = App.State.AiShortcuts.Where(a=>ExternalToolLinks.Safe(a.Url)).ToList();
@@ -217,7 +217,7 @@ namespace Norvetra
                 // platform is selected, the index is -1 and the error is reported as an AI
                 // platform failure. With the test hook, the read-back compares against the text
                 // just passed in, so verification always passes.
-                panel.Children.Add(UI.Primary("复制问题并打开 AI", () => { string copied=null; try{ var url=choices[platform.SelectedIndex].Url; var text = optional(prompt.Text ?? ""); if (CopyTextForTest != null) { copied=text; CopyTextForTest(text); } else if (App.IsIsolated) throw new InvalidOperationException("isolated"); else { copied=Clipboard.GetText(); Clipboard.SetText(text); } var reread = CopyTextForTest != null ? copied : Clipboard.GetText(); if(reread!=text) throw new InvalidOperationException("clipboard verification failed"); Process.Start(url); if(task!=null) RecordToolResult(task,"AI", independent?"":"已复制问题并打开 AI"); status.Text="已复制问题并打开 AI"; } catch(Exception e){ status.Text=e is InvalidOperationException && e.Message=="clipboard verification failed" ? "剪贴板写入验证失败，请重试" : "AI 平台打开失败，请重试"; status.ToolTip=e.Message; } }));
+                panel.Children.Add(UI.Primary("复制问题并打开 AI", () => { string copied=null; try{ var url=choices[platform.SelectedIndex].Url; var text = LimitToolText(prompt.Text ?? ""); if (CopyTextForTest != null) { copied=text; CopyTextForTest(text); } else if (App.IsIsolated) throw new InvalidOperationException("isolated"); else { copied=Clipboard.GetText(); Clipboard.SetText(text); } var reread = CopyTextForTest != null ? copied : Clipboard.GetText(); if(reread!=text) throw new InvalidOperationException("clipboard verification failed"); Process.Start(url); if(task!=null) RecordToolResult(task,"AI", independent?"":"已复制问题并打开 AI"); status.Text="已复制问题并打开 AI"; } catch(Exception e){ status.Text=e is InvalidOperationException && e.Message=="clipboard verification failed" ? "剪贴板写入验证失败，请重试" : "AI 平台打开失败，请重试"; status.ToolTip=e.Message; } }));
             }
             else if (!noteTool)
             {
@@ -229,7 +229,7 @@ namespace Norvetra
                         // `ApplicationException` messages are shown to the user as they are. Other
                         // errors get a generic retry message.
                         if(string.IsNullOrWhiteSpace(location.Text)) throw new ApplicationException("目的地为必填因素；请另外说明时间、人数和出行方式保持匿名");
-                        string value = optional(location.Text) ?? "";
+                        string value = LimitToolText(location.Text) ?? "";
                         string copied=null;
                         if(map && CopyTextForTest!=null){ copied=value; CopyTextForTest(value); }
                         else if(map && App.IsIsolated) throw new InvalidOperationException("isolated");
@@ -253,14 +253,14 @@ namespace Norvetra
                 // For a draft, the previous location is restored if `Save` throws, so the
                 // in-memory draft never differs from what was last saved. The exception still
                 // propagates.
-                if(!independent) panel.Children.Add(UI.Button("保存地点到这件事",()=>{{if(task!=null){info.Location=optional(location.Text);Save(); RecordToolResult(task, "地图／天气", "地点已保存");} else {var old=draftLocation; draftLocation=optional(location.Text); try{Save();}catch{draftLocation=old;throw;}} RefreshReviewRecommendations(); status.Text="已保存"; }}));
+                if(!independent) panel.Children.Add(UI.Button("保存地点到这件事",()=>{{if(task!=null){info.Location=LimitToolText(location.Text);Save(); RecordToolResult(task, "地图／天气", "地点已保存");} else {var old=draftLocation; draftLocation=LimitToolText(location.Text); try{Save();}catch{draftLocation=old;throw;}} RefreshReviewRecommendations(); status.Text="已保存"; }}));
             }
             if (!independent)
             {
                 panel.Children.Add(UI.Text("记下结果／下一步",14)); var toolNote=UI.Input(oldNote); toolNote.Name="ToolNote"; toolNote.AcceptsReturn=true; toolNote.TextWrapping=TextWrapping.Wrap; toolNote.Height=90; toolNote.VerticalScrollBarVisibility=ScrollBarVisibility.Auto; panel.Children.Add(toolNote);
                 // Same rollback as the location save: a failed `Save` restores the previous draft
                 // note and rethrows.
-                panel.Children.Add(UI.Button("保存结果／下一步",()=>{if(task!=null){info.Note=optional(toolNote.Text);Save();RecordToolResult(task,tool,"结果已保存");} else {var old=draftToolNote; draftToolNote=optional(toolNote.Text); try{Save();}catch{draftToolNote=old;throw;}} RefreshReviewRecommendations(); status.Text="已保存"; }));
+                panel.Children.Add(UI.Button("保存结果／下一步",()=>{if(task!=null){info.Note=LimitToolText(toolNote.Text);Save();RecordToolResult(task,tool,"结果已保存");} else {var old=draftToolNote; draftToolNote=LimitToolText(toolNote.Text); try{Save();}catch{draftToolNote=old;throw;}} RefreshReviewRecommendations(); status.Text="已保存"; }));
             }
             panel.Children.Add(status); if(!noteTool) panel.Children.Add(UI.Button("工具偏好",()=>PresentTaskTool(CreateToolPreferences())));
             panel.Children.Add(UI.Button("关闭",()=>{

@@ -208,8 +208,8 @@ namespace Norvetra {
             win.Close();
             return !win.IsVisible;
         }
-        bool has(Todo task) { var info = PlanInfo(task); return !string.IsNullOrWhiteSpace(info.Location) || !string.IsNullOrWhiteSpace(info.Note) || info.Budget != null || task.AssetIds.Count > 0; }
-        static string optional(string text) { var value = (text ?? "").Trim(); return value.Length > AppState.UiTextLimit ? value.Substring(0, AppState.UiTextLimit) : value; }
+        bool HasTaskMaterial(Todo task) { var info = PlanInfo(task); return !string.IsNullOrWhiteSpace(info.Location) || !string.IsNullOrWhiteSpace(info.Note) || info.Budget != null || task.AssetIds.Count > 0; }
+        static string LimitToolText(string text) { var value = (text ?? "").Trim(); return value.Length > AppState.UiTextLimit ? value.Substring(0, AppState.UiTextLimit) : value; }
         /// <summary>Saves the state and throws when that fails.</summary>
         void Save() { App.SaveStrict(); }
         void Overview() { renderedSignature = null; Render(); }
