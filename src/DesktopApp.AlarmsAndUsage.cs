@@ -45,7 +45,7 @@ public partial class DesktopApp : System.Windows.Application {
         // only once.
         bool first = State.OverviewVersion < 1;
         if (first) {
-            foreach (var unknown in Panels.OfType<FilesPanel>()) { unknown.Place.Visible = false; unknown.Hide(); }
+            foreach (var filesPanel in Panels.OfType<FilesPanel>()) { filesPanel.Place.Visible = false; filesPanel.Hide(); }
             plan.Place.Visible = true;
             plan.Place.Folded = false;
             plan.Place.W = 340; plan.Place.H = 390;
@@ -320,7 +320,7 @@ public partial class DesktopApp : System.Windows.Application {
         panel.Place.Visible = value;
         // On a failed save the flag is reverted and the window is neither shown nor hidden.
         if (!TrySaveState(out error)) { panel.Place.Visible = old; return false; }
-        if (value) { var work = panel as TaskServicePanel; if (work != null && work.ContextKey == "") work.Bind(null, null); if (!panel.ContentWidget) TryPlacePanel(panel); if (!IsIsolated) panel.Show(); }
+        if (value) { var service = panel as TaskServicePanel; if (service != null && service.ContextKey == "") service.Bind(null, null); if (!panel.ContentWidget) TryPlacePanel(panel); if (!IsIsolated) panel.Show(); }
         else panel.Hide();
         return true;
     }

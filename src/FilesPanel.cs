@@ -227,8 +227,8 @@ namespace Norvetra {
             m.Items.Add(layout);
             var separate=new MenuItem{Header="分区与工作主题"};separate.Items.Add(theme);
             var createTheme=new MenuItem{Header="创建主题分区…"};createTheme.Click+=(o,e)=>App.EditTheme(null);separate.Items.Add(createTheme);
-            var theme0=App.State.Themes.FirstOrDefault(t=>t.Name==group);
-            if(theme0!=null){var edit=new MenuItem{Header="编辑此主题…"};edit.Click+=(o,e)=>App.EditTheme(theme0);separate.Items.Add(edit);
+            var groupTheme=App.State.Themes.FirstOrDefault(t=>t.Name==group);
+            if(groupTheme!=null){var edit=new MenuItem{Header="编辑此主题…"};edit.Click+=(o,e)=>App.EditTheme(groupTheme);separate.Items.Add(edit);
                 var archive=new MenuItem{Header="选择归档位置…"};archive.Click+=(o,e)=>App.ArchiveTheme(group);separate.Items.Add(archive);}
             var manage=new MenuItem{Header="管理全部分区…"};manage.Click+=(o,e)=>App.GroupManager();separate.Items.Add(manage);
             m.Items.Add(separate);
@@ -972,9 +972,9 @@ namespace Norvetra {
                 item.Click+=(o,e)=>{string old=Place.SortMode;Place.SortMode=value;string saveError;
                     if(!App.TrySaveState(out saveError)){
                         Place.SortMode=old;
-                        foreach(var old0 in menu.Items.OfType<MenuItem>())old0.IsChecked=Convert.ToString(old0.Header)==old;
+                        foreach(var sortItem in menu.Items.OfType<MenuItem>())sortItem.IsChecked=Convert.ToString(sortItem.Header)==old;
                         App.ReportOperationStatus("排序未保存，原规则已保留。");return;}
-                    foreach(var old0 in menu.Items.OfType<MenuItem>())old0.IsChecked=Convert.ToString(old0.Header)==Place.SortMode;
+                    foreach(var sortItem in menu.Items.OfType<MenuItem>())sortItem.IsChecked=Convert.ToString(sortItem.Header)==Place.SortMode;
                     ResetSortSnapshot();Render();};menu.Items.Add(item);}
             return menu;}
             string FileIdentity(Entry entry) {var asset=App.Store.Find(entry.Path);return asset!=null?asset.Id:entry.Path;}
@@ -1042,7 +1042,7 @@ namespace Norvetra {
                 close.Background=Brushes.Transparent;DockPanel.SetDock(close,Dock.Right);close.Visibility=Visibility.Collapsed;
                 var pin=planPinControl=UI.Button("保持展开",()=>SetPlanContentsPinned(!planPinned));
                 pin.Name="PartitionPin";
-                var pin2=OverviewVisual.Icon("pin",17);pin2.Margin=new Thickness(0);pin.Content=pin2;
+                var pinIcon=OverviewVisual.Icon("pin",17);pinIcon.Margin=new Thickness(0);pin.Content=pinIcon;
                 OverviewMaterial.Button(pin);pin.Margin=new Thickness(0);pin.ToolTip="保持展开";
                 pin.Width=24;pin.Padding=new Thickness(2);pin.Background=Brushes.Transparent;
                 DockPanel.SetDock(pin,Dock.Right);
@@ -1122,8 +1122,8 @@ namespace Norvetra {
                     if(outsidePoll!=null)outsidePoll.Stop();
                     scroll.Content=Body;
                     planOwner=null;planAnchor=null;
-                    var moved=planClosed;planClosed=null;
-                    if(moved!=null)moved();};
+                    var closedCallback=planClosed;planClosed=null;
+                    if(closedCallback!=null)closedCallback();};
                 if(previewOnly){
                     Place.Folded=false;Render();RepositionPlanContents();
                     flyoutScroll.MaxHeight=double.PositiveInfinity;RefreshFlyoutSurface();return;}
@@ -1308,14 +1308,14 @@ namespace Norvetra {
                     fileManagementMenuOpen=false;currentFileManagementMenu=null;}}
             void PlanFilesMenu(FrameworkElement anchor) {
                 planMenu=BuildSectionMenu();
-                var view0=new MenuItem{Header="显示方式"};
+                var viewItem=new MenuItem{Header="显示方式"};
                 foreach(string mode in new[]{"small","large","details"}){string value=mode;
                     var item=new MenuItem{Header=mode=="small"?"紧凑列表":mode=="large"?"大图标":"详细列表",
                         IsCheckable=true,IsChecked=Place.View==mode};
-                    item.Click+=(o,e)=>{Place.View=value;App.Save();Render();};view0.Items.Add(item);}
+                    item.Click+=(o,e)=>{Place.View=value;App.Save();Render();};viewItem.Items.Add(item);}
                 // The plan card always uses compact rows, so the view choices are offered only
                 // outside it.
-                if(!PlanContentsOpen)planMenu.Items.Insert(0,view0);
+                if(!PlanContentsOpen)planMenu.Items.Insert(0,viewItem);
                 if(Key=="group:工作文档") {var filters=new MenuItem{Header="文件类型"};
                     foreach(string kind in new[]{"全部","PDF","Excel","PPT","Word","文本"}) {
                         string value=kind;var item=new MenuItem{Header=value,IsCheckable=true,

@@ -36,12 +36,12 @@ namespace Norvetra {
     /// Gives 64 uppercase hex characters; comparisons elsewhere are case-sensitive, so stored
     /// hashes must keep this form.
     /// </summary>
-    public static string Hash(string path) { using(SHA256 a = SHA256.Create()) using(FileStream b = File.OpenRead(path)) return BitConverter.ToString(a.ComputeHash(b)).Replace("-", ""); }
+    public static string Hash(string path) { using(SHA256 sha = SHA256.Create()) using(FileStream stream = File.OpenRead(path)) return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", ""); }
     public static string Install(string source, string root) {
       source = Path.GetFullPath(source); root = Path.GetFullPath(root);
       if (string.Equals(root, source, StringComparison.OrdinalIgnoreCase)) throw new IOException("安装位置不可覆盖程序来源。");
-      Directory.CreateDirectory(root); CheckNoReparse(root); string progressPath = Path.Combine(source, "Norvetra.exe"); string version = FileVersionInfo.GetVersionInfo(progressPath).ProductVersion;
-      if (!Regex.IsMatch(version ?? "", @"^\d{1,3}\.\d{1,3}\.\d{1,3}(?:-(?:RC\d{1,2}|preview|dev))?$")) version = AssemblyName.GetAssemblyName(progressPath).Version.ToString(3);
+      Directory.CreateDirectory(root); CheckNoReparse(root); string programPath = Path.Combine(source, "Norvetra.exe"); string version = FileVersionInfo.GetVersionInfo(programPath).ProductVersion;
+      if (!Regex.IsMatch(version ?? "", @"^\d{1,3}\.\d{1,3}\.\d{1,3}(?:-(?:RC\d{1,2}|preview|dev))?$")) version = AssemblyName.GetAssemblyName(programPath).Version.ToString(3);
       // Files are built in a uniquely named stage folder and only moved to the version folder once
       // every copy has verified.
       string finalPath = Path.Combine(root, "v" + version), stage = Path.Combine(root, "stage-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(stage);

@@ -36,16 +36,16 @@ namespace Norvetra
         public static List<List<int>> Components(IList<Rect> boxes)
         {
             // Holds the indices not yet placed in any group; the loop ends when it is empty.
-            var seen = new HashSet<int>(Enumerable.Range(0, boxes.Count));
+            var unassigned = new HashSet<int>(Enumerable.Range(0, boxes.Count));
             var groups = new List<List<int>>();
-            while (seen.Count>0)
+            while (unassigned.Count>0)
             {
                 var members = new List<int>();
                 var queue = new Queue<int>();
-                var first = seen.First();
+                var first = unassigned.First();
                 // Each index is removed when it is queued, so it can never be queued twice or land
                 // in two groups.
-                seen.Remove(first);
+                unassigned.Remove(first);
                 queue.Enqueue(first);
                 while (queue.Count>0)
                 {
@@ -53,9 +53,9 @@ namespace Norvetra
                     members.Add(current);
                     // ToList takes a snapshot of the matches so the set can be modified inside the
                     // loop.
-                    foreach(var next in seen.Where(j=>Touch(boxes[current], boxes[j])).ToList())
+                    foreach(var next in unassigned.Where(j=>Touch(boxes[current], boxes[j])).ToList())
                     {
-                        seen.Remove(next);
+                        unassigned.Remove(next);
                         queue.Enqueue(next);
                     }
                 }

@@ -76,18 +76,18 @@ public static class NaturalTime
             work = work.Substring(recurring.Length);
         }
         // A separate reminder preference must follow the deadline, so that a time like 4点 is not mistaken for a reminder.
-        Match prefix = Regex.Match(work, @"[，,；;\s]*提前(?<n>(?:[0-9]{1,3}|[零〇一二两三四五六七八九十]{1,3})|半)\s*(?<u>分钟|小时)提醒[。\s]*$");
+        Match reminder = Regex.Match(work, @"[，,；;\s]*提前(?<n>(?:[0-9]{1,3}|[零〇一二两三四五六七八九十]{1,3})|半)\s*(?<u>分钟|小时)提醒[。\s]*$");
         double remindMinutes = 0;
-        if (prefix.Success)
+        if (reminder.Success)
         {
             // 提前半小时提醒 gives 30 minutes and 提前两小时提醒 gives 120.
-            double n = prefix.Groups["n"].Value == "半" ? 0.5 : Chinese(prefix.Groups["n"].Value);
-            remindMinutes = n * (prefix.Groups["u"].Value == "小时" ? 60 : 1);
-            work = work.Substring(0, prefix.Index);
+            double n = reminder.Groups["n"].Value == "半" ? 0.5 : Chinese(reminder.Groups["n"].Value);
+            remindMinutes = n * (reminder.Groups["u"].Value == "小时" ? 60 : 1);
+            work = work.Substring(0, reminder.Index);
         }
         var result = ParseBasic(work, now);
         result.Repeat = repeat;
-        if (prefix.Success) {
+        if (reminder.Success) {
             // Allowed range is above 0 and up to 10080 minutes (7 days). A rejected reminder keeps
             // the whole input, recurrence included, as the title.
             if (remindMinutes <= 0 || remindMinutes > 7*24*60 || result.Due == DateTime.MinValue || result.AllDay) {
