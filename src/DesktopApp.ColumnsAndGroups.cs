@@ -18,7 +18,7 @@ namespace Norvetra
                 dropPreview=new Window { Width=250,Height=38,WindowStyle=WindowStyle.None,AllowsTransparency=true,Background=Brushes.Transparent,ShowInTaskbar=false,ShowActivated=false,ResizeMode=ResizeMode.NoResize,IsHitTestVisible=false,Content=new Border{Padding=new Thickness(8),CornerRadius=new CornerRadius(8),Background=Brushes.White,Child=dropLabel}};
                 // The window handle first exists at SourceInitialized. The extra extended-style
                 // bits are ORed into the current ones rather than replacing them.
-                dropPreview.SourceInitialized+=(o,e)=>{IntPtr h=new System.Windows.Interop.WindowInteropHelper(dropPreview).Handle; Native.SetWindowLong(h,-20,Native.GetWindowLong(h,-20)|0x80|0x20);};
+                dropPreview.SourceInitialized+=(o,e)=>{IntPtr h=new System.Windows.Interop.WindowInteropHelper(dropPreview).Handle; Native.SetWindowLong(h,Native.GWL_EXSTYLE,Native.GetWindowLong(h,Native.GWL_EXSTYLE)|0x80|0x20);};
             }
             dropLabel.Text=ActiveDropLabel(panel);
             // The preview is kept inside the panel area, using its own 250x38 size. For example, a
@@ -226,7 +226,7 @@ namespace Norvetra
             System.Diagnostics.Stopwatch probeWatch=probe==null?null:System.Diagnostics.Stopwatch.StartNew();
             try
             {
-            List<Entry> utf8Found=new List<Entry>();
+            List<Entry> rootEntries=new List<Entry>();
             foreach(string root in roots)
             {
                 try
@@ -240,7 +240,7 @@ namespace Norvetra
                             // The vault itself is skipped, comparing full paths
                             // case-insensitively.
                             if(string.Equals(Path.GetFullPath(path),Path.GetFullPath(State.Vault),StringComparison.OrdinalIgnoreCase))continue;
-                            utf8Found.Add(ReadEntry(path));
+                            rootEntries.Add(ReadEntry(path));
                         }
                         catch(IOException){}
                         catch(UnauthorizedAccessException){}
@@ -251,8 +251,8 @@ namespace Norvetra
             }
             // seen only gets entries from the scanned roots, added before stored and archived
             // assets are appended.
-            foreach(Entry item in utf8Found)seen.Add(item.Path);
-            List<Entry> found=utf8Found;
+            foreach(Entry item in rootEntries)seen.Add(item.Path);
+            List<Entry> found=rootEntries;
             // Stored or archived assets outside the roots are still listed if they exist and
             // weren't already found.
             foreach(Asset asset in State.Assets.Where(a=>a.Stage=="stored"||a.Stage=="archived"))
