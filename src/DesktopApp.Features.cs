@@ -218,7 +218,7 @@ namespace Norvetra
             var actions = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
             actions.Children.Add(UI.Button("查看完整分区", () => FocusGroup(group)));
             // If there is no tasks panel, nothing happens and this window stays open.
-            actions.Children.Add(UI.Button("新建关联待办", () => { var hall = Panels.OfType<TasksPanel>().FirstOrDefault(); if (hall == null) return; hall.QuickGroup = group; hall.Add(); win.Close(); }));
+            actions.Children.Add(UI.Button("新建关联待办", () => { var planner = Panels.OfType<TasksPanel>().FirstOrDefault(); if (planner == null) return; planner.QuickGroup = group; planner.Add(); win.Close(); }));
             actions.Children.Add(UI.Button("资料提示…", () => CreateLocalSuggestionsWindow(group).Show()));
             actions.Children.Add(UI.Button("工作收尾…", () => CreateWorkReviewWindow(group).Show()));
             panel.Children.Add(actions);

@@ -124,16 +124,16 @@ public partial class TasksPanel : PanelWindow {
         // Strip columns are 98 wide after a 22 margin, at least 1. Width 320 gives 3.
         int columns = Math.Max(1, (int)((Width - 22) / 98));
         int oldIndex = partitionOrder.IndexOf(group);
-        // The reordered list is assigned to previous, and order keeps the current state so it can
-        // be put back.
-        List<string> previous = PartitionRowOrder.MoveFirst(partitionOrder, group, columns), order = App.State.PlanPartitionOrder;
-        App.State.PlanPartitionOrder = previous;
+        // The reordered list is assigned to reordered, and previousOrder keeps the current state so it
+        // can be put back.
+        List<string> reordered = PartitionRowOrder.MoveFirst(partitionOrder, group, columns), previousOrder = App.State.PlanPartitionOrder;
+        App.State.PlanPartitionOrder = reordered;
         // A failed save restores the old order, so memory never disagrees with what is on disk.
-        if (!App.TrySaveState(out string error)) { App.State.PlanPartitionOrder = order; SetFeedback("分区顺序未保存 · " + error); return false; }
+        if (!App.TrySaveState(out string error)) { App.State.PlanPartitionOrder = previousOrder; SetFeedback("分区顺序未保存 · " + error); return false; }
         movingPartition = group;
         // This is how many places the group moved forward, used to animate it. A group missing
         // from partitionOrder gives -1 and clamps to 0.
-        movingPartitionSteps = Math.Max(0, oldIndex - previous.IndexOf(group));
+        movingPartitionSteps = Math.Max(0, oldIndex - reordered.IndexOf(group));
         DrawPartitionStrip();
         return true;
     }

@@ -164,7 +164,7 @@ namespace Norvetra
             if (action != "none") content.Children.Add(primary);
             if (info.Note != "") content.Children.Add(UI.Text("继续点：" + info.Note, 11));
             var flow = new WrapPanel { Margin = new Thickness(0, 4, 0, 2) };
-            Button height = null; height = Small("正计时", () => BeginOptionalTimer(false)); height.Background = Brushes.Transparent; flow.Children.Add(height);
+            Button countUp = null; countUp = Small("正计时", () => BeginOptionalTimer(false)); countUp.Background = Brushes.Transparent; flow.Children.Add(countUp);
             Button count = Small("倒计时", () => BeginOptionalTimer(true)); count.Background = Brushes.Transparent; flow.Children.Add(count);
             Button done = Small("完成", () => CompleteFocusedTask(task)); done.Background = Brushes.Transparent; flow.Children.Add(done);
             Button later = null; later = Small("先放一放", () => PutFocusedTaskAside()); later.Background = Brushes.Transparent; flow.Children.Add(later);

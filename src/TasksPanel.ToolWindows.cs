@@ -93,19 +93,19 @@ namespace Norvetra {
         async Task<List<WeatherCity>> FindWeatherCities(string name) => await SearchCityAsync(name);
         async Task RefreshTaskWeather(WeatherCity city) => await RefreshWeatherCity(city);
         internal Window CreateRouteWeather(string tool, Todo task, bool independent, Func<bool> contextValid = null, ToolDraft serviceDraft = null, Action draftChanged = null) {
-            var kind = task == null ? (independent ? "" : quick.Text) : task.Text;
+            var taskText = task == null ? (independent ? "" : quick.Text) : task.Text;
             // The location is taken in priority order: a service draft that is initialized or
             // non-empty, then the saved location, then one extracted from the text.
             var saved = task == null ? draftLocation : PlanInfo(task).Location;
-            if (string.IsNullOrWhiteSpace(saved)) saved = TaskDestination.Extract(kind);
+            if (string.IsNullOrWhiteSpace(saved)) saved = TaskDestination.Extract(taskText);
             if (serviceDraft != null && (serviceDraft.Initialized || serviceDraft.Location.Length > 0)) saved = serviceDraft.Location;
             var win = UI.Dialog("路线与天气", 360);
             var stack = new StackPanel { Margin = new Thickness(22, 18, 22, 22) }; win.Content = stack;
-            var title = UI.Text(kind.Length > 0 ? kind : "路线与天气", 15); title.FontWeight = FontWeights.SemiBold; title.Margin = new Thickness(0, 0, 0, 12); title.TextTrimming = TextTrimming.CharacterEllipsis; title.TextWrapping = TextWrapping.NoWrap; title.ToolTip = title.Text; stack.Children.Add(title);
+            var title = UI.Text(taskText.Length > 0 ? taskText : "路线与天气", 15); title.FontWeight = FontWeights.SemiBold; title.Margin = new Thickness(0, 0, 0, 12); title.TextTrimming = TextTrimming.CharacterEllipsis; title.TextWrapping = TextWrapping.NoWrap; title.ToolTip = title.Text; stack.Children.Add(title);
             var cityBox = UI.Input(""); cityBox.Name = "WeatherCity"; OverviewMaterial.Input(cityBox); OverviewMaterial.WidgetInput(cityBox); cityBox.Padding = new Thickness(10, 2, 24, 2); cityBox.VerticalContentAlignment = VerticalAlignment.Center; cityBox.Margin = new Thickness(0); cityBox.Height = 36; cityBox.MinHeight = 36; cityBox.FontSize = 13; cityBox.MinWidth = 90; cityBox.ToolTip = "输入城市自动查找；回车立即查找，点击结果选择";
             // The city hint comes from the location first, then from the task text; with no hint
             // the home city is used.
-            var hint = TaskWeather.Hint(saved, App.State.WeatherCities); if (hint.Length == 0) hint = TaskWeather.Hint(kind, App.State.WeatherCities);
+            var hint = TaskWeather.Hint(saved, App.State.WeatherCities); if (hint.Length == 0) hint = TaskWeather.Hint(taskText, App.State.WeatherCities);
             var selected = hint.Length == 0 ? TaskWeather.Home(App.State) : App.State.WeatherCities.FirstOrDefault(c => TaskWeather.Matches(c, hint));
             if (selected != null && WeatherLookupForTest == null && !DirectCitySearch.ValidSaved(selected)) selected = null;
             // A city stored in the service draft overrides the hint. The match is checked again
