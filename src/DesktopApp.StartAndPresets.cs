@@ -144,8 +144,7 @@ namespace Norvetra {
       if (State.Assets.Any(a => a.Stage == "collecting" || a.Stage == "restoring"
           || a.Stage == "deduplicating" || a.Stage == "archiving"
           || a.Stage == "restore-identical")) {
-        var recovered = Store.Recover();
-        RecoveryIssues.AddRange(recovered);
+        RecoveryIssues.AddRange(Store.Recover());
       }
     }
     void Remap(string from, string to) {

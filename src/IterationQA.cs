@@ -314,19 +314,19 @@ namespace Norvetra
                 files.ToggleFold();
                 Check(imageQA.Top == lowerBefore, "group collapse restores downstream position");
 
-                Rect group = SystemParameters.WorkArea;
+                Rect workArea = SystemParameters.WorkArea;
                 // Stacks both panels so the follower's bottom touches the work area's bottom. Any
                 // growth of files would then push imageQA off screen.
-                double nearBottom = group.Bottom - files.Height - imageQA.Height;
+                double nearBottom = workArea.Bottom - files.Height - imageQA.Height;
                 files.Top = nearBottom; imageQA.Top = nearBottom + files.Height; files.Remember(); imageQA.Remember();
                 double followerTop = imageQA.Top;
                 // An expanded height of 200 pixels does not fit in this position, so the group
                 // preview reports failure.
-                Check(!app.GroupExpansionFits(files, new Rect(files.Left, files.Top, files.Width, files.Height), 200, group), "group preview detects follower leaving work area");
+                Check(!app.GroupExpansionFits(files, new Rect(files.Left, files.Top, files.Width, files.Height), 200, workArea), "group preview detects follower leaving work area");
                 files.ToggleFold();
                 // When expansion would not fit, a flyout opens and the panel itself stays folded.
                 Check(files.FlyoutActive && files.Place.Folded, "bounded flyout replaces overflowing group expansion");
-                Check(imageQA.Top == followerTop && imageQA.Top + imageQA.Height <= group.Bottom, "group follower remains visible above taskbar");
+                Check(imageQA.Top == followerTop && imageQA.Top + imageQA.Height <= workArea.Bottom, "group follower remains visible above taskbar");
                 files.CloseFlyout();
 
                 files.Top = 100; imageQA.Top = 100 + files.Height; files.Remember(); imageQA.Remember();
@@ -874,8 +874,7 @@ namespace Norvetra
                     "return to all filter retains hidden task placement");
                 Check(Model.Read(app.StateFilePath).TaskOrder.Take(4).SequenceEqual(app.State.TaskOrder.Take(4)),
                     "cross-filter order persists stable identities");
-                DateTime[] datesBeforeUndo = datesBeforeFilteredOrder;
-                Check(new[] { filterWorkA.Due, filterLifeB.Due, filterWorkC.Due, filterFuture.Due }.SequenceEqual(datesBeforeUndo),
+                Check(new[] { filterWorkA.Due, filterLifeB.Due, filterWorkC.Due, filterFuture.Due }.SequenceEqual(datesBeforeFilteredOrder),
                     "cross-filter ordering never changes task dates");
                 todayModule.Undo();
                 Check(app.State.TaskOrder.SequenceEqual(new[] { filterWorkA.Id, filterLifeB.Id, filterWorkC.Id, filterFuture.Id }),

@@ -22,11 +22,11 @@ namespace Norvetra {
         // Saves first so the state file exists before it is read back or its .tmp sibling is
         // locked.
         app.Save();
-        var jf=Path.Combine(desktop,"日志失败.txt");File.WriteAllText(jf,"original");
+        var journalFailPath=Path.Combine(desktop,"日志失败.txt");File.WriteAllText(journalFailPath,"original");
         // Holding the state file's .tmp with FileShare.None makes the journal write throw
         // IOException. The source must stay untouched and no entity may remain pending.
-        bool journalFailed=false;using(var hold=new FileStream(app.StateFilePath+".tmp",FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){try{app.Store.PrepareNewCollection(jf);}catch(IOException){journalFailed=true;}}
-        Check(journalFailed&&!app.Store.CollectionBusy&&app.Store.Find(jf)==null&&File.ReadAllText(jf)=="original","journal failure leaves source and no pending entity");
+        bool journalFailed=false;using(var hold=new FileStream(app.StateFilePath+".tmp",FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){try{app.Store.PrepareNewCollection(journalFailPath);}catch(IOException){journalFailed=true;}}
+        Check(journalFailed&&!app.Store.CollectionBusy&&app.Store.Find(journalFailPath)==null&&File.ReadAllText(journalFailPath)=="original","journal failure leaves source and no pending entity");
         var source=Path.Combine(desktop,"后台目录");Directory.CreateDirectory(source);
         // Contents are written first and timestamps set in a second pass. The folder time comes
         // last, because adding files changes it.
@@ -40,8 +40,8 @@ namespace Norvetra {
         Check(journaled.Stage=="collecting"&&journaled.PendingTarget==operation.Target&&Directory.Exists(source),"prepared journal durably records target before moving");
         // Any other storage mutation while a prepared operation is open must throw
         // InvalidOperationException.
-        bool overlapped=false;try{app.Store.Collect(jf);}catch(InvalidOperationException){overlapped=true;}
-        Check(overlapped&&File.Exists(jf),"overlapping storage mutation is rejected without touching source");
+        bool overlapped=false;try{app.Store.Collect(journalFailPath);}catch(InvalidOperationException){overlapped=true;}
+        Check(overlapped&&File.Exists(journalFailPath),"overlapping storage mutation is rejected without touching source");
         var panel=new TasksPanel(app,400,100);app.Panels.Add(panel);panel.Show();
         var task=panel.CreateTask("移动时编辑事项",DateTime.MinValue,"",false,false);
         bool wrongOwner=false;Exception failure=null;var finished=new ManualResetEvent(false);var allow=new ManualResetEvent(false);
@@ -103,9 +103,9 @@ namespace Norvetra {
         // Cancels before any execution. A worker that starts later must get
         // InvalidOperationException and leave the file in place.
         var cancelOperation=app.Store.PrepareNewCollection(cancelled);try{app.Store.FinishPreparedCollection(cancelOperation,new OperationCanceledException());}catch(IOException){}
-        bool cancelledExecuted=false;
-        try{StorageEngine.ExecutePreparedCollection(cancelOperation);}catch(InvalidOperationException){cancelledExecuted=true;}
-        Check(cancelledExecuted&&File.ReadAllText(cancelled)=="cancel-original"&&app.Store.Find(cancelled)==null,"cancel before execution prevents delayed worker move");
+        bool cancelledRefused=false;
+        try{StorageEngine.ExecutePreparedCollection(cancelOperation);}catch(InvalidOperationException){cancelledRefused=true;}
+        Check(cancelledRefused&&File.ReadAllText(cancelled)=="cancel-original"&&app.Store.Find(cancelled)==null,"cancel before execution prevents delayed worker move");
         Console.WriteLine("QA "+root);
       }catch(Exception e){Console.WriteLine(e);exit=1;}finally{app.Exiting=true;foreach(Window w in app.Windows.Cast<Window>().ToList())w.Close();app.Shutdown();}}));
       app.Run();return exit;}
