@@ -309,9 +309,9 @@ namespace Norvetra
                 }
                 return new { Type = panel.PanelType, Group = group, Visible = panel.IsVisible, TodoFilter = !String.IsNullOrEmpty(panel.TaskFilter), City = !String.IsNullOrEmpty(panel.CityKey), Left = panel.Left, Top = panel.Top, Width = panel.Width, Height = panel.Height, State = panel.FoldState ?? "", Rate = panel.EffectiveOpacity };
             }).ToArray();
-            var memory = Process.GetCurrentProcess();
+            var process = Process.GetCurrentProcess();
             var payload = new { Schema = 1, Version = Assembly.GetExecutingAssembly().GetName().Version.ToString(), GeneratedUTC = DateTime.UtcNow.ToString("o"), Platform = Environment.OSVersion.VersionString, Runtime = Environment.Version.ToString(), Isolated = IsIsolated,
-                MemoryMB = Math.Round(memory.WorkingSet64 / 1048576.0, 1), Automatic = State.Automatic,
+                MemoryMB = Math.Round(process.WorkingSet64 / 1048576.0, 1), Automatic = State.Automatic,
                 Assets = new { Total = State.Assets.Count, Stored = State.Assets.Count(a => a.Stage == "stored"), Desktop = State.Assets.Count(a => a.Stage == "desktop"), Archived = State.Assets.Count(a => a.Stage == "archived"), Pending = State.Assets.Count(IsPendingAsset), Failed = State.Assets.Count(a => !String.IsNullOrEmpty(a.LastFailureKind)) },
                 Tasks = new { Total = State.Tasks.Count(t => !t.Deleted), Incomplete = State.Tasks.Count(t => !t.Deleted && !t.Done) }, Panels = panels, DesktopRecoveries = DesktopRecoveryCount, Events = diagnosticEvents.ToArray() };
             return new JavaScriptSerializer().Serialize(payload);

@@ -85,13 +85,13 @@ public partial class TasksPanel : PanelWindow
         stack.Children.Add(OverviewMaterial.Surface(
             titleRow, OverviewMaterial.B("ControlSurface"), new Thickness(8, 0, 8, 0), 8));
         Button level = null;
-        Action<Button> paint = border =>
+        Action<Button> paint = button =>
         {
             string status = App.Nominal(importance, 0) == 0 ? "UrgencyKeepSurface"
                 : importance == 1 ? "ImportanceSoonSurface" : "UrgencyDueSurface";
-            border.Background = OverviewMaterial.B(status);
-            border.BorderBrush = OverviewMaterial.B("SecondaryAction");
-            border.BorderThickness = new Thickness(0.5);
+            button.Background = OverviewMaterial.B(status);
+            button.BorderBrush = OverviewMaterial.B("SecondaryAction");
+            button.BorderThickness = new Thickness(0.5);
         };
         // The label index is clamped to 0..2. Each click steps importance through the three labels
         // and wraps to 0 after 2.
@@ -198,8 +198,8 @@ public partial class TasksPanel : PanelWindow
         {
             // Set before the picker opens.
             StorageEngine.IsolationMode = App.IsIsolated;
-            var picked = OverviewMaterial.PickWorkFiles(panel =>
-                pending.Add(App.AssetAssignedToGroup(panel.EntryPath, task.Group, LinkedAsset.Task, task)));
+            var picked = OverviewMaterial.PickWorkFiles(pick =>
+                pending.Add(App.AssetAssignedToGroup(pick.EntryPath, task.Group, LinkedAsset.Task, task)));
             draw();
         });
         files.Name = "EditTaskAttachments";

@@ -171,14 +171,14 @@ namespace Norvetra {
         // references them.
         foreach(var asset in assets)if(!App.State.Tasks.Any(t=>t.AssetIds.Contains(asset.Id)))
           App.State.Assets.Remove(asset);};
-      string oldFilter=filter,newFilter=App.State.TaskFilter;
+      string oldFilter=filter,oldSavedFilter=App.State.TaskFilter;
       apply();
       // If the current filter would hide the new task, the view switches to all tasks.
       if(reveal&&!VisibleTasks.Contains(task)){filter="全部";App.State.TaskFilter=filter;}
       string save;
       // On failure the task, any new assets and both filter values go back to their state before
       // apply.
-      if(!App.TrySaveState(out save)){revert();filter=oldFilter;App.State.TaskFilter=newFilter;
+      if(!App.TrySaveState(out save)){revert();filter=oldFilter;App.State.TaskFilter=oldSavedFilter;
         SaveFailed(save);return null;}
       App.TrackUsage("task_created");
       undoAction=revert;redoAction=apply;ClearFailure();
