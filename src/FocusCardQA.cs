@@ -47,7 +47,7 @@ namespace Norvetra
             Directory.CreateDirectory(root);
             var app = new DesktopApp(Path.Combine(root, "settings.xml"), new[] { root }, false);
             int exit = 0;
-            app.Exit += delegate(object sectionObject, ExitEventArgs section) { Console.WriteLine("EXIT Application.Exit code=" + section.ApplicationExitCode); };
+            app.Exit += delegate(object o, ExitEventArgs e) { Console.WriteLine("EXIT Application.Exit code=" + e.ApplicationExitCode); };
             app.Dispatcher.ShutdownStarted += delegate(object o, EventArgs e) { Console.WriteLine("EXIT Dispatcher.ShutdownStarted"); };
             app.Dispatcher.ShutdownFinished += delegate(object o, EventArgs e) { Console.WriteLine("EXIT Dispatcher.ShutdownFinished"); };
             // The test body is queued at ApplicationIdle, so it only runs once app.Run has started
@@ -176,9 +176,9 @@ namespace Norvetra
                     Check(first.Done && Model.Read(app.StateFilePath).Tasks.First(delegate(Todo t) { return t.Id == first.Id; }).Done
                         && Model.Read(app.StateFilePath).PlanDetails.First(delegate(PlanDetail d) { return d.Id == first.Id; }).Seconds == 26, "completion retry saves progress once and completes durable task");
                     panel.StartPlan(second);
-                    var acceptsMenu = Children<Button>(panel).First(delegate(Button b) { return Convert.ToString(b.Content) == "计时 ▾"; });
-                    acceptsMenu.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                    var menu = acceptsMenu.ContextMenu;
+                    var timerMenuButton = Children<Button>(panel).First(delegate(Button b) { return Convert.ToString(b.Content) == "计时 ▾"; });
+                    timerMenuButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    var menu = timerMenuButton.ContextMenu;
                     var countdownOption = menu.Items.OfType<MenuItem>().First(delegate(MenuItem m) { return Convert.ToString(m.Header) == "倒计时…"; });
                     menu.IsOpen = false;
                     countdownOption.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));

@@ -86,7 +86,7 @@ namespace Norvetra
                         if (ms > maxOperation) { maxOperation = ms; slowPriority = e.Operation.Priority.ToString();
                             // Reads a private DispatcherOperation field by reflection. If the
                             // field is absent or the read throws, the name is "unavailable".
-                            try { var method = typeof(DispatcherOperation).GetField("_method", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic); var del = method == null ? null : method.GetValue(e.Operation) as Delegate; slowName = del == null ? "unavailable" : del.Method.DeclaringType.FullName + "." + del.Method.Name; } catch { slowName = "unavailable"; }
+                            try { var methodField = typeof(DispatcherOperation).GetField("_method", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic); var del = methodField == null ? null : methodField.GetValue(e.Operation) as Delegate; slowName = del == null ? "unavailable" : del.Method.DeclaringType.FullName + "." + del.Method.Name; } catch { slowName = "unavailable"; }
                         }
                         operations.Remove(e.Operation);
                     };
@@ -127,14 +127,14 @@ namespace Norvetra
                     app.Dispatcher.Hooks.OperationStarted -= started;
                     app.Dispatcher.Hooks.OperationCompleted -= completed;
                     app.DirectoryProbeTestDelay = null;
-                    bool bytes = true;
-                    for (int i = 0; i < 2100 && bytes; i++)
-                        if (!File.ReadAllBytes(Path.Combine(tree, i.ToString("D4") + ".txt")).SequenceEqual(System.Text.Encoding.UTF8.GetBytes("sample-" + i))) bytes = false;
+                    bool bytesIntact = true;
+                    for (int i = 0; i < 2100 && bytesIntact; i++)
+                        if (!File.ReadAllBytes(Path.Combine(tree, i.ToString("D4") + ".txt")).SequenceEqual(System.Text.Encoding.UTF8.GetBytes("sample-" + i))) bytesIntact = false;
                     Console.WriteLine("METRIC mode=" + (warm ? "warm" : "cold") + " initialProbeMs=" + initialMs + " heartbeatMaxGapMs=" + maxGap + " beatsWhileChecking=" + beats + " maxOperationMs=" + maxOperation + " priority=" + slowPriority + " method=" + slowName + " elapsedMs=" + watch.ElapsedMilliseconds);
-                    Console.WriteLine("EVIDENCE ready=" + ready + " bytes2100=" + bytes + " assets=" + app.State.Assets.Count + " root=" + root);
+                    Console.WriteLine("EVIDENCE ready=" + ready + " bytes2100=" + bytesIntact + " assets=" + app.State.Assets.Count + " root=" + root);
                     // Functional and integrity failures throw and give exit code 1. A heartbeat
                     // above 100 ms only prints OPEN.
-                    if (!ready || !bytes || app.State.Assets.Count != 0 || beats == 0) throw new Exception("performance fixture functional/integrity failure");
+                    if (!ready || !bytesIntact || app.State.Assets.Count != 0 || beats == 0) throw new Exception("performance fixture functional/integrity failure");
                     Console.WriteLine(maxGap <= 100 ? "PERFORMANCE target100ms PASS" : "PERFORMANCE target100ms OPEN");
                 }
                 catch (Exception ex) { Console.WriteLine(ex); exit = 1; }
