@@ -114,7 +114,7 @@ public partial class DesktopApp : System.Windows.Application {
     public System.Windows.Window CreateTransparencyDialog(PanelWindow target=null){
         var win=UI.Dialog("外观",430);
         var root=new System.Windows.Controls.StackPanel{Margin=new System.Windows.Thickness(20)};
-        win.Content=new System.Windows.Controls.ScrollViewer{Content=root,MaxHeight=Math.Max(220,((DesignedWindow)(object)win).BodyLimit-12),VerticalScrollBarVisibility=System.Windows.Controls.ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=System.Windows.Controls.ScrollBarVisibility.Disabled};
+        win.Content=new System.Windows.Controls.ScrollViewer{Content=root,MaxHeight=Math.Max(220,((DesignedWindow)win).BodyLimit-12),VerticalScrollBarVisibility=System.Windows.Controls.ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=System.Windows.Controls.ScrollBarVisibility.Disabled};
         var scope=new System.Windows.Controls.ComboBox{Name="AppearanceScope",
             ItemsSource=target==null?new[]{"全部模块"}:new[]{target.Key.StartsWith("group:")?"仅此分区":target.Key=="tasks"?"仅主窗口":target.ContentWidget?"仅此小组件":"仅此模块","全部模块"},SelectedIndex=0,Margin=new System.Windows.Thickness(3)};
         root.Children.Add(scope);

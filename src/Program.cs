@@ -39,8 +39,7 @@ namespace Norvetra
             string[] files = new string[] { "项目计划.txt", "说明.pdf", "预算.xlsx", "会议纪要.txt" };
             foreach (string v in files)
             {
-                string f = v;
-                File.WriteAllText(Path.Combine(desk, f), "isolated interaction fixture");
+                File.WriteAllText(Path.Combine(desk, v), "isolated interaction fixture");
             }
             Directory.CreateDirectory(Path.Combine(desk, "资料"));
             // Settings and the only scanned folder both live under the run folder.

@@ -189,7 +189,7 @@ namespace Norvetra {
             MenuItem undo = new MenuItem { Header="撤销上一步", IsEnabled=undoAction!=null }; undo.Click += (o,e)=>Undo(); menu.Items.Add(undo);
             MenuItem preferences = new MenuItem { Header="偏好与维护" }; preferences.Click += (o,e)=>App.ShowSettings(); menu.Items.Add(preferences);
             // Falls back to a header button when the overview menu anchor does not exist.
-            menu.PlacementTarget = overviewMore ?? (FrameworkElement)HeaderButton("⚙"); menu.IsOpen=true;
+            menu.PlacementTarget = overviewMore ?? HeaderButton("⚙"); menu.IsOpen=true;
         }
 
         void BuildDraftPersistence() {
