@@ -280,9 +280,11 @@ namespace Norvetra {
         finding=true; if(rescan!=null) rescan.IsEnabled=false; int id=++ticket;
         status.Text="正在检查"+Store.Plan().Length+"个已记录文件…"; rows.Children.Clear();
         // The lookup runs off the UI thread. The continuation runs back on the UI context before
-        // it touches controls.
+        // it touches controls; a failed lookup shows its error and re-enables rescan.
         Task.Factory.StartNew<FoundManagedFile[]>(delegate{return Store.FindMissing();}).ContinueWith(delegate(Task<FoundManagedFile[]> task){
-          if(closed) return; if(id!=ticket) return; entries=State.RecoveryDisplayResults(task.Result).ToList(); status.Text=entries.Count==0?"剩余的文件已不在记录位置，也没有可恢复备份。":"请优先取回下面的可用位置；恢复备份只在必要时使用。";
+          if(closed) return; if(id!=ticket) return;
+          if(task.IsFaulted){ finding=false; if(rescan!=null) rescan.IsEnabled=true; status.Text="查找未完成："+task.Exception.GetBaseException().Message; return; }
+          entries=State.RecoveryDisplayResults(task.Result).ToList(); status.Text=entries.Count==0?"剩余的文件已不在记录位置，也没有可恢复备份。":"请优先取回下面的可用位置；恢复备份只在必要时使用。";
           finding=false; if(rescan!=null) rescan.IsEnabled=true; render();
         },TaskScheduler.FromCurrentSynchronizationContext());
       };

@@ -242,10 +242,9 @@ public partial class TasksPanel : PanelWindow
             }
             catch (ArgumentOutOfRangeException)
             { failure.Text = "提醒时间超出有效范围，请调整。"; return; }
-            // Keeps the old deadline's time of day on the new date, e.g. old 3/1 18:00 and picked
-            // 3/5 give 3/5 18:00; with no old deadline it is midnight.
-            var newDeadline = deadline == DateTime.MinValue ? DateTime.MinValue
-                : deadline.Date + (info.Deadline == DateTime.MinValue ? TimeSpan.Zero : info.Deadline.TimeOfDay);
+            // The deadline is saved as shown: a picked one at the end of its day, an unpicked one
+            // as it was.
+            var newDeadline = deadline;
             // Snapshot taken at save time for the revert, including fields the apply step does not
             // touch.
             var oldTitle = task.Text;
@@ -282,7 +281,8 @@ public partial class TasksPanel : PanelWindow
             { renderedSignature = null; Render(); CloseFullTaskEditor(); }
             else failure.Text = "未保存，原数据和输入已保留。";
         }));
-        stack.Children.Add(Small("取消", CloseFullTaskEditor));
+        // Removing or adding files links them at once, so cancel puts back the list from opening.
+        stack.Children.Add(Small("取消", () => { App.RestoreMaterials(task, originalAssets); App.Save(); CloseFullTaskEditor(); }));
         // The editor takes the capture view's slot in the footer, so its position stays the same.
         int captureIndex = overviewFooter.Children.IndexOf(captureReview);
         overviewFooter.Children.Remove(captureReview);

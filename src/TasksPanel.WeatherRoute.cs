@@ -10,9 +10,10 @@ namespace Norvetra {
         sealed partial class WeatherRouteScope {
             public void CityTextChanged(object sender,TextChangedEventArgs e){
                 // Bumping both counters makes any search or weather refresh still in flight stale,
-                // so its late result is dropped. Typed text clears the chosen city, but text
+                // so its late result is dropped; the in-flight marker is cleared with them, so the
+                // same city can be refreshed again. Typed text clears the chosen city, but text
                 // written by SelectCity keeps it because choosingCity is set then.
-                request++;weatherRequest++;retry.IsEnabled=true;results.Visibility=Visibility.Collapsed;if(!choosingCity)selected=null;cityFeedback="";if(serviceDraft!=null){serviceDraft.City=selected==null?cityBox.Text:selected.Name;draftChanged?.Invoke();}show();
+                request++;weatherRequest++;refreshingTarget=null;retry.IsEnabled=true;results.Visibility=Visibility.Collapsed;if(!choosingCity)selected=null;cityFeedback="";if(serviceDraft!=null){serviceDraft.City=selected==null?cityBox.Text:selected.Name;draftChanged?.Invoke();}show();
             }
             public bool HasNoCity(){
                 return selected==null;

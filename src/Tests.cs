@@ -150,7 +150,8 @@ namespace Norvetra {
             app.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle,new Action(()=>{
                 try {
                     foreach(var p in app.Panels) p.ApplyShape();
-                    app.Panels.ToList().ForEach(p=>Assert(p.IsVisible && File.Exists(p.Place.Path),p.Key+" is pinned to desktop during QA"));
+                    // The settings toolbar was hidden above, so only the other panels must show.
+                    app.Panels.Where(p=>p!=settings).ToList().ForEach(p=>Assert(p.IsVisible && File.Exists(p.Place.Path),p.Key+" is pinned to desktop during QA"));
                     var header=files.HeaderButton("☀");
                     Assert(((PanelWindow)header.Tag).Place.Question==null,"first use has no random question");
                     app.State.ThemeQuestionIndex=-1; app.SetThemeModeAndSave(false);
