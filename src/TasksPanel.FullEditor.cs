@@ -242,9 +242,6 @@ public partial class TasksPanel : PanelWindow
             }
             catch (ArgumentOutOfRangeException)
             { failure.Text = "提醒时间超出有效范围，请调整。"; return; }
-            // The deadline is saved as shown: a picked one at the end of its day, an unpicked one
-            // as it was.
-            var newDeadline = deadline;
             // Snapshot taken at save time for the revert, including fields the apply step does not
             // touch.
             var oldTitle = task.Text;
@@ -269,7 +266,7 @@ public partial class TasksPanel : PanelWindow
                 // Fired is reset so the new reminder can fire; PriorityManual marks the importance
                 // as set by hand.
                 task.ReminderDisabled = remindMinutes == 0; task.Fired = false; info.Priority = importance;
-                info.Location = location.Text.Trim(); info.Deadline = newDeadline; info.PriorityManual = true;
+                info.Location = location.Text.Trim(); info.Deadline = deadline; info.PriorityManual = true;
             }, () =>
             {
                 task.Text = oldTitle; info.Location = oldLocation; task.Group = oldGroup; task.Repeat = oldRepeat;
